@@ -1,0 +1,60 @@
+#region
+
+using System;
+
+#endregion
+
+namespace Fenbeno.Connectors.Base
+{
+	[Serializable]
+	public enum ServerBinarySerialization
+	{
+		Protobuf,
+		Avro
+	}
+
+	[Serializable]
+	public enum ServerDataBlockManagement
+	{
+		Plain,
+		Chunked
+	}
+
+	[Serializable]
+	public enum ServerPlatform
+	{
+		Net,
+		Jvm
+	}
+
+	[Serializable]
+	public enum ServerProtocol
+	{
+		/// <summary>
+		/// Unknown is -1 so that 0 stays the first real protocol.
+		/// </summary>
+		Unknown = -1,
+		Compact = 0,
+		Binary = 1
+	}
+
+	[Serializable]
+	public enum ServerTransport
+	{
+		/// <summary>
+		/// Unknown is -1; the numeric values of the other members must stay stable since they are
+		/// explicitly assigned.
+		/// </summary>
+		Unknown = -1,
+
+		// ReSharper disable once InconsistentNaming
+		Tcp = 0,
+		Framed = 1,
+		Http = 2,
+		Pipes = 3,
+
+		// ReSharper disable once InconsistentNaming
+		Tls = 4,
+		FramedTls = 5,
+	}
+}

@@ -1,0 +1,17 @@
+namespace Fenbeno.Connectors.Container.Server
+{
+	/// <summary>
+	/// Size in megabytes and chunk count.
+	/// </summary>
+	public class Statistics
+	{
+		public float TotalSizeMb { get; set; }
+		public int ChunkNumber { get; set; }
+
+		public Statistics(float totalNumber, int chunkNumber)
+		{
+			this.TotalSizeMb = totalNumber;
+			this.ChunkNumber = chunkNumber;
+		}
+	}
+}
