@@ -1,11 +1,21 @@
 #region
 
 using System;
+using System.Collections.Generic;
 
 #endregion
 
 namespace Fenbeno.Connectors.Base
 {
+	/// <summary>
+	/// The connection settings a client hands to a connector, by name (ProviderType, Server, UserName, ...).
+	/// </summary>
+	[Serializable]
+	public class ConnectionParameters
+	{
+		public Dictionary<string, string> Parameters { get; set; } = new Dictionary<string, string>();
+	}
+
 	[Serializable]
 	public enum ServerBinarySerialization
 	{

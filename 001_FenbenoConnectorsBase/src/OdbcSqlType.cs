@@ -11,6 +11,7 @@ namespace Fenbeno.Connectors.Base
 	/// </summary>
 	public enum OdbcSqlType : short
 	{
+		SS_TIMESTAMPOFFSET = -155,
 		SS_TIME_EX = -154,
 		SS_UTCDATETIME = -153,
 		SS_XML = -152,

@@ -1,6 +1,4 @@
 using log4net;
-using Fenbeno.Connectors.Engine.Common;
-using Fenbeno.Logger.Contracts;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
