@@ -160,7 +160,7 @@ namespace Fenbeno.Connectors.SplunkConnector
 
             SearchResultArgs args = new SearchResultArgs
             {
-                Count = resultsCount,
+                Count = resultsCount == 0 ? 0 : resultsCount - offset,
                 Offset = offset
             };
 

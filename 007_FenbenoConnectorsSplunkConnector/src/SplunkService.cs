@@ -147,8 +147,8 @@ namespace Fenbeno.Connectors.SplunkConnector
             int[] dateCounts = new int[samples.Count]; //Count of cells with the date type 
             int[] textCounts = new int[samples.Count]; //Count of text values in column
             int[] maxTextLengths = new int[samples.Count]; //Maximum text length 
-            long maxValue = 0;
-            long minValue = 0;
+            long[] maxValues = new long[samples.Count];
+            long[] minValues = new long[samples.Count];
 
             //Get count of each type from samples
             for (int i = 0; i < samplingResultsCount; i++)
@@ -170,8 +170,8 @@ namespace Fenbeno.Connectors.SplunkConnector
                         long int64Value = 0;
                         if (long.TryParse(numericValue.NumericString, out int64Value))
                         {
-                            maxValue = maxValue < int64Value ? int64Value : maxValue;
-                            minValue = minValue > int64Value ? int64Value : minValue;
+                            maxValues[sampleIndex] = maxValues[sampleIndex] < int64Value ? int64Value : maxValues[sampleIndex];
+                            minValues[sampleIndex] = minValues[sampleIndex] > int64Value ? int64Value : minValues[sampleIndex];
                         }
                     }
                     else
@@ -216,7 +216,7 @@ namespace Fenbeno.Connectors.SplunkConnector
                     && integerCounts[columnIndex] > textCounts[columnIndex])
                 {
                     type = hasDecimals[columnIndex] ? SqlDbType.Decimal :
-                        (maxValue > int.MaxValue || minValue < int.MinValue) ? SqlDbType.BigInt : SqlDbType.Int;
+                        (maxValues[columnIndex] > int.MaxValue || minValues[columnIndex] < int.MinValue) ? SqlDbType.BigInt : SqlDbType.Int;
                 }
                 else
                 {
