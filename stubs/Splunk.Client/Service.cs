@@ -1,6 +1,7 @@
 // Stands in for Splunk.Client.Service: logs on against the users of the data folder and hands out its saved searches.
 using System;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
 
 namespace Splunk.Client
@@ -32,10 +33,15 @@ namespace Splunk.Client
         }
     }
 
-    /// <summary>Thrown by LogOnAsync for an unknown user or a wrong password.</summary>
+    /// <summary>Thrown by LogOnAsync for an unknown user or a wrong password; serializable to cross AppDomains.</summary>
+    [Serializable]
     public class AuthenticationFailureException : Exception
     {
         public AuthenticationFailureException(string message) : base(message)
+        {
+        }
+
+        protected AuthenticationFailureException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }
