@@ -76,6 +76,7 @@ namespace Fenbeno.Connectors.Container.Tracing
             {
                 outputWriter.WriteLine(doc.GetDescription(string.Empty));
                 outputWriter.WriteLine(Environment.NewLine);
+                outputWriter.Flush();
             }
 
             // Checked before enqueueing so the queue stops growing once sending has been given up.

@@ -22,6 +22,10 @@ namespace Fenbeno.Connectors.Container.Tracing
         /// </summary>
         [JsonProperty]
         public float StandardDerivation { get; set; }
+        /// <summary>
+        /// The counter publishes this statistic as StandardDeviation.
+        /// </summary>
+        public float StandardDeviation { set => StandardDerivation = value; }
         [JsonProperty]
         public int Count { get; set; }
         [JsonProperty]

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Fenbeno.Connectors.Container.Tracing;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tracing.Tests
+{
+    public class SenderTests
+    {
+        private static IJsonDoc Doc(string message) =>
+            new UnknownActivity { ActivityName = "test", Message = message, Payload = new Dictionary<string, object>() };
+
+        /// <summary>
+        /// Stand-in collector: takes one request, answers with the given status and body, returns path and body.
+        /// </summary>
+        private static async Task<string[]> Collect(HttpListener http, int status, string reply)
+        {
+            var context = await http.GetContextAsync();
+            var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            context.Response.StatusCode = status;
+            var bytes = Encoding.UTF8.GetBytes(reply);
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+            return new[] { context.Request.Url.AbsolutePath, context.Request.ContentType, body };
+        }
+
+        [Fact]
+        public async Task HttpsLogSenderPostsJsonLinesToTheEndpointAndMapsTheStatus()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var http = new HttpListener();
+            http.Prefixes.Add($"http://127.0.0.1:{port}/");
+            http.Start();
+            EtwSettings.RemoteEndpoint = $"http://127.0.0.1:{port}/logs/{{0}}";
+            EtwSettings.Token = "tok";
+            var sender = new HttpsLogSender();
+            var docs = new[] { Doc("a"), Doc("b") };
+
+            var received = Collect(http, 200, "");
+            Assert.Equal(Status.Ok, await sender.SendBatch(docs));
+            Assert.Equal(new[] { "/logs/tok", "text/plain", docs[0].ToJson() + Environment.NewLine + docs[1].ToJson() + Environment.NewLine },
+                await received);
+
+            // As written, an HTTP error status (even 403) leaves no response and ends as Error.
+            received = Collect(http, 403, "{\"successfulLines\":1}");
+            Assert.Equal(Status.Error, await sender.SendBatch(docs));
+            await received;
+
+            http.Stop();
+            Assert.Equal(Status.Error, await sender.SendBatch(docs));
+        }
+
+        [Fact]
+        public async Task TcpLogSenderStreamsDocumentsOnlyWhenTheMonitoringAgentIsInstalled()
+        {
+            const string agentKey = @"SOFTWARE\Fenbeno\Fenbeno_Monitoring";
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            EtwSettings.RemoteHost = "127.0.0.1";
+            EtwSettings.RemotePort = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            try
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(agentKey, false);
+                var sender = new TcpLogSender();
+                Assert.Equal(Status.Forbidden, await sender.SendBatch(new[] { Doc("a") }));
+
+                Registry.LocalMachine.CreateSubKey(agentKey).Dispose();
+                var docs = new[] { Doc("b"), Doc("c"), Doc("d") };
+                Assert.Equal(Status.Ok, await sender.SendBatch(new[] { docs[0], docs[1] }));
+                using (var client = tcp.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    stream.ReadTimeout = 5000;
+                    var received = new StringBuilder();
+                    var buffer = new byte[4096];
+                    Func<int, string> readTo = length =>
+                    {
+                        while (received.Length < length)
+                        {
+                            received.Append(Encoding.Default.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length)));
+                        }
+                        return received.ToString();
+                    };
+                    Assert.Equal(docs[0].ToJson() + docs[1].ToJson(), readTo((docs[0].ToJson() + docs[1].ToJson()).Length));
+
+                    // Connected now: the next batch is written straight away.
+                    Assert.Equal(Status.Ok, await sender.SendBatch(new[] { docs[2] }));
+                    var all = docs[0].ToJson() + docs[1].ToJson() + docs[2].ToJson();
+                    Assert.Equal(all, readTo(all.Length));
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(agentKey, false);
+                tcp.Stop();
+            }
+        }
+    }
+}
