@@ -87,22 +87,22 @@ namespace Fenbeno.Connectors.SalesforceConnector
             var sqlOperator = string.Empty;
             switch (filterColumn.Operator)
             {
-                case ComparisonOperator.Equal:
+                case ComparisonOperator.EqualTo:
                     sqlOperator = "=";
                     break;
-                case ComparisonOperator.NotEqual:
+                case ComparisonOperator.NotEqualTo:
                     sqlOperator = "<>";
                     break;
-                case ComparisonOperator.Greater:
+                case ComparisonOperator.GreaterThan:
                     sqlOperator = ">";
                     break;
-                case ComparisonOperator.GreaterOrEqual:
+                case ComparisonOperator.GreaterThanOrEqualTo:
                     sqlOperator = ">=";
                     break;
-                case ComparisonOperator.Less:
+                case ComparisonOperator.LessThan:
                     sqlOperator = "<";
                     break;
-                case ComparisonOperator.LessOrEqual:
+                case ComparisonOperator.LessThanOrEqualTo:
                     sqlOperator = "<=";
                     break;
                 default:
@@ -112,7 +112,7 @@ namespace Fenbeno.Connectors.SalesforceConnector
             string sql;
             // DbType text must name an SqlDbType member, case-insensitive; an unknown name throws
             // ArgumentException from Enum.Parse.
-            var dbType = (System.Data.SqlDbType) Enum.Parse(typeof(System.Data.SqlDbType), column.DbType.Normalize(), true);
+            var dbType = (System.Data.SqlDbType) Enum.Parse(typeof(System.Data.SqlDbType), column.DbType.Normalize().ToString(), true);
             switch (dbType)
             {
                 case System.Data.SqlDbType.BigInt:
