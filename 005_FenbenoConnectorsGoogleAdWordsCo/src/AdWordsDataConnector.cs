@@ -23,8 +23,10 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
 
         static AdWordsDataConnector()
         {
-            AdWordsDataConnectorUtils.AppConfigInjection();
+            // Mono's System.Web swaps in its own configuration system on its first read (the registration), so
+            // the injection follows it.
             AdWordsDataConnectorUtils.RegisterGoogleAdsSoapExtension();
+            AdWordsDataConnectorUtils.AppConfigInjection();
         }
 
         /// <summary>

@@ -51,14 +51,13 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
                     return;
 
                 // The section is read-only at runtime; this private framework field is cleared by
-                // reflection to allow the add, and a null lookup means the field is absent in this
-                // framework.
+                // reflection to allow the add. Mono has no such field and leaves the section writable.
                 const string propertyName = "bReadOnly";
                 var isReadonlyProperty = typeof(ConfigurationElementCollection)
                     .GetField(propertyName, BindingFlags.NonPublic | BindingFlags.Instance);
-                if (isReadonlyProperty == null)
+                if (isReadonlyProperty == null && webServices.SoapExtensionTypes.IsReadOnly())
                     throw new Exception($"Could not register Soap extension of type {type}");
-                isReadonlyProperty.SetValue(webServices.SoapExtensionTypes, false);
+                isReadonlyProperty?.SetValue(webServices.SoapExtensionTypes, false);
                 webServices.SoapExtensionTypes.Add(new SoapExtensionTypeElement(type, priority, group));
                 // Clears the modified flag and locks the collection again so it looks unchanged
                 // after the add.

@@ -38,7 +38,7 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
             field.TryGetAttribute("response_value", out ResponseValue, null);
             field.TryGetAttribute("class", out Class, null);
             // maximum possible size is 2147483647
-            field.TryGetAttribute("class", out Size, -1);
+            field.TryGetAttribute("size", out Size, -1);
             field.TryGetAttribute("is_currency", out IsCurrency, false);
         }
 

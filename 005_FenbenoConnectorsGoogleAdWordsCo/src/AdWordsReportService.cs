@@ -282,7 +282,7 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
                 // still sees the original exception.
                 AdWordsDataConnectorLogger.LogError(this, $"Error while retrieving data. Field number: {i}. " +
                                                           $"Field data: '{reader.GetField(i) ?? string.Empty}'. " +
-                                                          $"Record: '{reader.CurrentRecord}'.", ex);
+                                                          $"Record: '{reader.Context.RawRecord}'.", ex);
                 throw;
             }
         }
