@@ -207,7 +207,7 @@ namespace Fenbeno.Connectors.Container.Server
                 case ServerTransport.Tcp:
                     serverTransport = new TServerSocket(Settings.ManagementPort);
                     break;
-                case ServerTransport.NamedPipe:
+                case ServerTransport.Pipes:
                     serverTransport = new TNamedPipeServerTransport(Settings.ManagementPipeName);
                     break;
                 default:

@@ -582,6 +582,7 @@ namespace Fenbeno.Connectors.Container.Server
         internal static TServer CreateServer(DataConnectorFactoryBase factory, out TServerTransport serverTransport)
         {
             var serverHandler = new ThriftServer(factory);
+            factory.ThriftServer = serverHandler;
             var service = new Processor(serverHandler);
 
             switch (Settings.Transport)
