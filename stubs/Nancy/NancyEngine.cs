@@ -50,23 +50,24 @@ namespace Nancy
                 response = new Response { StatusCode = HttpStatusCode.InternalServerError, ContentType = "text/plain", Contents = ex.Message };
             }
 
-            using (var output = context.Response)
+            // Close, not Dispose: Mono's Dispose drops the kept-alive connection.
+            HttpListenerResponse output = context.Response;
+            output.StatusCode = (int)response.StatusCode;
+            output.ContentType = response.ContentType;
+            foreach (var header in response.Headers)
             {
-                output.StatusCode = (int)response.StatusCode;
-                output.ContentType = response.ContentType;
-                foreach (var header in response.Headers)
-                {
-                    output.Headers[header.Key] = header.Value;
-                }
-                byte[] body = Encoding.UTF8.GetBytes(response.Contents);
-                output.ContentLength64 = body.Length;
-                output.OutputStream.Write(body, 0, body.Length);
+                output.Headers[header.Key] = header.Value;
             }
+            byte[] body = Encoding.UTF8.GetBytes(response.Contents);
+            output.ContentLength64 = body.Length;
+            output.OutputStream.Write(body, 0, body.Length);
+            output.Close();
         }
 
         private Response Dispatch(HttpListenerRequest httpRequest)
         {
             if (httpRequest.HttpMethod != "GET") return null;
+            string path = httpRequest.RawUrl.Split('?')[0];
 
             var request = new Request();
             foreach (string key in httpRequest.QueryString.AllKeys.Where(k => k != null))
@@ -80,7 +81,7 @@ namespace Nancy
                 module.Request = request;
                 foreach (var route in module.Get.Routes)
                 {
-                    DynamicDictionary parameters = RouteBuilder.Match(route.Key, httpRequest.Url.AbsolutePath);
+                    DynamicDictionary parameters = RouteBuilder.Match(route.Key, path);
                     if (parameters == null) continue;
 
                     object result = route.Value(parameters);

@@ -72,13 +72,13 @@ namespace OAuth2Provider
                 HttpListenerContext context;
                 try { context = listener.GetContext(); }
                 catch (Exception) { return; }
-                using (var response = context.Response)
-                {
-                    string path = context.Request.Url.AbsolutePath;
-                    if (context.Request.HttpMethod == "GET" && path == "/authorize") Authorize(context.Request.QueryString, response);
-                    else if (context.Request.HttpMethod == "POST" && path == "/token") Token(context.Request, response);
-                    else response.StatusCode = 404;
-                }
+                HttpListenerResponse response = context.Response;
+                string path = context.Request.Url.AbsolutePath;
+                if (context.Request.HttpMethod == "GET" && path == "/authorize") Authorize(context.Request.QueryString, response);
+                else if (context.Request.HttpMethod == "POST" && path == "/token") Token(context.Request, response);
+                else response.StatusCode = 404;
+                // Close, not Dispose: Mono's Dispose drops the kept-alive connection.
+                response.Close();
             }
         }
 
