@@ -132,7 +132,7 @@ namespace Thrift.Tests
         }
 
         [Fact]
-        public void PythonClientGeneratedFromTheIdl_CallsBothServices()
+        public void PythonClientGeneratedFromTheIdl_CallsBothServicesInBothProtocols()
         {
             var generated = Path.Combine(Path.GetTempPath(), "thrift-py-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(generated);
@@ -142,23 +142,24 @@ namespace Thrift.Tests
             var reader = new EchoReader();
             var connectors = new ConnectorList();
             connectors.Add("splunk.json");
-            int dataPort = Running.FreePort(), managementPort = Running.FreePort();
-            using (new Running(DataServer(reader, new TServerSocket(dataPort), new TBinaryProtocol.Factory())))
+            int binaryPort = Running.FreePort(), compactPort = Running.FreePort(), managementPort = Running.FreePort();
+            using (new Running(DataServer(reader, new TServerSocket(binaryPort), new TBinaryProtocol.Factory())))
+            using (new Running(DataServer(reader, new TServerSocket(compactPort), new TCompactProtocol.Factory())))
             using (new Running(ManagementServer(connectors, managementPort)))
             {
-                Running.Open(new TSocket("127.0.0.1", dataPort)).Close();
-                Running.Open(new TSocket("127.0.0.1", managementPort)).Close();
-                var (exitCode, output) = Run("/usr/bin/python3", $"\"{Path.Combine(Here, "client.py")}\" \"{generated}\" {dataPort} {managementPort}");
+                foreach (var port in new[] { binaryPort, compactPort, managementPort }) Running.Open(new TSocket("127.0.0.1", port)).Close();
+                var (exitCode, output) = Run("/usr/bin/python3", $"\"{Path.Combine(Here, "client.py")}\" \"{generated}\" {binaryPort} {compactPort} {managementPort}");
                 Assert.True(exitCode == 0, output);
-                Assert.Equal(new[]
+                var orders = new[]
                 {
                     "session-csv",
                     "True True 000102ff",
                     "Orders Customers Id 8",
+                    "with relations",
                     "InvalidParametersException 5 Wrong password Password",
                     "TimedOutException",
-                    "splunk 1.0.0.0",
-                }, output.Trim().Split('\n'));
+                };
+                Assert.Equal(orders.Concat(orders).Concat(new[] { "splunk 1.0.0.0" }), output.Trim().Split('\n'));
                 Assert.Equal("Orders", reader.LastQuery.Table);
                 Assert.Equal(EtlComparisonOperator.LessThan, reader.LastQuery.WhereColumn.Operator);
             }
