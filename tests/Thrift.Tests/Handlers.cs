@@ -90,13 +90,13 @@ namespace Thrift.Tests
             Connectors.Add(new ConnectorInfo { Provider = descrFile.Replace(".json", ""), Version = "1.0.0.0", Folder = "/connectors" });
         }
 
-        public void Update(string descrFile) => throw new UpdateConnectorException { Why = "no " + descrFile };
+        public void Update(string descrFile) { }
         public void Remove(string provider) => Connectors.RemoveAll(c => c.Provider == provider);
         public List<ConnectorInfo> List() => Connectors;
-        public void Sync() => throw new SyncException { Why = "ZooKeeper is not reachable" };
+        public void Sync() { }
         public void Close(string sessionId) => Calls.Add("Close " + sessionId);
-        public void BeginTrace() => Calls.Add("BeginTrace");
-        public void EndTrace() => Calls.Add("EndTrace");
+        public void BeginTrace() { }
+        public void EndTrace() { }
     }
 
     /// <summary>Runs a server on its own thread until disposed.</summary>

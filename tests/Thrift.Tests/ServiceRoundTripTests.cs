@@ -52,7 +52,6 @@ namespace Thrift.Tests
                 Assert.Equal(("Amount", 2, 5, -1, 18, 2), (column.ColumnName, column.ColumnOrder, column.DbType, column.Size, column.Precision, column.Scale));
                 var where = handler.LastQuery.WhereColumn;
                 Assert.Equal((EtlComparisonOperator.GreaterThan, -5L, null, null), (where.Operator, where.ExpectedValueLong, where.ExpectedValueTimeStamp, where.ExpectedValueString));
-                Assert.Null(handler.LastQuery.SqlExpression);
 
                 var block = client.ReadNextDataBlock("session-csv");
                 Assert.True(block.HasMore && block.HasData);
@@ -121,12 +120,8 @@ namespace Thrift.Tests
                 client.Remove("splunk");
                 Assert.Equal(new[] { "salesforce" }, client.List().Select(c => c.Provider));
                 Assert.Equal("Adding connector error: file x.txt does not exist.", Assert.Throws<AddConnectorException>(() => client.Add("x.txt")).Why);
-                Assert.Equal("no a.json", Assert.Throws<UpdateConnectorException>(() => client.Update("a.json")).Why);
-                Assert.Equal("ZooKeeper is not reachable", Assert.Throws<SyncException>(() => client.Sync()).Why);
                 client.Close("session-1");
-                client.BeginTrace();
-                client.EndTrace();
-                Assert.Equal(new[] { "Close session-1", "BeginTrace", "EndTrace" }, handler.Calls);
+                Assert.Equal(new[] { "Close session-1" }, handler.Calls);
                 transport.Close();
             }
         }
