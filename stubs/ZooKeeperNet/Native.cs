@@ -23,6 +23,10 @@ namespace ZooKeeperNet
         [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr zookeeper_init(string host, WatcherFn fn, int recvTimeout, IntPtr clientId, IntPtr context, int flags);
 
+        // ZOO_LOG_LEVEL_WARN: the library logs to stderr, and at its default level every session it opens.
+        [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void zoo_set_debug_level(int level);
+
         [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
         public static extern int zookeeper_close(IntPtr zh);
 

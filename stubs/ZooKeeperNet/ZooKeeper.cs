@@ -96,11 +96,15 @@ namespace ZooKeeperNet
         {
             this.watcher = watcher;
             watcherFn = OnWatch;
+            Native.zoo_set_debug_level(2);
             handle = Native.zookeeper_init(connectString, watcherFn, (int)sessionTimeout.TotalMilliseconds, IntPtr.Zero, IntPtr.Zero, 0);
             if (handle == IntPtr.Zero)
             {
                 throw new InvalidOperationException($"zookeeper_init failed for {connectString}");
             }
+
+            // Under Mono a process does not end while the library's threads, which called into it, still run.
+            AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
         }
 
         private void OnWatch(IntPtr zh, int type, int state, IntPtr path, IntPtr watcherCtx)
@@ -165,9 +169,12 @@ namespace ZooKeeperNet
         public void Dispose()
         {
             if (handle == IntPtr.Zero) return;
+            AppDomain.CurrentDomain.ProcessExit -= OnProcessExit;
             Native.zookeeper_close(handle);
             handle = IntPtr.Zero;
         }
+
+        private void OnProcessExit(object sender, EventArgs e) => Dispose();
 
         private static void Check(int rc, string path)
         {
