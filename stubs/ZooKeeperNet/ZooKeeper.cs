@@ -68,6 +68,7 @@ namespace ZooKeeperNet
 
     public class KeeperException : Exception
     {
+        public const int Closing = -116;
         public const int NoNode = -101;
         public const int NodeExists = -110;
         public const int NotEmpty = -111;
@@ -83,13 +84,15 @@ namespace ZooKeeperNet
     /// <summary>
     /// One session. Nodes are created with the open ACL (ZOO_OPEN_ACL_UNSAFE). Watch events arrive on the C
     /// library's thread and are handed to the watcher on the thread pool, so the watcher may call back into the
-    /// session (a synchronous call on the library's own thread would never complete).
+    /// session (a synchronous call on the library's own thread would never complete). One call at a time.
     /// </summary>
     public class ZooKeeper : IDisposable
     {
         private readonly IWatcher watcher;
         // Kept in a field for the life of the session: the C library calls it from its own thread.
         private readonly Native.WatcherFn watcherFn;
+        // Calls take turns with closing, so none runs on a closed handle.
+        private readonly object gate = new object();
         private IntPtr handle;
 
         public ZooKeeper(string connectString, TimeSpan sessionTimeout, IWatcher watcher)
@@ -110,27 +113,28 @@ namespace ZooKeeperNet
         private void OnWatch(IntPtr zh, int type, int state, IntPtr path, IntPtr watcherCtx)
         {
             var e = new WatchedEvent { Type = (EventType)type, State = (KeeperState)state, Path = Utf8(path) };
-            ThreadPool.QueueUserWorkItem(_ => watcher?.Process(e));
+            // No event reaches the watcher once the session is closed.
+            ThreadPool.QueueUserWorkItem(_ => { if (handle != IntPtr.Zero) watcher?.Process(e); });
         }
 
         /// <summary>Returns the path created (with its counter for a sequential mode).</summary>
         public string Create(string path, byte[] data, CreateMode createMode)
         {
             var created = new byte[path.Length * 4 + 16];
-            Check(Native.zoo_create(handle, path, data, data?.Length ?? -1, Native.OpenAclUnsafe, (int)createMode, created, created.Length), path);
+            Check(Call(h => Native.zoo_create(h, path, data, data?.Length ?? -1, Native.OpenAclUnsafe, (int)createMode, created, created.Length)), path);
             return Encoding.UTF8.GetString(created, 0, Array.IndexOf(created, (byte)0));
         }
 
         public void Delete(string path, int version)
         {
-            Check(Native.zoo_delete(handle, path, version), path);
+            Check(Call(h => Native.zoo_delete(h, path, version)), path);
         }
 
         /// <summary>Null when the node does not exist.</summary>
         public Stat Exists(string path, bool watch)
         {
             var stat = new Stat();
-            var rc = Native.zoo_exists(handle, path, watch ? 1 : 0, stat);
+            var rc = Call(h => Native.zoo_exists(h, path, watch ? 1 : 0, stat));
             if (rc == KeeperException.NoNode) return null;
             Check(rc, path);
             return stat;
@@ -141,7 +145,7 @@ namespace ZooKeeperNet
             // A node holds at most about 1 MB (jute.maxbuffer).
             var buffer = new byte[1 << 20];
             var length = buffer.Length;
-            Check(Native.zoo_get(handle, path, watch ? 1 : 0, buffer, ref length, stat ?? new Stat()), path);
+            Check(Call(h => Native.zoo_get(h, path, watch ? 1 : 0, buffer, ref length, stat ?? new Stat())), path);
             if (length < 0) return null;
             var data = new byte[length];
             Array.Copy(buffer, data, length);
@@ -150,12 +154,13 @@ namespace ZooKeeperNet
 
         public void SetData(string path, byte[] data, int version)
         {
-            Check(Native.zoo_set(handle, path, data, data?.Length ?? -1, version), path);
+            Check(Call(h => Native.zoo_set(h, path, data, data?.Length ?? -1, version)), path);
         }
 
         public List<string> GetChildren(string path, bool watch)
         {
-            Check(Native.zoo_get_children(handle, path, watch ? 1 : 0, out var vector), path);
+            var vector = default(Native.StringVector);
+            Check(Call(h => Native.zoo_get_children(h, path, watch ? 1 : 0, out vector)), path);
             var children = new List<string>(vector.Count);
             for (var i = 0; i < vector.Count; i++)
             {
@@ -168,10 +173,21 @@ namespace ZooKeeperNet
         /// <summary>Closes the session; its ephemeral nodes go with it.</summary>
         public void Dispose()
         {
-            if (handle == IntPtr.Zero) return;
-            AppDomain.CurrentDomain.ProcessExit -= OnProcessExit;
-            Native.zookeeper_close(handle);
-            handle = IntPtr.Zero;
+            lock (gate)
+            {
+                if (handle == IntPtr.Zero) return;
+                AppDomain.CurrentDomain.ProcessExit -= OnProcessExit;
+                Native.zookeeper_close(handle);
+                handle = IntPtr.Zero;
+            }
+        }
+
+        private int Call(Func<IntPtr, int> call)
+        {
+            lock (gate)
+            {
+                return handle == IntPtr.Zero ? KeeperException.Closing : call(handle);
+            }
         }
 
         private void OnProcessExit(object sender, EventArgs e) => Dispose();

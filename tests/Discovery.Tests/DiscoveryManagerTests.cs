@@ -13,14 +13,13 @@ namespace Discovery.Tests
     /// <summary>Against the ZooKeeper server on 127.0.0.1:2181 (Discovery/zookeeper.sh starts it).</summary>
     public class DiscoveryManagerTests : IDisposable
     {
-        private const string Server = "127.0.0.1:2181";
-        private readonly string root = "/discovery-tests/" + Guid.NewGuid().ToString("N");
+                private readonly string root = "/discovery-tests/" + Guid.NewGuid().ToString("N");
         private readonly Zk zk = new Zk();
         private readonly BlockingCollection<string> removed = new BlockingCollection<string>();
 
         public void Dispose() => zk.Dispose();
 
-        private DiscoveryManager Manager() => new DiscoveryManager(Server, root, removed.Add);
+        private DiscoveryManager Manager() => new DiscoveryManager("127.0.0.1:2181", root, removed.Add);
 
         private static ServiceInstanceData Service(string name, int port) => new ServiceInstanceData
         {
@@ -29,22 +28,20 @@ namespace Discovery.Tests
             InstanceParameters = new Dictionary<string, object> { ["Provider"] = name, ["Port"] = port }
         };
 
-        private JObject Read(string path) => JObject.Parse(Encoding.UTF8.GetString(zk.GetData(path, false, null)));
-
         [Fact]
         public void AnnouncesServiceWithEphemeralInstanceAndRemovesIt()
         {
             var manager = Manager();
             manager.CreateInstance(Service("Sql", 9095));
 
-            Assert.Equal("Sql connector", (string)Read(root + "/Sql")["Name"]);
+            Assert.Equal("Sql connector", (string)zk.Read(root + "/Sql")["Name"]);
             var instance = $"{root}/Sql/{Assert.Single(zk.GetChildren(root + "/Sql", false))}";
-            Assert.Equal(9095, (int)Read(instance)["Port"]);
+            Assert.Equal(9095, (int)zk.Read(instance)["Port"]);
             Assert.NotEqual(0, zk.Exists(instance, false).EphemeralOwner);
 
             // announced again (an updated connector): one instance node, the new parameters
             manager.CreateInstance(Service("Sql", 9096));
-            Assert.Equal(9096, (int)Read($"{root}/Sql/{Assert.Single(zk.GetChildren(root + "/Sql", false))}")["Port"]);
+            Assert.Equal(9096, (int)zk.Read($"{root}/Sql/{Assert.Single(zk.GetChildren(root + "/Sql", false))}")["Port"]);
 
             Assert.True(manager.RemoveServiceInstance("SQL"));
             Assert.Null(zk.Exists(root + "/Sql", false));
@@ -84,24 +81,27 @@ namespace Discovery.Tests
 
             first.CleanUp();
             Assert.Null(zk.Exists(root + "/Own", false));
-            Assert.Equal(2, (int)Read($"{root}/Shared/{Assert.Single(zk.GetChildren(root + "/Shared", false))}")["Port"]);
+            Assert.Equal(2, (int)zk.Read($"{root}/Shared/{Assert.Single(zk.GetChildren(root + "/Shared", false))}")["Port"]);
 
             second.CleanUp();
             Assert.Empty(zk.GetChildren(root, false));
             Assert.Equal(0, removed.Count);
         }
+    }
 
-        private class Zk : ZooKeeper
+    /// <summary>A session of its own on the test server, to look at and delete nodes as someone else.</summary>
+    internal class Zk : ZooKeeper
+    {
+        public Zk() : this(new ConnectWatcher()) { }
+
+        private Zk(ConnectWatcher watcher) : base("127.0.0.1:2181", TimeSpan.FromSeconds(10), watcher) => watcher.Connected.WaitOne(10000);
+
+        public JObject Read(string path) => JObject.Parse(Encoding.UTF8.GetString(GetData(path, false, null)));
+
+        public void DeleteAll(string path)
         {
-            public Zk() : this(new ConnectWatcher()) { }
-
-            private Zk(ConnectWatcher watcher) : base(Server, TimeSpan.FromSeconds(10), watcher) => watcher.Connected.WaitOne(10000);
-
-            public void DeleteAll(string path)
-            {
-                GetChildren(path, false).ForEach(child => DeleteAll(path + "/" + child));
-                Delete(path, -1);
-            }
+            GetChildren(path, false).ForEach(child => DeleteAll(path + "/" + child));
+            Delete(path, -1);
         }
 
         private class ConnectWatcher : IWatcher
