@@ -12,6 +12,7 @@ using Newtonsoft.Json.Serialization;
 using System.Linq;
 using Fenbeno.Connectors.Container.Server.AppDomainConnector;
 using Fenbeno.Connectors.Container.Tracing;
+using ConnectionParameters = Prism.ETL.Shared.ConnectionParameters;
 
 
 
@@ -55,9 +56,8 @@ namespace Fenbeno.Connectors.Container.Server
             sqlProvider = sqlKind;
             tableName = query.Table;
             cancelToken = token;
-            // The cast through object needs the context's dictionary to really be a
-            // LanguageExt.Map. Any other IReadOnlyDictionary throws InvalidCastException here.
-            logContext = (LanguageExt.Map<string, object>)(object)ctx.LogContext;
+            // The context's dictionary is frozen again into a LanguageExt.Map for the reading thread.
+            logContext = LanguageExt.Map.Freeze(ctx.LogContext.ToDictionary(pair => pair.Key, pair => pair.Value));
 
             // Remembered so Execute knows whether it runs on a foreign thread that needs its own
             // log context.

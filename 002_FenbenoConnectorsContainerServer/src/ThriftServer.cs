@@ -23,6 +23,7 @@ using Thrift.Transport;
 using Trace = System.Diagnostics.Trace;
 using ConnectionParameters = Prism.ETL.Shared.ConnectionParameters;
 using InvalidParametersException = Prism.ETL.Shared.InvalidParametersException;
+using ConnectionErrorCode = Prism.ETL.Shared.ConnectionErrorCode;
 
 namespace Fenbeno.Connectors.Container.Server
 {
@@ -170,7 +171,7 @@ namespace Fenbeno.Connectors.Container.Server
             var logContext = CreateLogContext(sessionId, parameters, query);
 
             // Create and fill reader context.
-            var context = CreateContext(sessionId, connectorId, etlTableName, cancellationTokenSource, logContext);
+            var context = CreateContext(sessionId, connectorId, etlTableName, cancellationTokenSource, logContext.ToReadOnlyDictionary());
 
             // Start asynchronous reader.
             var cancellationToken = cancellationTokenSource.Token;
@@ -317,7 +318,7 @@ namespace Fenbeno.Connectors.Container.Server
             var logContext = CreateLogContext(sessionId, parameters);
 
             string message = $"ThriftServer - Openning connection for metadata connector {connectorId} , new session {sessionId}";
-            CreateMetadataContext(sessionId, connectorId, parameters, logContext);
+            CreateMetadataContext(sessionId, connectorId, parameters, logContext.ToReadOnlyDictionary());
             log.Info(message);
 
             // Return session ID.
@@ -377,6 +378,11 @@ namespace Fenbeno.Connectors.Container.Server
 
         private static void RevertImpersonation()
         {
+            // Impersonation is Windows' own: elsewhere (Mono) there is none to undo, and GetCurrent(true) is not implemented.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                return;
+            }
             var curr = WindowsIdentity.GetCurrent(true);
             if (curr == null)
             {
@@ -587,13 +593,13 @@ namespace Fenbeno.Connectors.Container.Server
 
             switch (Settings.Transport)
             {
-                case Base.ServerTransport.TcpServer:
+                case Base.ServerTransport.Tcp:
                     serverTransport = new TServerSocket(Settings.Port);
                     break;
-                case Base.ServerTransport.NamedPipeServer:
+                case Base.ServerTransport.Pipes:
                     serverTransport = new TNamedPipeServerTransport(Settings.PipeName);
                     break;
-                case Base.ServerTransport.TlsServer:
+                case Base.ServerTransport.Tls:
                     var serverCertificate = PrepareCertificate();
                     RemoteCertificateValidationCallback clientCertValidation = (sender, cert, chain, sslPolicyErrors) => true;
                     serverTransport = new TTLSServerSocket(Settings.Port, clientTimeout: 0, useBufferedSockets: false, certificate: serverCertificate, clientCertValidator: clientCertValidation, localCertificateSelectionCallback: null);

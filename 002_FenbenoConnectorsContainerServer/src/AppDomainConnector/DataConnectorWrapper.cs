@@ -14,6 +14,10 @@ using Fenbeno.Connectors.Container.Tracing;
 using log4net;
 using LanguageExt;
 using static LanguageExt.Prelude;
+using ConnectionParameters = Fenbeno.Connectors.Base.ConnectionParameters;
+using Query = Fenbeno.Connectors.Base.Query;
+using InvalidParametersException = Prism.ETL.Shared.InvalidParametersException;
+using ConnectionErrorCode = Prism.ETL.Shared.ConnectionErrorCode;
 
 namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 {
@@ -91,7 +95,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 				typeof(DataConnectorProxy).FullName);
 
 			// apply the log context to the proxy
-			var logHeaders = CallContext.GetData("@logHeaders") as Map<string, string>;
+			var logHeaders = CallContext.GetData("@logHeaders") as Map<string, string>?;
 			// Null when the call context holds no log headers; the proxy then gets null.
 			var logHeadersDict = logHeaders?.ToDictionary(x => x.Key, x => x.Value);
 			connectorProxy.SetLogHeaders(logHeadersDict);
@@ -217,7 +221,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 	    {
 	        previewQuery.ArgumentNotNull("previewQuery");
 	        log.Debug($"GetPreviewData: params {previewQuery.Schema}, {previewQuery.Table} , {previewQuery.SqlExpression} , {rowCount} ");
-	        return ConnectorProxy.GetPreviewData(previewQuery, rowCount);
+	        return ConnectorProxy.GetPreviewData(previewQuery, rowCount, Settings.BinarySerialization);
 	    }
 
         private Option<bool> IsLiveSupported()
