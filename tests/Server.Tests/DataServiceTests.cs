@@ -107,6 +107,18 @@ namespace Server.Tests
         }
 
         [Fact]
+        public void DataRead_QueryWithoutColumns_TakesThemFromTheFirstRow()
+        {
+            using (var client = server.Connect())
+            {
+                var session = client.Open(Parameters("TestRows", "Rows", "2"), new EtlQuery {Table = "Items"});
+                var block = client.ReadNextDataBlock(session).Values;
+                var rows = DataBlocks.Decode(block, false, "Column1", "Column2", "Column3", "Column4", "Column5");
+                Assert.Equal(new object[] {1L, "row1", 1.5, 1577836860000L, null}, rows[1].Values);
+            }
+        }
+
+        [Fact]
         public void DataRead_ConnectorError_ReachesTheClient()
         {
             using (var client = server.Connect())
