@@ -15,8 +15,9 @@ namespace Server.Tests
 {
     /// <summary>
     /// The container server as a user starts it: its build output copied to a folder of its own, the test plug-ins
-    /// installed in Connectors/&lt;folder&gt;/ (TestRows, TestLive, and OldRows declaring API version 9.0), then
-    /// `mono Fenbeno.Connectors.Container.Server.exe -zkOff:true -Parameter "..."`; stopped with SIGTERM.
+    /// installed in Connectors/&lt;folder&gt;/ (TestRows, TestLive, and OldRows declaring API version 9.0) with any other
+    /// plug-in given (its folder's files copied), then `mono Fenbeno.Connectors.Container.Server.exe -zkOff:true
+    /// -Parameter "..."`; stopped with SIGTERM.
     /// </summary>
     public abstract class ServerProcess : IDisposable
     {
@@ -25,7 +26,7 @@ namespace Server.Tests
         private readonly string transport;
         private readonly bool compact;
 
-        protected ServerProcess(string transport, string protocol, string parameters)
+        protected ServerProcess(string transport, string protocol, string parameters, params (string folder, string from)[] plugins)
         {
             this.transport = transport;
             compact = protocol == "Compact";
@@ -35,6 +36,10 @@ namespace Server.Tests
             Install("OldRows", "TestConnector");
             File.WriteAllText(Path.Combine(Root, "Connectors/OldRows/ApiVersion.txt"), "9.0");
             Install("TestLive", "LiveConnector");
+            foreach (var plugin in plugins)
+            {
+                Copy(plugin.from, Path.Combine(Root, "Connectors", plugin.folder));
+            }
             if (transport == "Tls")
             {
                 MakeCertificate();
