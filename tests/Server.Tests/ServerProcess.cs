@@ -102,7 +102,7 @@ namespace Server.Tests
 
         public void Dispose()
         {
-            Process.Start("kill", $"-TERM {process.Id}")?.WaitForExit();
+            Process.Start("sh", $"-c \"kill -TERM {process.Id}\"")?.WaitForExit();
             if (!process.WaitForExit(20000))
             {
                 process.Kill();
