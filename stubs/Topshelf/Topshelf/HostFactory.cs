@@ -21,6 +21,8 @@ namespace Topshelf
     {
         public static TopshelfExitCode Run(Action<HostConfigurator> configure)
         {
+            // A service runs from its own folder, whatever folder it was started from.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             var configurator = new HostConfigurator(Environment.GetCommandLineArgs().Skip(1).ToArray());
             configure(configurator);
             return configurator.Run();
