@@ -3,23 +3,26 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using Fenbeno.Connectors.Base;
 using Mono.Data.Sqlite;
+using Prism.ETL.Shared;
+using Server.Tests;
 using Xunit;
+using static Prism.ETL.Shared.EtlComparisonOperator;
+using static Server.Tests.ServerProcess;
 
 namespace Salesforce.Tests
 {
     /// <summary>
-    /// Drives the connector as the container does: the descriptor provider found by reflection, CreateConnector,
-    /// then OpenMetadata / OpenQuery. The Devart.Data.Salesforce stand-in serves data/login.salesforce.com.db,
-    /// built once from data/org.sql.
+    /// A started container (Tcp, Protobuf blocks) with the connector's build output in Connectors/Salesforce; its
+    /// stand-in serves data/login.salesforce.com.db, built from data/org.sql, named by SALESFORCE_STUB_DATA.
     /// </summary>
-    public class SalesforceConnectorTests
+    public class SalesforceServer : ServerProcess
     {
-        static SalesforceConnectorTests()
+        private static readonly string output = AppDomain.CurrentDomain.BaseDirectory;
+
+        static SalesforceServer()
         {
-            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+            var folder = Path.Combine(output, "data");
             var file = Path.Combine(folder, "login.salesforce.com.db");
             File.Delete(file);
             using (var connection = new SqliteConnection($"Data Source={file}"))
@@ -32,156 +35,139 @@ namespace Salesforce.Tests
             Environment.SetEnvironmentVariable("SALESFORCE_STUB_DATA", folder);
         }
 
-        private static IConnectorDataReader CreateConnector()
+        public SalesforceServer() : base("Tcp", "Binary", "BinarySerialization=Protobuf",
+            ("Salesforce", Path.GetFullPath(Path.Combine(output, "../../../../../006_FenbenoConnectorsSalesforceConne/bin/Debug/net48"))))
         {
-            var type = Assembly.Load("Fenbeno.Connectors.SalesforceConnector").GetTypes()
-                .Single(t => t.GetInterface(typeof(IConnectorDescriptorProvider).FullName) != null && t.IsClass && !t.IsAbstract);
-            var provider = (IConnectorDescriptorProvider)Activator.CreateInstance(type, true);
-            Assert.Equal("SalesForce", provider.GetConnectorDescriptor().Provider);
-            return provider.CreateConnector();
+        }
+    }
+
+    public class SalesforceConnectorTests : IClassFixture<SalesforceServer>, IDisposable
+    {
+        private readonly DataReaderService.Client client;
+
+        public SalesforceConnectorTests(SalesforceServer server)
+        {
+            client = server.Connect();
         }
 
-        private static ConnectionParameters Parameters(string password = "secret", string json = "{\"dToken\": \"T0KEN\"}")
-        {
-            var cp = new ConnectionParameters { Parameters = { { "Server", "salesforce" }, { "UserName", "etl@example.com" }, { "Password", password } } };
-            cp.Parameters["ParametersJson"] = json;
-            return cp;
-        }
+        public void Dispose() => client.Dispose();
 
-        private static IConnectorDataReader OpenMetadata()
-        {
-            var connector = CreateConnector();
-            connector.OpenMetadata(Parameters());
-            return connector;
-        }
+        private static ConnectionParameters Org(string password = "secret", string json = "{\"dToken\": \"T0KEN\"}") =>
+            Parameters("SalesForce", "Server", "salesforce", "UserName", "etl@example.com", "Password", password, "ParametersJson", json);
 
-        private static Query TableQuery(string table, WhereColumn where = null) =>
-            new Query { Table = table, Columns = OpenMetadata().GetTableSchema(null, table, null, false).Columns, WhereColumn = where };
+        private static string Why(Action call) => Assert.Throws<InvalidRequestException>(call).Why;
 
-        private static List<string> Rows(IDataReader reader)
+        private static IEnumerable<string> Rows(byte[] data, params string[] columns) =>
+            DataBlocks.Decode(data, false, columns).Select(row => string.Join(",", row.Values));
+
+        private List<string> Read(EtlQuery query, params string[] columns)
         {
-            var rows = new List<string>();
-            while (reader.Read())
+            var session = client.Open(Org(), query);
+            var data = new List<byte>();
+            DataResult result;
+            do
             {
-                var values = new object[reader.FieldCount];
-                reader.GetValues(values);
-                rows.Add(string.Join(",", values));
-            }
-            return rows;
+                result = client.ReadNextDataBlock(session);
+                data.AddRange(result.HasData ? result.Values : new byte[0]);
+            } while (result.HasMore);
+            return Rows(data.ToArray(), columns).ToList();
         }
 
-        private static List<string> ReadQuery(Query query)
-        {
-            var rows = new List<string>();
-            using (var connector = CreateConnector())
-            {
-                connector.OpenQuery(Parameters(), query);
-                while (connector.Read())
-                {
-                    rows.Add(string.Join(",", connector.GetValues().Select(v => v is DateTime d ? d.ToString("s") : v)));
-                }
-            }
-            return rows;
-        }
+        private List<EtlColumnSchema> AccountColumns() => client.GetTableSchema(client.OpenMetadata(Org()), null, "Account", null, false).Columns;
 
         [Fact]
-        public void DatabaseAndQueryableObjects()
+        public void Metadata_QueryableObjects_TableSchemaWithColumnsAndChildRelations()
         {
-            var connector = OpenMetadata();
-            Assert.Equal(new[] { "Salesforce" }, connector.GetDatabaseNames());
+            var session = client.OpenMetadata(Org());
+            Assert.Equal(new[] { "Salesforce" }, client.GetDatabaseNames(session));
             Assert.Equal(new[] { "Account:TABLE", "Contact:TABLE", "Opportunity:TABLE" },
-                connector.GetAllTablesSchema(null).Select(t => t.TableName + ":" + t.TableType));
-        }
+                client.GetAllTablesSchema(session, null).Select(t => t.TableName + ":" + t.TableType));
 
-        [Fact]
-        public void TableSchemaWithColumnsAndChildRelations()
-        {
-            var connector = OpenMetadata();
-            var table = connector.GetTableSchema(null, "Account", null, false);
+            var table = client.GetTableSchema(session, null, "Account", null, false);
             Assert.Null(table.Relations);
             Assert.Equal(new[]
                 {
                     "0 Id Text 18", "1 Name Text 255", "2 NumberOfEmployees Int 4 10.0", "3 AnnualRevenue Decimal 8 18.2",
                     "4 CreatedDate Timestamp 8", "5 AccountNumber Text 40", "6 ParentId Text 18"
                 },
-                table.Columns.Select(c => $"{c.ColumnOrder} {c.ColumnName} {c.DbType} {c.Size}" + (c.Precision > 0 ? $" {c.Precision}.{c.Scale}" : "")));
+                table.Columns.Select(c => $"{c.ColumnOrder} {c.ColumnName} {(SqlDbType) c.DbType} {c.Size}" + (c.Precision > 0 ? $" {c.Precision}.{c.Scale}" : "")));
 
-            // Child relations pair the parent's and the child's fields by index; the self-reference is dropped.
-            table = connector.GetTableSchema(null, "Account", null, true);
+            // Child relations, fields paired by index; the self-reference is dropped.
+            table = client.GetTableSchema(session, null, "Account", null, true);
             Assert.Equal(new[] { "Account(Id) < Opportunity(AccountId)", "Account(Id,AccountNumber) < Contact(AccountId,BillingCode)" },
                 table.Relations.Select(r => $"{r.ParentTable}({string.Join(",", r.ParentColumns)}) < {r.ChildTable}({string.Join(",", r.ChildColumns)})").OrderBy(r => r));
 
-            var custom = connector.GetTableSchema(null, "Custom", "SELECT Name, AnnualRevenue FROM Account", false);
-            Assert.Equal(new[] { "Name Text", "AnnualRevenue Decimal" }, custom.Columns.Select(c => $"{c.ColumnName} {c.DbType}"));
+            var custom = client.GetTableSchema(session, null, "Custom", "SELECT Name, AnnualRevenue FROM Account", false);
+            Assert.Equal(new[] { "Name Text", "AnnualRevenue Decimal" }, custom.Columns.Select(c => $"{c.ColumnName} {(SqlDbType) c.DbType}"));
         }
 
         [Fact]
-        public void MissingTableNameOrParameterGivesItsError()
+        public void Metadata_MissingTableNameOrParameterGivesItsError()
         {
+            var session = client.OpenMetadata(Org());
             Assert.Equal("'tableName' can't be empty.\nParameter name: tableName",
-                Assert.Throws<ArgumentException>(() => OpenMetadata().GetTableSchema(null, "", null, false)).Message.Replace("\r", ""));
-            var cp = Parameters();
-            cp.Parameters.Remove("Server");
-            Assert.Equal("Server address not provided.", Assert.ThrowsAny<Exception>(() => CreateConnector().OpenMetadata(cp)).Message);
-            cp = Parameters();
-            cp.Parameters.Remove("Password");
-            Assert.Equal("Password not provided.", Assert.ThrowsAny<Exception>(() => CreateConnector().OpenMetadata(cp)).Message);
+                Why(() => client.GetTableSchema(session, null, "", null, false)).Replace("\r", ""));
+            foreach (var (name, message) in new[] { ("Server", "Server address not provided."), ("Password", "Password not provided.") })
+            {
+                var cp = Org();
+                cp.Parameters.Remove(name);
+                Assert.Equal(message, Why(() => client.OpenMetadata(cp)));
+            }
         }
 
         [Fact]
-        public void SignInNeedsThePasswordAndTheSecurityToken()
+        public void SignIn_WrongPasswordOrTokenOrNoToken_FailsOpenMetadata()
         {
-            Assert.Equal("INVALID_LOGIN: Invalid username, password, security token; or user locked out.",
-                Assert.ThrowsAny<Exception>(() => CreateConnector().OpenMetadata(Parameters("wrong"))).Message);
-            Assert.Equal("INVALID_LOGIN: Invalid username, password, security token; or user locked out.",
-                Assert.ThrowsAny<Exception>(() => CreateConnector().OpenMetadata(Parameters(json: "{\"dToken\": \"OTHER\"}"))).Message);
-            Assert.Equal("Security token not provided.",
-                Assert.ThrowsAny<Exception>(() => CreateConnector().OpenMetadata(Parameters(json: "{}"))).Message);
+            const string invalid = "INVALID_LOGIN: Invalid username, password, security token; or user locked out.";
+            Assert.Equal(invalid, Why(() => client.OpenMetadata(Org("wrong"))));
+            Assert.Equal(invalid, Why(() => client.OpenMetadata(Org(json: "{\"dToken\": \"OTHER\"}"))));
+            Assert.Equal("Security token not provided.", Why(() => client.OpenMetadata(Org(json: "{}"))));
         }
 
         [Fact]
-        public void PreviewLimitsToTheRowCount()
+        public void Preview_TableAndCustomSql_LimitSetToTheRowCount()
         {
-            var connector = OpenMetadata();
-            var table = TableQuery("Account");
-            table.Columns = table.Columns.Take(2).ToList();
-            Assert.Equal(new[] { "001A,Acme", "001B,O'Brien Ltd" }, Rows(connector.GetPreviewData(table, 2)));
-            Assert.Equal(new[] { "Acme", "Globex" },
-                Rows(connector.GetPreviewData(new Query { SqlExpression = "SELECT Name FROM Account WHERE Id <> '001B' limit 50" }, 2)));
-            Assert.Equal(new[] { "Acme" }, Rows(connector.GetPreviewData(new Query { SqlExpression = "SELECT Name FROM Account" }, 1)));
+            var table = new EtlQuery { Table = "Account", Columns = AccountColumns().Take(2).ToList() };
+            var session = client.OpenMetadata(Org());
+            Assert.Equal(new[] { "001A,Acme", "001B,O'Brien Ltd" }, Rows(client.GetPreviewData(session, table, 2), "Id", "Name"));
+            // The server stops at the row count too: the inner LIMIT shows the connector's.
+            var custom = new EtlQuery { SqlExpression = "SELECT COUNT(*) AS N FROM (SELECT Id FROM Account limit 50)" };
+            Assert.Equal(new[] { "2" }, Rows(client.GetPreviewData(session, custom, 2), "N"));
+            custom.SqlExpression = "SELECT Name FROM Account";
+            Assert.Equal(new[] { "Acme" }, Rows(client.GetPreviewData(session, custom, 1), "Name"));
         }
 
         [Fact]
-        public void TableQueryFiltersByEachWhereColumnType()
+        public void DataRead_TableQueryFiltersByEachWhereColumnType()
         {
-            Func<string, WhereColumn, IEnumerable<string>> ids = (column, where) =>
+            var columns = AccountColumns();
+            var names = columns.Select(c => c.ColumnName).ToArray();
+            IEnumerable<string> Ids(string column, EtlComparisonOperator op, EtlWhereColumn where)
             {
                 where.ColumnName = column;
-                return ReadQuery(TableQuery("Account", where)).Select(r => r.Split(',')[0]);
-            };
-            Assert.Equal(new[] { "001A,Acme,50,1000.5,2020-03-01T10:00:00,A-1," }, ReadQuery(TableQuery("Account")).Take(1));
-            Assert.Equal(new[] { "001B", "001C" }, ids("NumberOfEmployees", new WhereColumn { Operator = ComparisonOperator.GreaterThan, ExpectedValueLong = 50 }));
-            Assert.Equal(new[] { "001A" }, ids("numberofemployees", new WhereColumn { Operator = ComparisonOperator.LessThanOrEqualTo, ExpectedValueLong = 50 }));
-            Assert.Equal(new[] { "001A", "001C" }, ids("AnnualRevenue", new WhereColumn { Operator = ComparisonOperator.GreaterThanOrEqualTo, ExpectedValueDecimal = 1000.5m }));
-            Assert.Equal(new[] { "001B" }, ids("Name", new WhereColumn { Operator = ComparisonOperator.EqualTo, ExpectedValueString = "O'Brien Ltd" }));
-            Assert.Equal(new[] { "001A", "001C" }, ids("Name", new WhereColumn { Operator = ComparisonOperator.NotEqualTo, ExpectedValueString = "O'Brien Ltd" }));
-            Assert.Equal(new[] { "001A", "001B" }, ids("CreatedDate", new WhereColumn { Operator = ComparisonOperator.LessThan, ExpectedValueTimeStamp = new DateTime(2021, 6, 15, 8, 30, 1) }));
+                where.Operator = op;
+                return Read(new EtlQuery { Table = "Account", Columns = columns, WhereColumn = where }, names).Select(r => r.Split(',')[0]);
+            }
+            // Timestamps: 2020-03-01T10:00:00 and 2021-06-15T08:30:01 as milliseconds since 1970 (UTC).
+            Assert.Equal("001A,Acme,50,1000.5,1583056800000,A-1,", Read(new EtlQuery { Table = "Account", Columns = columns }, names)[0]);
+            Assert.Equal(new[] { "001B", "001C" }, Ids("NumberOfEmployees", GreaterThan, new EtlWhereColumn { ExpectedValueLong = 50 }));
+            Assert.Equal(new[] { "001A" }, Ids("numberofemployees", LessThanOrEqualTo, new EtlWhereColumn { ExpectedValueLong = 50 }));
+            Assert.Equal(new[] { "001A", "001C" }, Ids("AnnualRevenue", GreaterThanOrEqualTo, new EtlWhereColumn { ExpectedValueDecimal = "1000.5" }));
+            Assert.Equal(new[] { "001B" }, Ids("Name", EqualTo, new EtlWhereColumn { ExpectedValueString = "O'Brien Ltd" }));
+            Assert.Equal(new[] { "001A", "001C" }, Ids("Name", NotEqualTo, new EtlWhereColumn { ExpectedValueString = "O'Brien Ltd" }));
+            Assert.Equal(new[] { "001A", "001B" }, Ids("CreatedDate", LessThan, new EtlWhereColumn { ExpectedValueTimeStamp = 1623745801000 }));
         }
 
         [Fact]
-        public void CustomQueryColumnsComeBackInTheQueryOrder()
+        public void DataRead_CustomQueryColumnsComeBackInTheQueryOrder()
         {
-            var query = new Query
+            var query = new EtlQuery
             {
                 SqlExpression = "SELECT Name, NumberOfEmployees, Id FROM Account WHERE NumberOfEmployees > 100",
-                Columns =
-                {
-                    new ColumnSchema { ColumnName = "Id", ColumnOrder = 0 },
-                    new ColumnSchema { ColumnName = "NumberOfEmployees", ColumnOrder = 2 },
-                    new ColumnSchema { ColumnName = "Name", ColumnOrder = 1 }
-                }
+                Columns = new[] { ("Id", SqlDbType.Text), ("NumberOfEmployees", SqlDbType.Int), ("Name", SqlDbType.Text) }
+                    .Select((c, i) => new EtlColumnSchema { ColumnName = c.Item1, ColumnOrder = i, DbType = (int) c.Item2 }).ToList()
             };
-            Assert.Equal(new[] { "001B,O'Brien Ltd,120", "001C,Globex,800" }, ReadQuery(query));
+            Assert.Equal(new[] { "001B,120,O'Brien Ltd", "001C,800,Globex" }, Read(query, "Id", "NumberOfEmployees", "Name"));
         }
     }
 }
