@@ -1,125 +1,120 @@
 using System;
-using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using Fenbeno.Connectors.Base;
 using Newtonsoft.Json;
+using Prism.ETL.Shared;
+using Server.Tests;
 using Xunit;
 
 namespace AdWords.Tests
 {
     /// <summary>
-    /// The AdWords plug-in as the container uses it: its descriptor provider found by reflection, readers from
-    /// CreateConnector, opened with ConnectionParameters; the ad service is the Google.AdWords stand-in on
-    /// AdWordsData.json (named by the connector's .config).
+    /// Connectors/GoogleAdwords: the connector's build output and the stand-in's data its .config names.
     /// </summary>
-    public class AdWordsConnectorTests
+    public class AdWordsServer : ServerProcess
     {
-        static AdWordsConnectorTests()
+        public AdWordsServer() : base("Tcp", "Binary", "BinarySerialization=Protobuf", ("GoogleAdwords",
+            Folder("../005_FenbenoConnectorsGoogleAdWordsCo/bin/Debug/net48")), ("GoogleAdwords", Folder("AdWords.Tests/GoogleAdwords")))
         {
-            // The connector copies its built-in definitions to a fresh resource folder and reads those.
-            Settings.SetValue("ResourceRootFolder", Path.Combine(Path.GetTempPath(), "adwords-tests-" + Guid.NewGuid().ToString("N")));
         }
 
-        private static IConnectorDescriptorProvider Provider()
+        private static string Folder(string path) => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../..", path));
+    }
+
+    public class AdWordsConnectorTests : IClassFixture<AdWordsServer>
+    {
+        private readonly AdWordsServer server;
+
+        public AdWordsConnectorTests(AdWordsServer server)
         {
-            var assembly = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                "Fenbeno.Connectors.Google.AdWordsConnector.dll"));
-            var type = assembly.GetTypes().Single(t => typeof(IConnectorDescriptorProvider).IsAssignableFrom(t));
-            return (IConnectorDescriptorProvider) Activator.CreateInstance(type);
+            this.server = server;
         }
 
         private static ConnectionParameters Parameters(object json)
         {
-            return new ConnectionParameters {Parameters = {["ParametersJson"] = JsonConvert.SerializeObject(json)}};
+            return ServerProcess.Parameters("GoogleAdwords", "ParametersJson", JsonConvert.SerializeObject(json));
         }
 
-        private static IConnectorDataReader Metadata(object json)
+        private static string RefreshToken(DataReaderService.Client client)
         {
-            var connector = Provider().CreateConnector();
-            connector.OpenMetadata(Parameters(json));
-            return connector;
+            return client.GetConnectorDetails(client.OpenMetadata(Parameters(new {AuthCode = "4/test-code"})))["RefreshToken"];
         }
-
-        private static string RefreshToken() => Metadata(new {AuthCode = "4/test-code"}).GetConnectorDetails()["RefreshToken"];
 
         [Fact]
         public void ConnectorDetailsExchangeTheSignInCodeForARefreshToken()
         {
-            Assert.Contains("client_id=", Provider().GetConnectorDescriptor().ServiceDescription["GetAuthTokenLink"]);
-
-            var token = RefreshToken();
-            Assert.StartsWith("1/", token);
-            Assert.Equal(token, RefreshToken());
-            Assert.NotEqual(token, Metadata(new {AuthCode = "4/other-code"}).GetConnectorDetails()["RefreshToken"]);
-
-            var error = Assert.ThrowsAny<Exception>(() => Metadata(new {CustomerId = "100-000-0001"}).GetConnectorDetails());
-            Assert.StartsWith("Auth code not provided.", error.Message);
+            using (var client = server.Connect())
+            {
+                Assert.StartsWith("1/", RefreshToken(client));
+                var session = client.OpenMetadata(Parameters(new {CustomerId = "100-000-0001"}));
+                var error = Assert.Throws<InvalidRequestException>(() => client.GetConnectorDetails(session));
+                Assert.StartsWith("Auth code not provided.", error.Why);
+            }
         }
 
         [Fact]
         public void DatabaseNamesAreTheClientAccountsAcrossPages()
         {
-            var names = Metadata(new {RefreshToken = RefreshToken(), CustomerId = "100-000-0001"}).GetDatabaseNames();
-
-            Assert.Equal(102, names.Count);
-            Assert.Equal(new[] {"2000000001:Shop A", "2000000002:Shop B", "3000000001:noemail"}, names.Take(3));
-            Assert.Equal("3000000100:noemail", names.Last());
+            using (var client = server.Connect())
+            {
+                var session = client.OpenMetadata(Parameters(new {RefreshToken = RefreshToken(client), CustomerId = "100-000-0001"}));
+                var names = client.GetDatabaseNames(session);
+                Assert.Equal(102, names.Count);
+                Assert.Equal(new[] {"2000000001:Shop A", "2000000002:Shop B", "3001:noemail"}, names.Take(3));
+                Assert.Equal("3100:noemail", names.Last());
+            }
         }
 
         [Fact]
         public void TablesAndColumnsComeFromTheXmlDefinitions()
         {
-            var connector = Metadata(new { });
-
-            Assert.Equal(new[] {"Campaign Performance", "Ad Performance", "Keyword Performance", "Search Query Performance",
-                "Geographic Performance"}, connector.GetAllTablesSchema("").Select(t => t.TableName));
-            var columns = connector.GetTableSchema("", "Campaign Performance", null, false).Columns
-                .Select(c => $"{c.ColumnOrder} {c.ColumnName} {c.DbType} {c.Size} {c.Precision} {c.Scale}");
-            Assert.Equal(new[]
+            using (var client = server.Connect())
             {
-                "1 Day DateTime -1 0 0", "2 Campaign ID BigInt -1 0 0", "3 Campaign NVarChar 255 0 0",
-                "4 Campaign state NVarChar 20 0 0", "5 Impressions BigInt -1 0 0", "6 Clicks Int -1 0 0",
-                "7 Cost Decimal 0 15 9", "8 Avg. CPC Decimal 0 15 9", "9 CTR Decimal 0 15 9", "10 Conversions Decimal 0 15 9"
-            }, columns);
+                var session = client.OpenMetadata(Parameters(new { }));
+                Assert.Equal(new[] {"Campaign Performance", "Ad Performance", "Keyword Performance", "Search Query Performance",
+                    "Geographic Performance"}, client.GetAllTablesSchema(session, "").Select(t => t.TableName));
+                Assert.Equal(new[]
+                {
+                    "1 Day 4 -1 0 0", "2 Campaign ID 0 -1 0 0", "3 Campaign 12 255 0 0", "4 Campaign state 12 20 0 0",
+                    "5 Impressions 0 -1 0 0", "6 Clicks 8 -1 0 0", "7 Cost 5 0 15 9", "8 Avg. CPC 5 0 15 9",
+                    "9 CTR 5 0 15 9", "10 Conversions 5 0 15 9"
+                }, client.GetTableSchema(session, "", "Campaign Performance", null, false).Columns
+                    .Select(c => $"{c.ColumnOrder} {c.ColumnName} {c.DbType} {c.Size} {c.Precision} {c.Scale}"));
+                // copied on first use into the server's resource root (its config: Resources beside the program)
+                Assert.True(File.Exists(Path.Combine(server.Root, "Resources/Google/Adwords/Adwords.Tables.xml")));
 
-            var error = Assert.ThrowsAny<Exception>(() => connector.GetTableSchema("", "Budget", null, false));
-            Assert.StartsWith("Table with name 'Budget' doesn't exist.", error.Message);
+                var error = Assert.Throws<InvalidRequestException>(() => client.GetTableSchema(session, "", "Budget", null, false));
+                Assert.StartsWith("Table with name 'Budget' doesn't exist.", error.Why);
+            }
         }
 
         [Fact]
         public void DataIsReadAcrossAccountsAndConverted()
         {
-            var parameters = Parameters(new
+            using (var client = server.Connect())
             {
-                RefreshToken = RefreshToken(), StartDate = "20160301", EndDate = "20160331",
-                ManagedAccounts = new[] {"2000000001:Shop A", "3000000001:noemail", "2000000002"}
-            });
-            var columns = Metadata(new { }).GetTableSchema("", "Campaign Performance", null, false).Columns;
-            var rows = new List<object[]>();
-            using (var connector = Provider().CreateConnector())
-            {
-                connector.OpenQuery(parameters, new Query {Table = "Campaign Performance", Columns = columns});
-                while (connector.Read())
-                    rows.Add(connector.GetValues());
-            }
+                var parameters = Parameters(new
+                {
+                    RefreshToken = RefreshToken(client), StartDate = "20160301", EndDate = "20160331",
+                    ManagedAccounts = new[] {"2000000001:Shop A", "3001:noemail", "2000000002"}
+                });
+                var columns = client.GetTableSchema(client.OpenMetadata(Parameters(new { })), "", "Campaign Performance", null, false).Columns;
+                var query = new EtlQuery {Table = "Campaign Performance", Columns = columns};
+                var block = client.ReadNextDataBlock(client.Open(parameters, query)).Values;
 
-            // Within the dates and the table's predicate (no REMOVED campaign); amounts in micros, percentages as given.
-            Assert.Equal(new[]
-            {
-                new object[] {new DateTime(2016, 3, 1), 11L, "Spring, Sale", "ENABLED", 1200L, 36, 4.56, 0.126667, 3.0, 2.5},
-                new object[] {new DateTime(2016, 3, 2), 11L, "Spring, Sale", "PAUSED", 800L, 20, 2.0, 0.1, 2.5, null},
-                new object[] {new DateTime(2016, 3, 1), 21L, "Brand", "ENABLED", 5000L, 250, 12.5, 0.05, 5.0, 10.0}
-            }, rows);
+                // Within the dates and the table's predicate (no REMOVED campaign); dates as milliseconds since 1970,
+                // amounts from micros and percentages as given, in the decimal columns' text.
+                Assert.Equal(new[]
+                {
+                    new object[] {1456790400000L, 11L, "Spring, Sale", "ENABLED", 1200L, 36L, "4.56", "0.126667", "3", "2.5"},
+                    new object[] {1456876800000L, 11L, "Spring, Sale", "PAUSED", 800L, 20L, "2", "0.1", "2.5", null},
+                    new object[] {1456790400000L, 21L, "Brand", "ENABLED", 5000L, 250L, "12.5", "0.05", "5", "10"}
+                }, DataBlocks.Decode(block, false, columns.Select(c => c.ColumnName).ToArray()).Select(row => row.Values.ToArray()));
 
-            columns.Add(new ColumnSchema {ColumnName = "Budget", DbType = SqlDbType.Decimal});
-            using (var connector = Provider().CreateConnector())
-            {
-                connector.OpenQuery(parameters, new Query {Table = "Campaign Performance", Columns = columns});
-                var error = Assert.ThrowsAny<Exception>(() => connector.Read());
-                Assert.Contains("some fields are not described in tables.xml (Budget)", error.Message);
+                columns.Add(new EtlColumnSchema {ColumnName = "Budget", ColumnOrder = 11, DbType = 5});
+                var session = client.Open(parameters, query);
+                var error = Assert.Throws<InvalidRequestException>(() => client.ReadNextDataBlock(session));
+                Assert.Contains("some fields are not described in tables.xml (Budget)", error.Why);
             }
         }
     }

@@ -81,7 +81,9 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 					DisallowBindingRedirects = false,
 					ShadowCopyFiles = "true",
 					ShadowCopyDirectories = pluginPath,
-					DynamicBase = pluginPath
+					DynamicBase = pluginPath,
+					AppDomainInitializer = ResourceRootFolder,
+					AppDomainInitializerArguments = new[] {Path.GetFullPath(Settings.ResourceRootFolder)}
 				};
 				domain = AppDomain.CreateDomain(domainId, null, setup);
                 // Unmanaged DLLS need to be loaded because a managed DLL cannot search for an exact version of an unmanaged DLL
@@ -100,6 +102,17 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 			var logHeadersDict = logHeaders?.ToDictionary(x => x.Key, x => x.Value);
 			connectorProxy.SetLogHeaders(logHeadersDict);
 			log.Debug("CreateDomain: finished");
+		}
+
+		/// <summary>
+		/// Runs in the connector's domain before any connector code: the domain's own settings come from the
+		/// program's configuration only, and a connector may swap the configuration system before reading them
+		/// (Mono's System.Web does), so the server's resource root (config or -Parameter) is handed on, a relative one
+		/// taken from the program's folder (MONO_IOMAP maps backslashes a connector adds only in full paths).
+		/// </summary>
+		private static void ResourceRootFolder(string[] folder)
+		{
+			Settings.SetValue("ResourceRootFolder", folder[0]);
 		}
 
 		private void UnloadDomain()
