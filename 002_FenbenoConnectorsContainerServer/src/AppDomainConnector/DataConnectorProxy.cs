@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using Fenbeno.Connectors.Base;
 using Fenbeno.Connectors.Base.Logging;
+using Fenbeno.Connectors.Container.Server.AppDomainConnector.Exceptions;
 using log4net;
 
 namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
@@ -52,7 +53,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
         {
             log.Info($"Opening {descriptor.Provider} for table {qry.Table}", logHeaders);
             connector = CreateConnector(descriptor);
-            connector.OpenQuery(parameters, qry);
+            CrossDomain(() => connector.OpenQuery(parameters, qry));
             query = qry;
         }
 
@@ -60,7 +61,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
         {
             log.Info($"Opening {descriptor.Provider} for metadata", logHeaders);
             connector = CreateConnector(descriptor);
-            connector.OpenMetadata(parameters);
+            CrossDomain(() => connector.OpenMetadata(parameters));
         }
 
         public Dictionary<string, string> GetConnectorDetails() => connector.GetConnectorDetails();
@@ -173,6 +174,22 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             writer.SafeDispose();
             connector.SafeDispose();
             connector = null;
+        }
+
+        /// <summary>
+        /// A connector opening (signing in through its own libraries) may fail with their exception types, which the
+        /// server's domain can't load: the failure crosses as a RegistryException (type name, message, stack kept).
+        /// </summary>
+        private static void CrossDomain(Action open)
+        {
+            try
+            {
+                open();
+            }
+            catch (Exception ex)
+            {
+                throw new RegistryException(ex);
+            }
         }
 
         private IConnectorDataReader CreateConnector(ConnectorDescriptor descriptor)
