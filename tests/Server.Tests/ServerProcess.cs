@@ -45,13 +45,10 @@ namespace Server.Tests
                 MakeCertificate();
             }
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
             PipeName = "server-tests-" + Port;
             var all = $"Transport={transport};Protocol={protocol};Port={Port};PipeName={PipeName};ManagementPipeName={PipeName}-m;{parameters}";
-            process = Process.Start(new ProcessStartInfo("mono", $"Fenbeno.Connectors.Container.Server.exe -zkOff:true -Parameter \"{all}\"")
+            process = Process.Start(new ProcessStartInfo("mono", $"Fenbeno.Connectors.Container.Server.exe {TestMode} -Parameter \"{all}\"")
             {
                 WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             });
@@ -61,6 +58,11 @@ namespace Server.Tests
             process.BeginErrorReadLine();
             WaitUntilServing();
         }
+
+        /// <summary>
+        /// Test mode (no ZooKeeper) unless a server says otherwise.
+        /// </summary>
+        protected virtual string TestMode => "-zkOff:true";
 
         public string Root { get; }
         public int Port { get; }
@@ -88,6 +90,15 @@ namespace Server.Tests
             }
             channel.Open();
             return new DataReaderService.Client(compact ? (TProtocol) new TCompactProtocol(channel) : new TBinaryProtocol(channel));
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static ConnectionParameters Parameters(string provider, params string[] nameValues)
