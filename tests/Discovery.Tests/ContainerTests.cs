@@ -25,7 +25,7 @@ namespace Discovery.Tests
             ManagementPort = managementPort;
         }
 
-        protected override string TestMode => string.Empty;
+        protected override string Arguments(string parameters) => $"-Parameter \"{parameters}\"";
         public string ZkRoot { get; }
         public int ManagementPort { get; }
     }

@@ -44,11 +44,12 @@ namespace Server.Tests
             {
                 MakeCertificate();
             }
+            Prepare();
 
             Port = FreePort();
             PipeName = "server-tests-" + Port;
             var all = $"Transport={transport};Protocol={protocol};Port={Port};PipeName={PipeName};ManagementPipeName={PipeName}-m;{parameters}";
-            process = Process.Start(new ProcessStartInfo("mono", $"Fenbeno.Connectors.Container.Server.exe {TestMode} -Parameter \"{all}\"")
+            process = Process.Start(new ProcessStartInfo("mono", "Fenbeno.Connectors.Container.Server.exe " + Arguments(all))
             {
                 WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             });
@@ -62,7 +63,14 @@ namespace Server.Tests
         /// <summary>
         /// Test mode (no ZooKeeper) unless a server says otherwise.
         /// </summary>
-        protected virtual string TestMode => "-zkOff:true";
+        protected virtual string Arguments(string parameters) => $"-zkOff:true -Parameter \"{parameters}\"";
+
+        /// <summary>
+        /// Anything else a server needs in its folder before it starts.
+        /// </summary>
+        protected virtual void Prepare()
+        {
+        }
 
         public string Root { get; }
         public int Port { get; }
@@ -111,13 +119,19 @@ namespace Server.Tests
             return new ConnectionParameters {Parameters = parameters};
         }
 
-        public void Dispose()
+        public void Stop()
         {
+            if (process.HasExited) return;
             Process.Start("sh", $"-c \"kill -TERM {process.Id}\"")?.WaitForExit();
             if (!process.WaitForExit(20000))
             {
                 process.Kill();
             }
+        }
+
+        public virtual void Dispose()
+        {
+            Stop();
             Directory.Delete(Root, true);
         }
 
