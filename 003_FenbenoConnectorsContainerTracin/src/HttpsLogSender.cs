@@ -85,6 +85,7 @@ namespace Fenbeno.Connectors.Container.Tracing
             if (webResponse != null)
             {
                 statusCode = webResponse.StatusCode;
+                webResponse.Close();
             }
             else
             {

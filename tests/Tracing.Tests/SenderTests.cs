@@ -50,6 +50,16 @@ namespace Tracing.Tests
             Assert.Equal(new[] { "/logs/tok", "text/plain", docs[0].ToJson() + Environment.NewLine + docs[1].ToJson() + Environment.NewLine },
                 await received);
 
+            // Each response is closed once its status is read, so batches after the second still get a connection.
+            for (var i = 0; i < 2; i++)
+            {
+                received = Collect(http, 200, "");
+                var sent = sender.SendBatch(docs);
+                Assert.Same(sent, await Task.WhenAny(sent, Task.Delay(5000)));
+                Assert.Equal(Status.Ok, await sent);
+                await received;
+            }
+
             // As written, an HTTP error status (even 403) leaves no response and ends as Error.
             received = Collect(http, 403, "{\"successfulLines\":1}");
             Assert.Equal(Status.Error, await sender.SendBatch(docs));
