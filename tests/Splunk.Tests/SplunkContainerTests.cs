@@ -26,11 +26,13 @@ namespace Splunk.Tests
 
     public class SplunkContainerTests : IClassFixture<SplunkServer>, IDisposable
     {
+        private readonly SplunkServer server;
         private readonly DataReaderService.Client client;
         private readonly string session;
 
         public SplunkContainerTests(SplunkServer server)
         {
+            this.server = server;
             client = server.Connect();
             session = client.OpenMetadata(Splunk());
         }
@@ -112,6 +114,12 @@ namespace Splunk.Tests
             var users = ReadAll(logins).Select(r => r["user"]).ToList();
             Assert.Equal(103, users.Count);
             Assert.Equal(103, users.Distinct().Count());
+
+            // The connector's domain logs to the server's log: the proxy and the connector itself.
+            Assert.Contains("AppDomainConnector.DataConnectorProxy - Opening Splunk for metadata", server.Log);
+            Assert.Contains("AppDomainConnector.DataConnectorProxy - Opening Splunk for table Failed logins", server.Log);
+            Assert.Contains("Connector.Splunk - SplunkDataConnector [API v", server.Log);
+            Assert.Contains("Creating data reader for report 'Web traffic'.", server.Log);
         }
 
         [Fact]

@@ -82,8 +82,9 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 					ShadowCopyFiles = "true",
 					ShadowCopyDirectories = pluginPath,
 					DynamicBase = pluginPath,
-					AppDomainInitializer = ResourceRootFolder,
-					AppDomainInitializerArguments = new[] {Path.GetFullPath(Settings.ResourceRootFolder)}
+					AppDomainInitializer = InitializeDomain,
+					AppDomainInitializerArguments = new[] {Path.GetFullPath(Settings.ResourceRootFolder),
+						(string) log4net.GlobalContext.Properties["LogRoot"], (string) log4net.GlobalContext.Properties["MonitoringLog"]}
 				};
 				domain = AppDomain.CreateDomain(domainId, null, setup);
                 // Unmanaged DLLS need to be loaded because a managed DLL cannot search for an exact version of an unmanaged DLL
@@ -109,10 +110,14 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 		/// program's configuration only, and a connector may swap the configuration system before reading them
 		/// (Mono's System.Web does), so the server's resource root (config or -Parameter) is handed on, a relative one
 		/// taken from the program's folder (MONO_IOMAP maps backslashes a connector adds only in full paths).
+		/// The domain logs through the server's log4net.config, to the server's log files.
 		/// </summary>
-		private static void ResourceRootFolder(string[] folder)
+		private static void InitializeDomain(string[] values)
 		{
-			Settings.SetValue("ResourceRootFolder", folder[0]);
+			Settings.SetValue("ResourceRootFolder", values[0]);
+			log4net.GlobalContext.Properties["LogRoot"] = values[1];
+			log4net.GlobalContext.Properties["MonitoringLog"] = values[2];
+			log4net.Config.XmlConfigurator.Configure(new FileInfo("log4net.config"));
 		}
 
 		private void UnloadDomain()
