@@ -119,6 +119,8 @@ namespace Management.Tests
         /// <summary>Copies the TestLive plug-in into Connectors/TestLive as a user would (the folder first, then the dll).</summary>
         private void InstallLive()
         {
+            // The watcher's one-second pass must see a deletion before the dll comes back, or it merges both and loads nothing.
+            Thread.Sleep(1500);
             Directory.CreateDirectory(Connectors("TestLive"));
             Thread.Sleep(500);
             File.Copy(Path.Combine(Tool.Tests, "Server.Tests/LiveConnector/bin/Debug/net48/LiveConnector.dll"), Connectors("TestLive/LiveConnector.dll"));
