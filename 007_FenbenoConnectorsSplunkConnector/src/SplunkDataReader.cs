@@ -106,6 +106,13 @@ namespace Fenbeno.Connectors.SplunkConnector
         
         public bool Read()
         {
+            // The previous row's task reads the stream and writes the row buffer: it ends before
+            // the stream moves on, even when the caller skipped that row.
+            if (currentRowProcessingTask != null)
+            {
+                Task.WaitAny(currentRowProcessingTask);
+            }
+
             if (!resultStreamReader.Read())
             {
                 SplunkDataConnectorLogger.log.Info(SplunkDataConnectorLogger.Format(nameof(SplunkDataReader), "Reading complete. No more data available."));

@@ -164,10 +164,17 @@ namespace Fenbeno.Connectors.SplunkConnector
                 Offset = offset
             };
 
-            // Repeats until a stream yields a row. For a running job an empty preview is requested
-            // again without pause, and state is never refreshed in this loop.
+            // Repeats until a stream yields a row. For a running job an empty preview is followed by
+            // a refresh of its state, so that the check below sees a job that has finished since.
+            bool isRepeated = false;
             do
             {
+                if (isRepeated && !job.IsDone)
+                {
+                    RunJobStateUpdateTask().Wait();
+                }
+                isRepeated = true;
+
                 // Done with every result already read means the end of the report.
                 if (job.IsDone && offset >= job.ResultCount)
                 {
@@ -190,6 +197,8 @@ namespace Fenbeno.Connectors.SplunkConnector
                     task = job.GetSearchPreviewAsync(args);
                 }
 
+                searchResultReader?.Dispose();
+                searchResultStream?.Dispose();
                 searchResultStream = task.ConfigureAwait(false).GetAwaiter().GetResult();
                 searchResultReader = searchResultStream.GetEnumerator();
             }

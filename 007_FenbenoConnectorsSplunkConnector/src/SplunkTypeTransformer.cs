@@ -69,7 +69,7 @@ namespace Fenbeno.Connectors.SplunkConnector
                     int matchIndex = 1;
                     while (matchIndex < thousandsSeparator.Length)
                     {
-                        if (str[i] != negativeSign[matchIndex])
+                        if (str[i] != thousandsSeparator[matchIndex])
                             break;
                         matchIndex++;
                         i++;
