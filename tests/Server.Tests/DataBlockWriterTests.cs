@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using Avro;
 using Fenbeno.Connectors.Base;
 using Fenbeno.Connectors.Container.Server;
+using Fenbeno.Connectors.Container.Server.AvroSerialization;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Server.Tests
@@ -40,6 +43,14 @@ namespace Server.Tests
             Assert.Equal(90000L, row["_3c_Time"]);
             Assert.Equal(3600000L, row["_4c_DateTimeOffset"]);
             Assert.Null(row["_5c_Int"]);
+        }
+
+        [Fact]
+        public void AvroSchema_FieldOrder_ParsesAsAvrosSortOrder()
+        {
+            var field = new AvroField {Name = "Id", Type = new[] {"null", "long"}, Order = Order.Descending};
+            var schema = (RecordSchema) Schema.Parse(JsonConvert.SerializeObject(new AvroSchema {Name = "Items", Fields = new List<AvroField> {field}}));
+            Assert.Equal(Field.SortOrder.descending, schema.Fields[0].Ordering);
         }
     }
 }

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Serialization;
 
 
 namespace Fenbeno.Connectors.Container.Server.AvroSerialization
@@ -34,6 +36,7 @@ namespace Fenbeno.Connectors.Container.Server.AvroSerialization
         public string[] Type { get; set; }
 
         [ JsonProperty( "order", Required = Required.Default, DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate ) ]
+        [ JsonConverter( typeof( StringEnumConverter ), typeof( CamelCaseNamingStrategy ) ) ]
         public Order? Order { get; set; }
 
         [ JsonProperty( "aliases", Required = Required.Default, DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate ) ]

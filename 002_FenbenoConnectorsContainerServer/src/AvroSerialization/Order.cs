@@ -1,8 +1,8 @@
 namespace Fenbeno.Connectors.Container.Server.AvroSerialization
 {
     /// <summary>
-    /// The explicit values 0 to 2 fix the numbers, so changing them changes stored or compared
-    /// values.
+    /// A schema holds the name in lower case, as Avro's "order" wants. The explicit values 0 to 2 fix
+    /// the numbers, so changing them changes compared values.
     /// </summary>
     public enum Order
     {
