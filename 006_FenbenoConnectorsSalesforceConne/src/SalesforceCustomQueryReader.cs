@@ -22,6 +22,7 @@ namespace Fenbeno.Connectors.SalesforceConnector
         public int FieldCount => reader.FieldCount;
         public int RecordsAffected => reader.RecordsAffected;
 
+        private readonly SalesforceCommand command;
         private readonly IDataReader reader;
         private readonly int columnsCount;
         private readonly int[] orderMapper;
@@ -37,7 +38,7 @@ namespace Fenbeno.Connectors.SalesforceConnector
         public SalesforceCustomQueryReader(SalesforceConnection connection, Query query)
         {
             SalesforceDataConnectorLogger.Info("SalesforceCustomQueryReader", $"Query: '{query.SqlExpression}'.");
-            var command = connection.CreateCommand();
+            command = connection.CreateCommand();
             command.CommandText = query.SqlExpression;
             command.Prepare();
             reader = command.ExecuteReader();
@@ -100,10 +101,11 @@ namespace Fenbeno.Connectors.SalesforceConnector
         public bool Read() => reader.Read();
 
         /// <summary>
-        /// Closing only the reader; the connection belongs to the connector that opened it.
+        /// Closing only the reader and, on Dispose, the command; the connection belongs to the
+        /// connector that opened it.
         /// </summary>
         public void Close() => reader?.Close(); 
-        public void Dispose() => reader?.Dispose();
+        public void Dispose() { reader?.Dispose(); command?.Dispose(); }
 
         public bool GetBoolean(int i) => reader.GetBoolean(orderMapper[i]);
         public byte GetByte(int i) => reader.GetByte(orderMapper[i]);

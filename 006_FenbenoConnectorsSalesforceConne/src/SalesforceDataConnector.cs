@@ -359,13 +359,13 @@ namespace Fenbeno.Connectors.SalesforceConnector
                     throw new Exception("Password not provided.");
                 }
 
-                // The connection is opened only when ParametersJson is present and not blank;
-                // otherwise this returns with no connection and later calls find it null.
+                // The security token comes in ParametersJson; without it, or with a blank one, no
+                // connection can be opened.
                 if (cp.Parameters.TryGetValue("ParametersJson", out var parsmJson))
                 {
                     if (string.IsNullOrWhiteSpace(parsmJson))
                     {
-                        return;
+                        throw new Exception("Security token not provided.");
                     }
                     var parameters = (IDictionary<string, object>) JsonParamsExtractor.Deserialize(parsmJson);
                     if (!parameters.TryGetValue("dToken", out var token))
@@ -388,6 +388,10 @@ namespace Fenbeno.Connectors.SalesforceConnector
 
                     connection = new SalesforceConnection(connectionString.ToString());
                     connection.Open();
+                }
+                else
+                {
+                    throw new Exception("Security token not provided.");
                 }
             }
             catch (SalesforceException ex)

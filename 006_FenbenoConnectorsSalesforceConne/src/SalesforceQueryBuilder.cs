@@ -28,8 +28,8 @@ namespace Fenbeno.Connectors.SalesforceConnector
             
         /// <summary>
         /// For custom SQL, the first "LIMIT n" (any case) is replaced with the preview count;
-        /// without one, the limit is appended, so SQL ending in a semicolon or a trailing clause
-        /// gets a limit after it.
+        /// without one, the limit is appended after a trailing semicolon is dropped, so SQL ending
+        /// in a trailing clause gets a limit after it.
         /// </summary>
         public static string BuildPreviewQuery(Query query, int rowCount)
         {
@@ -40,11 +40,10 @@ namespace Fenbeno.Connectors.SalesforceConnector
                 return sql;
             }
 
-            // The check matches "limit" anywhere, including inside names; if the regex then finds
-            // no "LIMIT <digits>", the SQL runs without a preview limit.
-            var sqlExpression = query.SqlExpression.ToLower().Contains("limit") ? 
+            // Only "LIMIT <digits>" counts as a limit, not "limit" inside a name.
+            var sqlExpression = Regex.IsMatch(query.SqlExpression, "(?i)(limit)[\\s]+(?-i)\\d+") ? 
                 Regex.Replace(query.SqlExpression, "(?i)(limit)[\\s]+(?-i)\\d+", $"LIMIT {rowCount}") :
-                $"{query.SqlExpression} LIMIT {rowCount}";
+                $"{query.SqlExpression.TrimEnd().TrimEnd(';')} LIMIT {rowCount}";
             SalesforceDataConnectorLogger.Info("BuildPreviewQuery", $"Custom Query: {sqlExpression}");
             return sqlExpression;
         }

@@ -122,6 +122,10 @@ namespace Salesforce.Tests
             Assert.Equal(invalid, Why(() => client.OpenMetadata(Org("wrong"))));
             Assert.Equal(invalid, Why(() => client.OpenMetadata(Org(json: "{\"dToken\": \"OTHER\"}"))));
             Assert.Equal("Security token not provided.", Why(() => client.OpenMetadata(Org(json: "{}"))));
+            Assert.Equal("Security token not provided.", Why(() => client.OpenMetadata(Org(json: " "))));
+            var noJson = Org();
+            noJson.Parameters.Remove("ParametersJson");
+            Assert.Equal("Security token not provided.", Why(() => client.OpenMetadata(noJson)));
         }
 
         [Fact]
