@@ -452,6 +452,7 @@ namespace Fenbeno.Connectors.Container.Server
                 log.Warn($"ThriftServer - Error message : {ex.Message}");
                 log.Warn($"ThriftServer - Error details : {ex.StackTrace}");
                 LogContextUtil.SetFailed();
+                metaContext.SafeDispose();
                 CloseConnection(sessionId);
                 throw new InvalidRequestException(ex.Message) { Trace = ex.StackTrace };
             }

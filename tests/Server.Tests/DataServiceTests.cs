@@ -34,6 +34,9 @@ namespace Server.Tests
         {
             Assert.Contains("Version mismatch. Connector api version [9.0] is different from supported : [1.0.0.0]", server.Log);
             Assert.False(Directory.Exists(Path.Combine(server.Root, "Connectors/OldRows")));
+            // each assembly that fails to load is logged
+            Assert.Contains($"File name: '{server.Root}/Connectors/Broken/A.dll'", server.Log);
+            Assert.Contains($"File name: '{server.Root}/Connectors/Broken/B.dll'", server.Log);
             using (var client = server.Connect())
             {
                 Assert.NotNull(client.OpenMetadata(Parameters("TestRows")));
@@ -148,6 +151,18 @@ namespace Server.Tests
                 client.CloseConnection(session);
                 AssertUnloaded(marker);
                 Assert.Throws<InvalidRequestException>(() => client.ReadNextDataBlock(session));
+            }
+        }
+
+        [Fact]
+        public void OpenMetadata_ConnectorRefuses_UnloadsTheConnectorsDomain()
+        {
+            var marker = Path.Combine(server.Root, "refused.marker");
+            using (var client = server.Connect())
+            {
+                var ex = Assert.Throws<InvalidRequestException>(() => client.OpenMetadata(Parameters("TestRows", "UnloadMarker", marker, "Password", "guess")));
+                Assert.Equal("Wrong password", ex.Why);
+                AssertUnloaded(marker);
             }
         }
 

@@ -11,8 +11,8 @@ namespace Server.Tests.Plugin
     /// <summary>
     /// Rows Id (long), Name (text), Price (double), At (timestamp), Note (text, null on odd rows) of table Items, as many
     /// as the parameter Rows says. Parameters: FailAt (Read throws at that row), UnloadMarker (a file that gets a line
-    /// when the connector's AppDomain unloads), Password (TestConnection of TestLive wants "secret"). An ApiVersion.txt
-    /// beside the assembly overrides the API version it declares.
+    /// when the connector's AppDomain unloads), Password (TestConnection of TestLive wants "secret", and opening fails on
+    /// another). An ApiVersion.txt beside the assembly overrides the API version it declares.
     /// </summary>
     public class RowsProvider : IConnectorDescriptorProvider
     {
@@ -83,6 +83,10 @@ namespace Server.Tests.Plugin
             if (parameters.TryGetValue("UnloadMarker", out var marker))
             {
                 AppDomain.CurrentDomain.DomainUnload += (sender, args) => File.AppendAllText(marker, "unloaded\n");
+            }
+            if (parameters.TryGetValue("Password", out var password) && password != "secret")
+            {
+                throw new InvalidOperationException("Wrong password");
             }
         }
 
