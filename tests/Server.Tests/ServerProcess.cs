@@ -194,6 +194,22 @@ namespace Server.Tests
         public TcpServer() : base("Tcp", "Binary", "BinarySerialization=Protobuf;MaxPreviewDataSize=7;MaxBufferSize=1")
         {
         }
+
+        /// <summary>
+        /// Refused at the start: TestRows in the Connectors folder itself declaring API version 9.0, and Broken/A.dll and
+        /// B.dll, each the first kilobyte of a plug-in.
+        /// </summary>
+        protected override void Prepare()
+        {
+            var dll = Path.Combine(Root, "Connectors/TestRows/TestConnector.dll");
+            File.Copy(dll, Path.Combine(Root, "Connectors/TestConnector.dll"));
+            File.WriteAllText(Path.Combine(Root, "Connectors/ApiVersion.txt"), "9.0");
+            Directory.CreateDirectory(Path.Combine(Root, "Connectors/Broken"));
+            foreach (var name in new[] {"A.dll", "B.dll"})
+            {
+                File.WriteAllBytes(Path.Combine(Root, "Connectors/Broken", name), File.ReadAllBytes(dll).Take(1024).ToArray());
+            }
+        }
     }
 
     public class PipesServer : ServerProcess

@@ -52,7 +52,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             }
             catch (Exception ex)
             {
-                Errors = new Dictionary<Exception, IList<string>>();
+                Errors = Errors ?? new Dictionary<Exception, IList<string>>();
 
                 var errorInfo = new List<string>
                 {

@@ -296,10 +296,10 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
                     Log.Warn(string.Format("ProcessFolder: stack trace : {0}", ex.StackTrace));
 
                     // The folder of a connector that failed is deleted so the next scan does not
-                    // fail on it again; an error while deleting is ignored.
+                    // fail on it again (the plugin root itself is kept); an error while deleting is ignored.
                     try
                     {
-                        if (Directory.Exists(setupDirectory))
+                        if (folder != null && Directory.Exists(setupDirectory))
                         {
                             var directory = new DirectoryInfo(setupDirectory);
                             directory.Delete(true);
