@@ -146,9 +146,9 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
             string[] availFieldNames = adwordsService.getReportFields(table.ReportType).Select(f => f.fieldName).ToArray();
 
             var fieldsToGet = from f in selectedFields select f.AdWordsId;
-            // Intersect keeps the order of fieldsToGet, so column order still matches
-            // selectedFields.
-            var selectFields = fieldsToGet.Intersect(availFieldNames);
+            // Where keeps the order of fieldsToGet, and a field that two columns share (alt_id)
+            // once for each, so column order still matches selectedFields.
+            var selectFields = fieldsToGet.Where(availFieldNames.Contains);
             if (selectFields.Count() < fieldsCount)
             {
                 throw new Exception($"Error building '{table.Name}'. The fields no longer given by Google API " +
@@ -281,7 +281,7 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
                 // Logs the index and raw text of the failing field, then rethrows so the caller
                 // still sees the original exception.
                 AdWordsDataConnectorLogger.LogError(this, $"Error while retrieving data. Field number: {i}. " +
-                                                          $"Field data: '{reader.GetField(i) ?? string.Empty}'. " +
+                                                          $"Field data: '{reader.Context.Record.ElementAtOrDefault(i) ?? string.Empty}'. " +
                                                           $"Record: '{reader.Context.RawRecord}'.", ex);
                 throw;
             }

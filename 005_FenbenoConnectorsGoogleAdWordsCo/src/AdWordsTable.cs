@@ -48,7 +48,7 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
             }
 
             var xFields = table.Elements("fields");
-            if (!xFields.Equals(XElement.EmptySequence))
+            if (xFields.Any())
             {
                 Fields = (from xvalue in xFields.Elements("field")
                           select GetAdWordsField(xvalue, fields))

@@ -18,7 +18,7 @@ namespace AdWords.Tests
         {
         }
 
-        private static string Folder(string path) => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../..", path));
+        internal static string Folder(string path) => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../..", path));
     }
 
     public class AdWordsConnectorTests : IClassFixture<AdWordsServer>
@@ -115,6 +115,35 @@ namespace AdWords.Tests
                 var session = client.Open(parameters, query);
                 var error = Assert.Throws<InvalidRequestException>(() => client.ReadNextDataBlock(session));
                 Assert.Contains("some fields are not described in tables.xml (Budget)", error.Why);
+            }
+        }
+
+        [Fact]
+        public void TwoColumnsOfOneApiFieldAreBothRead()
+        {
+            // The copies the connector reads, with a second entry (alt_id) for CampaignName and a table of both.
+            var folder = Path.Combine(server.Root, "Resources/Google/Adwords/");
+            var shipped = AdWordsServer.Folder("../005_FenbenoConnectorsGoogleAdWordsCo/src/Resources/");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(folder + "Adwords.Fields.xml", File.ReadAllText(shipped + "Adwords.Fields.xml").Replace("</fields>",
+                "<field id=\"CampaignName\" alt_id=\"CampaignLabel\" name=\"Label\" type=\"System.String\" /></fields>"));
+            File.WriteAllText(folder + "Adwords.Tables.xml", File.ReadAllText(shipped + "Adwords.Tables.xml").Replace("</tables>",
+                "<table name=\"Labels\" report_type=\"Campaign\"><fields><field id=\"CampaignName\" /><field id=\"CampaignLabel\" /></fields></table></tables>"));
+            try
+            {
+                using (var client = server.Connect())
+                {
+                    var parameters = Parameters(new {RefreshToken = RefreshToken(client), StartDate = "20160301", EndDate = "20160331", ManagedAccounts = new[] {"2000000002"}});
+                    var query = new EtlQuery {Table = "Labels", Columns = client.GetTableSchema(client.OpenMetadata(Parameters(new { })), "", "Labels", null, false).Columns};
+                    var block = client.ReadNextDataBlock(client.Open(parameters, query)).Values;
+                    Assert.Equal(new[] {"Brand Brand"}, DataBlocks.Decode(block, false, "Campaign", "Label").Select(row => string.Join(" ", row.Values)));
+                }
+            }
+            finally
+            {
+                // the connector copies its own definitions anew on next use
+                File.Delete(folder + "Adwords.Fields.xml");
+                File.Delete(folder + "Adwords.Tables.xml");
             }
         }
     }
