@@ -30,9 +30,8 @@ namespace Fenbeno.Connectors.EC2EC
                 // The empty collection still sends a form-encoded body, so the request carries a
                 // content type but no fields.
                 var response_bytes = client.UploadValues(strURL, "POST", data);
-                // The reply is decoded with the machine's default code page, not the charset the
-                // server declares.
-                post_response = System.Text.Encoding.Default.GetString(response_bytes);
+                // The reply is decoded as UTF-8, as the sign-in reply is.
+                post_response = System.Text.Encoding.UTF8.GetString(response_bytes);
             }
 
             return post_response;
