@@ -135,7 +135,7 @@ namespace Fenbeno.Connectors.Base
                 [OdbcSqlType.CHAR] = typeof(string),
                 [OdbcSqlType.DECIMAL] = typeof(decimal),
                 [OdbcSqlType.DOUBLE] = typeof(double),
-                [OdbcSqlType.FLOAT] = typeof(float),
+                [OdbcSqlType.FLOAT] = typeof(double),
                 [OdbcSqlType.GUID] = typeof(Guid),
                 [OdbcSqlType.INTEGER] = typeof(int),
                 [OdbcSqlType.LONGVARCHAR] = typeof(string),

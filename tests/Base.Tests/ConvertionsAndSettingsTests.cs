@@ -35,6 +35,7 @@ namespace Base.Tests
             Assert.Equal(SqlDbType.Timestamp, OdbcSqlType.SS_TIMESTAMPOFFSET.ObdcToSqlDbType());
             Assert.Equal(SqlDbType.Variant, OdbcSqlType.GUID.ObdcToSqlDbType());
             Assert.Equal(SqlDbType.BigInt, OdbcSqlType.BIGINT.ObdcToSqlDbType());
+            Assert.Equal(SqlDbType.Float, OdbcSqlType.FLOAT.ObdcToSqlDbType()); // ODBC FLOAT is double precision
             var ex = Assert.Throws<ArgumentOutOfRangeException>(() => OdbcSqlType.SS_UTCDATETIME.ObdcToSqlDbType());
             Assert.Contains("SS_UTCDATETIME is not supported.", ex.Message);
         }

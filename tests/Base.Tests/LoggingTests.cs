@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -20,6 +21,8 @@ namespace Base.Tests
 {
     public class LoggingTests
     {
+        private const string agentKey = @"SOFTWARE\Fenbeno\Fenbeno_Monitoring";
+
         private static ILog NewLogger(IAppender appender)
         {
             var repository = LogManager.CreateRepository(Guid.NewGuid().ToString());
@@ -65,14 +68,16 @@ namespace Base.Tests
             Assert.EndsWith("Expected [00:00:00]", events[3].RenderedMessage);
         }
 
-        [Fact]
-        public void UdpTraceListenerSendsEachLineAsADatagram()
+        [Theory]
+        [InlineData("127.0.0.1")]
+        [InlineData("::1")]
+        public void UdpTraceListenerSendsEachLineAsADatagram(string host)
         {
-            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Parse(host), 0)))
             {
                 receiver.Client.ReceiveTimeout = 5000;
                 var port = ((IPEndPoint)receiver.Client.LocalEndPoint).Port;
-                var listener = new UdpTraceListener("127.0.0.1", port);
+                var listener = new UdpTraceListener(host, port);
                 listener.WriteLine("container started");
                 listener.Close();
 
@@ -84,7 +89,6 @@ namespace Base.Tests
         [Fact]
         public void LogStashAppenderSendsJsonOnlyWhenTheMonitoringAgentIsInstalled()
         {
-            const string agentKey = @"SOFTWARE\Fenbeno\Fenbeno_Monitoring";
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
             var port = ((IPEndPoint)server.LocalEndpoint).Port;
@@ -101,7 +105,9 @@ namespace Base.Tests
                 Assert.True(server.Server.Poll(10000000, SelectMode.SelectRead));
                 using (var client = server.AcceptTcpClient())
                 {
-                    var first = ReadJson(client.GetStream());
+                    // one line of JSON for each event
+                    var lines = Lines(client);
+                    var first = JObject.Parse(lines.ReadLine());
                     Assert.Equal("failed", (string)first["Log_Message"]);
                     Assert.Equal("ERROR", (string)first["Log_Level"]);
                     Assert.Equal("test", (string)first["Log_Component"]);
@@ -111,7 +117,7 @@ namespace Base.Tests
 
                     // a message already built as JSON passes unchanged
                     log.Info("{\"Log_Message\":\"prebuilt\"}" + LoggerExtensionMethods.StructuredLogSuffix);
-                    Assert.Equal("prebuilt", (string)ReadJson(client.GetStream())["Log_Message"]);
+                    Assert.Equal("prebuilt", (string)JObject.Parse(lines.ReadLine())["Log_Message"]);
                 }
             }
             finally
@@ -121,29 +127,82 @@ namespace Base.Tests
             }
         }
 
-        private static LogStashAppender NewAppender(int port)
+        [Fact]
+        public void LogStashAppenderKeepsItsBacklogWhenTheConnectionDropsWhileDrainingAndReconnects()
         {
-            var appender = new LogStashAppender { Host = "127.0.0.1", RemotePort = port, Layout = new SimpleLayout() };
+            var server = new TcpListener(IPAddress.IPv6Loopback, 0);
+            server.Start();
+            var port = ((IPEndPoint)server.LocalEndpoint).Port;
+            server.Stop();
+            server = new TcpListener(IPAddress.IPv6Loopback, port);
+            // A message's text is built as it is written: the first build waits for the drop, the second
+            // takes a while, so the drop is seen in the middle of draining.
+            var dropped = new ManualResetEventSlim();
+            var built = 0;
+            Func<string> backlog = () =>
+            {
+                var n = Interlocked.Increment(ref built);
+                if (n == 1) dropped.Wait(10000);
+                if (n == 2) Thread.Sleep(500);
+                return "backlog";
+            };
+            try
+            {
+                Registry.LocalMachine.CreateSubKey(agentKey).Dispose();
+                var appender = NewAppender(port, "::1");
+                appender.MaxRetry = 1;
+                var log = NewLogger(appender);
+                log.Info(new Message(backlog)); // no server yet: a failed connect
+                Thread.Sleep(500);
+                server.Start();
+                log.Info(new Message(backlog)); // connects and drains both
+                Assert.True(server.Server.Poll(10000000, SelectMode.SelectRead));
+                var first = server.AcceptTcpClient();
+                first.Client.LingerState = new LingerOption(true, 0);
+                first.Close();
+                server.Stop(); // the reconnect two seconds after the drop fails too
+                Thread.Sleep(100);
+                dropped.Set();
+                Thread.Sleep(1000);
+                // the drain stopped at the drop instead of writing and re-queueing the backlog in a loop
+                Assert.InRange(built, 2, 4);
+                Thread.Sleep(2500);
+                server.Start();
+                // the successful connect between the two failures reset the count, so MaxRetry 1 allows this one
+                log.Info("after");
+                Assert.True(server.Server.Poll(10000000, SelectMode.SelectRead));
+                using (var client = server.AcceptTcpClient())
+                {
+                    var lines = Lines(client);
+                    Assert.Equal(new[] { "backlog", "backlog", "after" },
+                        new[] { 1, 2, 3 }.Select(_ => (string)JObject.Parse(lines.ReadLine())["Log_Message"]));
+                }
+            }
+            finally
+            {
+                server.Stop();
+                Registry.LocalMachine.DeleteSubKeyTree(agentKey, false);
+            }
+        }
+
+        private class Message
+        {
+            private readonly Func<string> text;
+            public Message(Func<string> text) => this.text = text;
+            public override string ToString() => text();
+        }
+
+        private static LogStashAppender NewAppender(int port, string host = "127.0.0.1")
+        {
+            var appender = new LogStashAppender { Host = host, RemotePort = port, Layout = new SimpleLayout() };
             appender.ActivateOptions();
             return appender;
         }
 
-        private static JObject ReadJson(NetworkStream stream)
+        private static StreamReader Lines(TcpClient client)
         {
-            stream.ReadTimeout = 10000;
-            var text = new StringBuilder();
-            var buffer = new byte[4096];
-            while (true)
-            {
-                text.Append(Encoding.Default.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length)));
-                try
-                {
-                    return JObject.Parse(text.ToString());
-                }
-                catch (Newtonsoft.Json.JsonReaderException)
-                {
-                }
-            }
+            client.GetStream().ReadTimeout = 10000;
+            return new StreamReader(client.GetStream(), Encoding.Default);
         }
     }
 }

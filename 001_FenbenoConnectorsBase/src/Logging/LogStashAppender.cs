@@ -18,7 +18,7 @@ using Newtonsoft.Json.Linq;
 namespace Fenbeno.Connectors.Base.Logging
 {
 	/// <summary>
-	/// log4net appender that writes each event as one JSON text to a TCP endpoint, buffering up to
+	/// log4net appender that writes each event as one line of JSON to a TCP endpoint, buffering up to
 	/// BufferLimit events while disconnected and reconnecting in the background.
 	/// </summary>
 	public class LogStashAppender : AppenderSkeleton
@@ -99,6 +99,12 @@ namespace Fenbeno.Connectors.Base.Logging
 			}
 		}
 
+		protected override void OnClose()
+		{
+			base.OnClose();
+			Client?.Close();
+		}
+
 		protected override bool RequiresLayout
 		{
 			get { return true; }
@@ -152,8 +158,9 @@ namespace Fenbeno.Connectors.Base.Logging
 				Enqueue(loggingEvent);
 			}
 
-			// After more than MaxRetry failures the counter resets and reconnects are refused for
-			// CoolOutPeriod; with the defaults, the fifth failure triggers a 30 minute pause.
+			// After more than MaxRetry failures in a row (a successful connect resets the count) the
+			// counter resets and reconnects are refused for CoolOutPeriod; with the defaults, the
+			// fifth failure triggers a 30 minute pause.
 			if (retryCount > MaxRetry)
 			{
 				ErrorHandler.Error($"Failed to connect to {Host} more than {MaxRetry} times.");
@@ -187,21 +194,20 @@ namespace Fenbeno.Connectors.Base.Logging
 		}
 
 		/// <summary>
-		/// Drops any existing client before dialing, so events written meanwhile see no client and
-		/// get re-queued.
+		/// Closes and drops any existing client before dialing, so events written meanwhile see no
+		/// client and get re-queued.
 		/// </summary>
 		private void Connect()
 		{
 			if (Client != null)
 			{
-				if (Client.Connected)
-					Client.Close();
+				Client.Close();
 				Client = null;
 			}
 
 			ConnectTask = Task.Factory.StartNew(_ =>
 			{
-				var client = new TcpClient();
+				var client = new TcpClient(remoteIpAddress.AddressFamily);
 
 				ConnectTask = Task.Factory.FromAsync(client.BeginConnect(remoteIpAddress, RemotePort, null, client),
 					client.EndConnect).ContinueWith(tc =>
@@ -211,6 +217,7 @@ namespace Fenbeno.Connectors.Base.Logging
 						if (tc.IsFaulted)
 						{
 							Interlocked.Increment(ref retryCount);
+							client.Close();
 							ErrorHandler.Error($"Failed to connect to {Host}", tc.Exception);
 						}
 						else
@@ -220,8 +227,10 @@ namespace Fenbeno.Connectors.Base.Logging
 							// two is not kept.
 							Client = client;
 							ConnectTask = null;
+							retryCount = 0;
 
-							// start draining
+							// start draining, until the buffer is empty or this connection is lost
+							// (a failed write puts its event back in the buffer)
 							while (true)
 							{
 								LoggingEvent loggingEvent;
@@ -229,7 +238,7 @@ namespace Fenbeno.Connectors.Base.Logging
 								// enqueuing while events are written.
 								lock (bufferLock)
 								{
-									if (eventBuffer.Count == 0)
+									if (eventBuffer.Count == 0 || Client != client || client.Connected == false)
 									{
 										break;
 									}
@@ -251,7 +260,7 @@ namespace Fenbeno.Connectors.Base.Logging
 				return;
 			}
 
-			var msg = PrepareMessage(loggingEvent).ToCharArray();
+			var msg = (PrepareMessage(loggingEvent) + Environment.NewLine).ToCharArray();
 			var data = Encoding.GetBytes(msg);
 			var client = Client;
 			if (client == null || client.Connected == false)
@@ -320,7 +329,7 @@ namespace Fenbeno.Connectors.Base.Logging
 
 		private static string PrepareMessage(LoggingEvent loggingEvent)
 		{
-			var loggingMessage = loggingEvent.MessageObject.ToString();
+			var loggingMessage = loggingEvent.MessageObject?.ToString() ?? string.Empty;
 			// Messages ending in this whitespace marker are passed through unchanged as pre-built
 			// JSON.
 			if (loggingMessage.EndsWith(" \t\t  "))

@@ -372,19 +372,27 @@ namespace Fenbeno.Connectors.Base.Logging
             if (!hostEntry.AddressList.Any())
                 throw new Exception(string.Format("No IP address corresponding to hostname {0} found.", hostname));
             
-            // The first resolved address is used even if it is IPv6, which the InterNetwork socket
-            // in OpenUdpSocket cannot connect to.
+            // The first resolved address is used, IPv4 or IPv6; OpenUdpSocket opens a socket of its
+            // family.
             return hostEntry.AddressList[0];
         }
 
         private static Socket OpenUdpSocket(IPAddress host, int port)
         {
-            // The socket is IPv4 only.
-            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            // The socket takes the address's family.
+            var socket = new Socket(host.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
             // Connect on a UDP socket sends no packet; it only fixes the default destination so
             // that Send needs no address. ICMP errors from an earlier datagram can surface as
             // exceptions from a later Send.
-            socket.Connect(host, port);
+            try
+            {
+                socket.Connect(host, port);
+            }
+            catch
+            {
+                socket.Close();
+                throw;
+            }
             return socket;
         }
 
