@@ -131,7 +131,7 @@ namespace Fenbeno.Connectors.Container.Server
 				Console.WriteLine($"Starting container service, transport= {Settings.Transport}, {data}");
 				server = ThriftServer.CreateServer(factory, out serverTransport);
 				server.Serve();
-			});
+			}).ContinueWith(task => log.Error("Thrift server failed", task.Exception), TaskContinuationOptions.OnlyOnFaulted);
 
 			Task.Factory.StartNew(() =>
 			{
@@ -141,7 +141,7 @@ namespace Fenbeno.Connectors.Container.Server
 				Console.WriteLine($"Starting management service, transport= {Settings.ManagementTransport}, {data}");
 				managementServer = ConnectorServiceImpl.CreateServer(factory, fsWatcher, out managementServerTransport);
 				managementServer.Serve();
-			});
+			}).ContinueWith(task => log.Error("Connector management service failed", task.Exception), TaskContinuationOptions.OnlyOnFaulted);
 		}
 
 		/// <summary>

@@ -46,6 +46,35 @@ namespace Server.Tests
         }
 
         [Fact]
+        public void Start_DataServiceThatCannotBeCreated_LogsWhy()
+        {
+            using (var broken = new HttpTransportServer())
+            {
+                broken.Stop();
+                Assert.Contains("Thrift server failed", broken.Log);
+                Assert.Contains("Transport Http is not supported.", broken.Log);
+            }
+        }
+
+        /// <summary>
+        /// Its data service's transport is one the server does not listen on: it waits for the log to tell so.
+        /// </summary>
+        private sealed class HttpTransportServer : ServerProcess
+        {
+            public HttpTransportServer() : base("Http", "Binary", "")
+            {
+            }
+
+            protected override void WaitUntilServing()
+            {
+                for (var i = 0; i < 40 && !(File.Exists(Path.Combine(Root, "Logs/ConnectorsContainer.log")) && Log.Contains("Thrift server failed")); i++)
+                {
+                    Thread.Sleep(250);
+                }
+            }
+        }
+
+        [Fact]
         public void MetadataSession_ServesSchemasDetailsAndPreviewCappedByMaxPreviewDataSize()
         {
             using (var client = server.Connect())

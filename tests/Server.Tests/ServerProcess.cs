@@ -135,7 +135,7 @@ namespace Server.Tests
             Directory.Delete(Root, true);
         }
 
-        private void WaitUntilServing()
+        protected virtual void WaitUntilServing()
         {
             for (var i = 0; ; i++)
             {
