@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using log4net;
-using Nancy.Helpers;
 using Fenbeno.Connectors.Base;
 
 namespace Fenbeno.Connectors.Container.Server
@@ -51,7 +50,7 @@ namespace Fenbeno.Connectors.Container.Server
 				var dir = new Uri(mongodbRootFolder).AbsolutePath;
                 // The Uri form escapes characters such as spaces as %20, so the path is decoded
                 // back before being written into the config.
-                dir = HttpUtility.UrlDecode(dir);
+                dir = Uri.UnescapeDataString(dir);
 
 				// The template is a format string: {0} becomes the data folder, so any literal
 				// braces in it must be doubled.
@@ -102,6 +101,12 @@ namespace Fenbeno.Connectors.Container.Server
 			// Set first so a later Dispose does not run Stop a second time.
 			isDisposed = true;
 
+			// Start failed: there is no mongod to stop.
+			if (outputReader == null)
+			{
+				return;
+			}
+
 			if (File.Exists(Path.Combine(mongodbRootFolder, "mongo.exe")))
 			{
 				// try to exit mongo gracefully
@@ -138,6 +143,7 @@ namespace Fenbeno.Connectors.Container.Server
 
 				bool isP2Exit = p.HasExited;
 				log.Debug($"Waited for {i * 5} sec.  Stopped = {isP2Exit}");
+				p.Dispose();
 			}
 
 			// mongod then gets 10 more seconds to exit on its own before it is killed.
@@ -169,6 +175,7 @@ namespace Fenbeno.Connectors.Container.Server
 			{
 				Stop();
 			}
+			process.Dispose();
 		}
 	}
 }

@@ -1,7 +1,9 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Server.Tests;
 using Xunit;
 
 namespace Web.Tests
@@ -28,6 +30,33 @@ namespace Web.Tests
 
                 Assert.Equal(0, server.MongodCount);
                 Assert.False(Listening(27077));
+            }
+        }
+
+        [Fact]
+        public void Mongod_Missing_IsLogged_TheServerStillStopsCleanly()
+        {
+            using (var server = new WithoutMongod())
+            {
+                server.Stop();
+                Assert.Contains("Mongodb could not start", server.Log);
+                Assert.DoesNotContain("SafeDispose of MongodbWrapper failed", server.Log);
+            }
+        }
+
+        /// <summary>The web-API plug-in installed as Connectors/restdemo, and no mongodb/mongod-rest.exe.</summary>
+        private sealed class WithoutMongod : ServerProcess
+        {
+            public WithoutMongod() : base("Tcp", "Binary", "HttpsEnabled=false")
+            {
+            }
+
+            protected override string Arguments(string parameters) => $"-Parameter \"{parameters};ZkPath=/web-tests-{Port}\"";
+
+            protected override void Prepare()
+            {
+                string folder = Directory.CreateDirectory(Path.Combine(Root, "Connectors/restdemo")).FullName;
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../RestDemoConnector/bin/Debug/net48/RestDemoConnector.dll"), Path.Combine(folder, "RestDemoConnector.dll"));
             }
         }
 
