@@ -196,6 +196,7 @@ namespace Fenbeno.Connectors.Container.Server
                 }
 
                 connector.SafeDispose();
+                tokenRegistration.SafeDispose();
             }
 
         }
