@@ -306,6 +306,7 @@ namespace Fenbeno.Connectors.Container.Server
 
                     if (events.Count == 0)
                     {
+                        events.Add(ToFsEvent(newEventArgs.Args.ChangeType));
                         continue;
                     }
 
@@ -330,10 +331,11 @@ namespace Fenbeno.Connectors.Container.Server
                             }
                             break;
                         case FsEvent.Deleted:
-                            //A file got a delete before a created but was not used yet, so we remove from the potential events
+                            //A file got a delete before a created but was not used yet, so the create replaces the delete
                             if ((newEventArgs.Args.ChangeType & WatcherChangeTypes.Created) != 0 && events.Count > 0 )
                             {
                                 events.RemoveAt(lastItemIndex);
+                                events.Add(ToFsEvent(newEventArgs.Args.ChangeType));
                             }
                             break;
                         default:

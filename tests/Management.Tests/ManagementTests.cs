@@ -116,14 +116,14 @@ namespace Management.Tests
             return Path.Combine(folder, "package.json");
         }
 
+        private static readonly string live = Path.Combine(Tool.Tests, "Server.Tests/LiveConnector/bin/Debug/net48/LiveConnector.dll");
+
         /// <summary>Copies the TestLive plug-in into Connectors/TestLive as a user would (the folder first, then the dll).</summary>
         private void InstallLive()
         {
-            // The watcher's one-second pass must see a deletion before the dll comes back, or it merges both and loads nothing.
-            Thread.Sleep(1500);
             Directory.CreateDirectory(Connectors("TestLive"));
             Thread.Sleep(500);
-            File.Copy(Path.Combine(Tool.Tests, "Server.Tests/LiveConnector/bin/Debug/net48/LiveConnector.dll"), Connectors("TestLive/LiveConnector.dll"));
+            File.Copy(live, Connectors("TestLive/LiveConnector.dll"));
         }
 
         private static bool Eventually(Func<bool> condition)
@@ -240,6 +240,30 @@ namespace Management.Tests
             File.Delete(Connectors("TestLive/LiveConnector.dll"));
             Assert.True(Eventually(() => !tool.Providers().Contains("testlive")));
             InstallLive();
+            Assert.True(Eventually(() => tool.Providers().Contains("testlive")));
+        }
+
+        /// <summary>The watcher's one-second pass merges the events of a dll; what is on disk at its end is loaded.</summary>
+        [Fact]
+        public void WatchedFolder_LoadsADllWrittenBackWithinAPass()
+        {
+            Thread.Sleep(6000);
+            // deleted with its folder (which unloads it at once) and moved back
+            var moved = Path.Combine(server.Root, "LiveConnector.dll");
+            File.Copy(live, moved);
+            Directory.Delete(Connectors("TestLive"), true);
+            Thread.Sleep(200);
+            Directory.CreateDirectory(Connectors("TestLive"));
+            Thread.Sleep(500);
+            File.Move(moved, Connectors("TestLive/LiveConnector.dll"));
+            Assert.True(Eventually(() => tool.Providers().Contains("testlive")));
+
+            // written, deleted and written again
+            File.Delete(Connectors("TestLive/LiveConnector.dll"));
+            Assert.True(Eventually(() => !tool.Providers().Contains("testlive")));
+            InstallLive();
+            File.Delete(Connectors("TestLive/LiveConnector.dll"));
+            File.Copy(live, Connectors("TestLive/LiveConnector.dll"));
             Assert.True(Eventually(() => tool.Providers().Contains("testlive")));
         }
     }
