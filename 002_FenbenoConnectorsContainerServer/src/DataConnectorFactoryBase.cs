@@ -430,11 +430,12 @@ namespace Fenbeno.Connectors.Container.Server
 
                 var cFolder = new DirectoryInfo(connectorFolder);
 
-                // Only top-level files are copied. Subfolders of the connector are not part of the
-                // backup.
-                foreach (var file in cFolder.GetFiles())
+                // The files of subfolders are copied too, each to the same relative path.
+                foreach (var file in cFolder.GetFiles("*", SearchOption.AllDirectories))
                 {
-                    File.Copy(file.FullName, Path.Combine(backupTemp.FullName, file.Name));
+                    var target = Path.Combine(backupTemp.FullName, file.FullName.Substring(cFolder.FullName.Length + 1));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file.FullName, target);
                 }
 
                 return Tuple.Create(backupTemp,connectorFolder);

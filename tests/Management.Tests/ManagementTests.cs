@@ -182,14 +182,15 @@ namespace Management.Tests
         [Fact]
         public void Update_ReplacesTheConnectorsFiles_RestoresTheBackupWhenTheNewOneFailsToLoad()
         {
-            const string descriptor = @"{""ProviderType"": ""TestRows"", ""ConnectorAssemblyFileName"": ""TestConnector.dll"", ""FileList"": [""release.txt"", ""ApiVersion.txt""]}";
+            const string descriptor = @"{""ProviderType"": ""TestRows"", ""ConnectorAssemblyFileName"": ""TestConnector.dll"", ""FileList"": [""release.txt"", ""ApiVersion.txt"", ""docs/release.txt""]}";
 
-            Assert.Equal(0, tool.Run("-u", Package("TestConnector", descriptor, "release.txt", "2", "ApiVersion.txt", "1.0")).Code);
+            Assert.Equal(0, tool.Run("-u", Package("TestConnector", descriptor, "release.txt", "2", "ApiVersion.txt", "1.0", "docs/release.txt", "2")).Code);
             Assert.Equal("2", File.ReadAllText(Connectors("TestRows/release.txt")));
 
             // declares an API version the container does not support
-            tool.Run("-u", Package("TestConnector", descriptor, "release.txt", "3", "ApiVersion.txt", "9.0"));
+            tool.Run("-u", Package("TestConnector", descriptor, "release.txt", "3", "ApiVersion.txt", "9.0", "docs/release.txt", "3"));
             Assert.Equal("2", File.ReadAllText(Connectors("TestRows/release.txt")));
+            Assert.Equal("2", File.ReadAllText(Connectors("TestRows/docs/release.txt")));
             Assert.Contains("testrows", tool.Providers());
             using (var client = server.Connect())
             {
