@@ -30,8 +30,8 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
         }
 
         /// <summary>
-        /// Leaves both start callbacks null, so the web host and the database must not be started
-        /// on this path unless the testing flag stays true.
+        /// Leaves both start callbacks null, so the web host and the database are not started on
+        /// this path.
         /// </summary>
         public AppDomainDataConnectorFactory(string appBase, string pluginFolderPath, SearchOption scanDeapth, bool isTesting = true)
             : base(appBase, pluginFolderPath, scanDeapth, isTesting)
@@ -100,6 +100,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
                 throw new Exception(text);
             }
 
+            bool registered = false;
             try
             {
                 // check if provider name matches connector re switch the case
@@ -126,6 +127,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
                 // replacing the existing entry.
                 if (GeneratorFuncDictionary.TryAdd(dictKey, tuple))
                 {
+                    registered = true;
                     // when adding generator for new connector, write a new token to ZK
                     Log.Debug($"ProccesNewConnector: adding {provider} to zk.");
                     BuildServiceData(connectorDescriptor);
@@ -148,9 +150,12 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             {
                 // unregister
                 ConnectorEntry current;
-                // Removes by the expected provider type. If the found name differed only in case,
-                // this is the same key that was added.
-                GeneratorFuncDictionary.TryRemove(providerType.ToLowerInvariant(), out current);
+                // Removes only the entry this call added, by the expected provider type. If the found
+                // name differed only in case, this is the same key that was added.
+                if (registered)
+                {
+                    GeneratorFuncDictionary.TryRemove(providerType.ToLowerInvariant(), out current);
+                }
 
                 // Reading descriptor here is safe because a null descriptor was rejected before
                 // the try block.
@@ -173,7 +178,14 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             // Go through all the connectors folders
             foreach (var folder in root.GetDirectories())
             {
-                DoProcessFolder(folder.Name);
+                try
+                {
+                    DoProcessFolder(folder.Name);
+                }
+                catch (Exception ex)
+                {
+                    Log.Warn($"ProcessChildFolders: failed to process folder {folder.Name} : {ex.Message}");
+                }
             }
 
             // delete folder in plugins if needed
@@ -558,7 +570,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             }
 
             host = new NancyHost(nancyBootstrapper, hostUris.ToArray());
-            startNancy(host);
+            startNancy?.Invoke(host);
         }
 
         private void StartMongodb()
@@ -569,7 +581,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             }
 
             mongodb = new MongodbWrapper(ServerContext.Current.RootFolder);
-            startMongo(mongodb);
+            startMongo?.Invoke(mongodb);
         }
 
         /// <summary>
