@@ -94,11 +94,11 @@ namespace Fenbeno.Connectors.Container.Server
                         this.timer.Enabled = true;
                     }
                     var oldDir = Path.GetDirectoryName(args.OldFullPath) ?? this.containersPath;
-                    var leftEventArgs = new FileSystemEventArgs(WatcherChangeTypes.Deleted, oldDir, args.OldName);
+                    var leftEventArgs = new FileSystemEventArgs(WatcherChangeTypes.Deleted, oldDir, Path.GetFileName(args.OldName));
                     this.eventList.Add(new FsEventInfo(leftEventArgs));
                     var newDir = Path.GetDirectoryName(args.FullPath) ?? this.containersPath;
                     var rightEventArgs = new FileSystemEventArgs(WatcherChangeTypes.Created,
-                        newDir, args.Name);
+                        newDir, Path.GetFileName(args.Name));
                     this.eventList.Add(new FsEventInfo(rightEventArgs));
                 }
             };
@@ -211,6 +211,7 @@ namespace Fenbeno.Connectors.Container.Server
                 // The dll and directory watchers use SafeDispose, while the tag watcher uses
                 // Dispose directly.
                 this.tagWatcher.Dispose();
+                this.timer.SafeDispose();
             }
         }
 
@@ -258,13 +259,16 @@ namespace Fenbeno.Connectors.Container.Server
                             }
                             else
                             {
-                                if (!remainingEvents.TryGetValue(filename, out List<FsEvent> fsEvents))
+                                lock (this.syncRoot)
                                 {
-                                    fsEvents = new List<FsEvent>();
-                                    remainingEvents[filename] = fsEvents;
+                                    if (!remainingEvents.TryGetValue(filename, out List<FsEvent> fsEvents))
+                                    {
+                                        fsEvents = new List<FsEvent>();
+                                        remainingEvents[filename] = fsEvents;
+                                    }
+                                    log.Debug($"FsWatcher: file {filename} is locked, waiting for its release.");
+                                    fsEvents.Add(fsEvent);
                                 }
-                                log.Debug($"FsWatcher: file {filename} is locked, waiting for its release.");
-                                fsEvents.Add(fsEvent);
                             }
                             break;
                         case FsEvent.Deleted:
@@ -284,12 +288,12 @@ namespace Fenbeno.Connectors.Container.Server
         /// <returns></returns>
         private Dictionary<string, List<FsEvent>> ConsolidateEvents()
         {
-            var potentialEvents = new Dictionary<string, List<FsEvent>>(this.remainingEvents);
-            this.remainingEvents.Clear();
             log.Debug("FsWatcher: Consolidating Events");
-            //lock as the watcher can add events 
+            //lock as the watcher and another pass can add events 
             lock (this.syncRoot)
             {
+                var potentialEvents = new Dictionary<string, List<FsEvent>>(this.remainingEvents);
+                this.remainingEvents.Clear();
                 var currentArgs = new List<FsEventInfo>(this.eventList);
                 this.eventList.Clear();
 
@@ -348,8 +352,8 @@ namespace Fenbeno.Connectors.Container.Server
                 {
                     timer.Enabled = false;
                 }
+                return potentialEvents;
             }
-            return potentialEvents;
         }
 
         /// <summary>
