@@ -30,8 +30,8 @@ namespace Fenbeno.Connectors.Container.Tracing
         private readonly bool isTracingToFileEnabled = EtwSettings.IsTracingToFileEnabled;
 
         /// <summary>
-        /// Static and created once; when file tracing is off this is StreamWriter.Null, so writes
-        /// are discarded.
+        /// Static and created once, written under a lock on it by every enqueuing thread; when file
+        /// tracing is off this is StreamWriter.Null, so writes are discarded.
         /// </summary>
         private static readonly StreamWriter outputWriter = CreateOutputStream(EtwSettings.ActivityLogFile);
 
@@ -74,9 +74,12 @@ namespace Fenbeno.Connectors.Container.Tracing
 
             if (isTracingToFileEnabled)
             {
-                outputWriter.WriteLine(doc.GetDescription(string.Empty));
-                outputWriter.WriteLine(Environment.NewLine);
-                outputWriter.Flush();
+                lock (outputWriter)
+                {
+                    outputWriter.WriteLine(doc.GetDescription(string.Empty));
+                    outputWriter.WriteLine(Environment.NewLine);
+                    outputWriter.Flush();
+                }
             }
 
             // Checked before enqueueing so the queue stops growing once sending has been given up.
@@ -106,11 +109,15 @@ namespace Fenbeno.Connectors.Container.Tracing
             }
 
             // Takes a snapshot of the count; documents added during the loop stay for the next
-            // flush.
+            // flush, and documents a concurrent flush takes first leave this batch shorter.
             var events = new IJsonDoc[eventQueue.Count];
             for (int i = 0; i < events.Length; i++)
             {
-                eventQueue.TryDequeue(out var doc);
+                if (!eventQueue.TryDequeue(out var doc))
+                {
+                    Array.Resize(ref events, i);
+                    break;
+                }
                 events[i] = doc;
             }
             var status = await sender.SendBatch(events);

@@ -25,9 +25,9 @@ namespace Fenbeno.Connectors.Container.Tracing
         private readonly int maxRetry = 3;
         private readonly TimeSpan coolOutPeriod = TimeSpan.FromMinutes(30);
         /// <summary>
-        /// Encoding.Default is the machine's ANSI code page, so non-ASCII text may not survive.
+        /// UTF-8, as JSON is read, whatever the machine's ANSI code page.
         /// </summary>
-        private readonly Encoding encoding = Encoding.Default;
+        private readonly Encoding encoding = Encoding.UTF8;
         private readonly Queue<IJsonDoc> eventBuffer = new Queue<IJsonDoc>();
         private readonly object bufferLock = new object();
         private readonly object syncRoot = new object();
@@ -40,7 +40,7 @@ namespace Fenbeno.Connectors.Container.Tracing
         public TcpLogSender()
         {
             // Resolved once at construction; later DNS changes are not picked up, and a null
-            // result reaches BeginConnect.
+            // result makes every connect attempt throw.
             remoteIpAddress = Utility.HostName2IP(host);
             isTcpEnabled = IsMonitoringAgentInstalled;
         }
@@ -151,8 +151,8 @@ namespace Fenbeno.Connectors.Container.Tracing
                 Enqueue(doc);
             }
 
-            // After more than maxRetry failed connects (4 with maxRetry 3), the counter resets and
-            // retries pause for 30 minutes.
+            // After more than maxRetry failed connects in a row (4 with maxRetry 3; a successful
+            // connect resets the count), the counter resets and retries pause for 30 minutes.
             if (retryCount > maxRetry)
             {
                 log.Error($"Failed to connect to {host} more than {maxRetry} times.");
@@ -191,11 +191,7 @@ namespace Fenbeno.Connectors.Container.Tracing
         {
             if (client != null)
             {
-                if (client.Connected)
-                {
-                    client.Close();
-                }
-
+                client.Close();
                 client = null;
             }
 
@@ -205,7 +201,7 @@ namespace Fenbeno.Connectors.Container.Tracing
                 Task.Factory.StartNew(
                     _ =>
                     {
-                        var tcpClient = new TcpClient();
+                        var tcpClient = new TcpClient(remoteIpAddress.AddressFamily);
 
                         connectTask = Task.Factory.FromAsync(
                                 tcpClient.BeginConnect(remoteIpAddress, remotePort, null, tcpClient),
@@ -216,15 +212,18 @@ namespace Fenbeno.Connectors.Container.Tracing
                                 if (tc.IsFaulted)
                                 {
                                     Interlocked.Increment(ref retryCount);
+                                    tcpClient.Close();
                                     log.Error($"Failed to connect to {host}", tc.Exception);
                                     return;
                                 }
 
                                 // After a connect succeeds, the buffer is drained one document at
                                 // a time, taking the lock only for each dequeue so Enqueue can
-                                // still run.
+                                // still run, until this connection is lost (a failed write puts
+                                // its document back in the buffer).
                                 client = tcpClient;
                                 connectTask = null;
+                                retryCount = 0;
 
                                 while (true)
                                 {
@@ -232,7 +231,7 @@ namespace Fenbeno.Connectors.Container.Tracing
 
                                     lock (bufferLock)
                                     {
-                                        if (eventBuffer.Count <= 0)
+                                        if (eventBuffer.Count <= 0 || client != tcpClient || !tcpClient.Connected)
                                         {
                                             break;
                                         }

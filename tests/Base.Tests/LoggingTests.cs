@@ -143,7 +143,7 @@ namespace Base.Tests
             {
                 var n = Interlocked.Increment(ref built);
                 if (n == 1) dropped.Wait(10000);
-                if (n == 2) Thread.Sleep(500);
+                if (n == 2) Thread.Sleep(1500);
                 return "backlog";
             };
             try
@@ -163,10 +163,10 @@ namespace Base.Tests
                 server.Stop(); // the reconnect two seconds after the drop fails too
                 Thread.Sleep(100);
                 dropped.Set();
-                Thread.Sleep(1000);
+                Thread.Sleep(1800);
                 // the drain stopped at the drop instead of writing and re-queueing the backlog in a loop
                 Assert.InRange(built, 2, 4);
-                Thread.Sleep(2500);
+                Thread.Sleep(2000);
                 server.Start();
                 // the successful connect between the two failures reset the count, so MaxRetry 1 allows this one
                 log.Info("after");

@@ -30,7 +30,7 @@ namespace Tracing.Tests
         {
             lock (Batches)
             {
-                Batches.Add(data.Select(d => d.ToJson()).ToArray());
+                Batches.Add(data.Select(d => d?.ToJson()).ToArray());
                 return Task.FromResult(answer(Batches.Count));
             }
         }
@@ -144,6 +144,31 @@ namespace Tracing.Tests
             Assert.Equal(new[] { "d1", "d1,d2" }, sent.Take(2));
             Assert.Equal(Enumerable.Range(3, 11).Select(n => string.Join(",", Enumerable.Range(3, n - 2).Select(i => "d" + i))),
                 sent.Skip(2));
+        }
+
+        [Fact]
+        public void EventSenderSendsAndWritesEachDocumentOnceWhenThreadsEnqueueTogether()
+        {
+            var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var batches = (string[][])InNewDomain(() =>
+            {
+                EtwSettings.AppRoot = (string)AppDomain.CurrentDomain.GetData("root");
+                var sender = new RecordingSender(n => Status.Ok);
+                EtwSettings.LogSender = sender;
+                // SendBufferMaxCount is 0, so every enqueue flushes and the flushes overlap.
+                Parallel.For(0, 2000, i =>
+                    EventSender.Enqueue(new UnknownActivity { ActivityName = "d" + i, Payload = new Dictionary<string, object>() }));
+                AppDomain.CurrentDomain.SetData("result", sender.Batches.ToArray());
+            }, root);
+
+            var names = Enumerable.Range(0, 2000).Select(i => "d" + i).OrderBy(n => n).ToList();
+            Assert.Equal(names, batches.SelectMany(b => b).Select(j => (string)JObject.Parse(j ?? "{}")["ActivityName"]).OrderBy(n => n));
+            using (var file = new FileStream(Path.Combine(root, "Logs", "activity.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                var lines = new StreamReader(file).ReadToEnd().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+                Assert.Equal(names, lines.Where(l => l.StartsWith("d")).OrderBy(n => n));
+                Assert.Equal(2000, lines.Count(l => l == "ActivityId= []"));
+            }
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Fenbeno.Connectors.Container.Tracing;
 using Microsoft.Win32;
@@ -111,6 +112,62 @@ namespace Tracing.Tests
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(agentKey, false);
+                tcp.Stop();
+            }
+        }
+
+        private class SlowDoc : IJsonDoc
+        {
+            private readonly Func<string> json;
+            public SlowDoc(Func<string> json) => this.json = json;
+            public string ToJson() => json();
+            public string GetDescription(string prefix) => prefix;
+        }
+
+        [Fact]
+        public async Task TcpLogSenderKeepsItsBacklogWhenTheConnectionDropsWhileDrainingAndReconnects()
+        {
+            var tcp = new TcpListener(IPAddress.IPv6Loopback, 0);
+            tcp.Start();
+            EtwSettings.RemoteHost = "::1";
+            EtwSettings.RemotePort = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            // A document's JSON is built as it is written: the first build waits for the drop, the second
+            // takes a while, so the drop is seen in the middle of draining.
+            var dropped = new ManualResetEventSlim();
+            var built = 0;
+            Func<string> json = () =>
+            {
+                var n = Interlocked.Increment(ref built);
+                if (n == 1) dropped.Wait(10000);
+                if (n == 2) Thread.Sleep(1500);
+                return "{}";
+            };
+            try
+            {
+                var sender = new TcpLogSender();
+                sender.SetEnabledCheck(() => true);
+                Assert.Equal(Status.Ok, await sender.SendBatch(new IJsonDoc[] { new SlowDoc(json), new SlowDoc(json) }));
+                Assert.True(tcp.Server.Poll(10000000, SelectMode.SelectRead));
+                var first = tcp.AcceptTcpClient();
+                first.Client.LingerState = new LingerOption(true, 0);
+                first.Close();
+                Thread.Sleep(100);
+                dropped.Set();
+                Thread.Sleep(1800);
+                // the drain stopped at the drop instead of writing and re-queueing the backlog in a loop
+                Assert.InRange(built, 2, 4);
+                // the reconnect two seconds after the drop sends the backlog
+                Assert.True(tcp.Server.Poll(10000000, SelectMode.SelectRead));
+                using (var client = tcp.AcceptTcpClient())
+                {
+                    client.GetStream().ReadTimeout = 10000;
+                    var buffer = new byte[4];
+                    for (var read = 0; read < 4; read += client.GetStream().Read(buffer, read, 4 - read)) { }
+                    Assert.Equal("{}{}", Encoding.UTF8.GetString(buffer));
+                }
+            }
+            finally
+            {
                 tcp.Stop();
             }
         }
