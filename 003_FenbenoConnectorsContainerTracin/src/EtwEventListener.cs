@@ -22,8 +22,8 @@ namespace Fenbeno.Connectors.Container.Tracing
         private const string eventCountersEvent = "EventCounters";
 
         /// <summary>
-        /// Start records keyed "sessionId_startEventId". Entries are never removed here, so a later
-        /// start with the same key overwrites the earlier one.
+        /// Start records keyed "sessionId_startEventId", each removed when its stop pairs with it; a
+        /// later start with the same key overwrites an earlier one still unpaired.
         /// </summary>
         private static readonly IDictionary<string, ActvityStartInfo> dictionary =
             new ConcurrentDictionary<string, ActvityStartInfo>();
@@ -138,6 +138,7 @@ namespace Fenbeno.Connectors.Container.Tracing
                 // "sessionId_8".
                 var key = $"{activityId}_{value -1}" ;
                 dictionary.TryGetValue(key , out startTask);
+                dictionary.Remove(key);
                 return startTask;
             }));
         }

@@ -153,10 +153,10 @@ namespace Base.Tests
                 appender.MaxRetry = 1;
                 var log = NewLogger(appender);
                 log.Info(new Message(backlog)); // no server yet: a failed connect
-                Thread.Sleep(500);
+                Thread.Sleep(1000);
                 server.Start();
                 log.Info(new Message(backlog)); // connects and drains both
-                Assert.True(server.Server.Poll(10000000, SelectMode.SelectRead));
+                Assert.True(SpinWait.SpinUntil(() => built == 1, 10000)); // connected and draining
                 var first = server.AcceptTcpClient();
                 first.Client.LingerState = new LingerOption(true, 0);
                 first.Close();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -61,7 +62,7 @@ namespace Tracing.Tests
         public void TestLogEventsBecomePairedActivitiesUnknownEventsAndCountersInSenderAndFile()
         {
             var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            var docs = ((string[])InNewDomain(() =>
+            var result = (Tuple<string[], int>)InNewDomain(() =>
             {
                 EtwSettings.AppRoot = (string)AppDomain.CurrentDomain.GetData("root");
                 var sender = new RecordingSender(n => Status.Ok);
@@ -85,8 +86,13 @@ namespace Tracing.Tests
                     // Log is an EtwTracer too: its own source and counter publish beside TestLog's.
                     SpinWait.SpinUntil(() => sender.Batches.Count > 7, 5000);
                 }
-                AppDomain.CurrentDomain.SetData("result", sender.Batches.SelectMany(b => b).ToArray());
-            }, root)).Select(JObject.Parse).ToList();
+                var starts = (ICollection)typeof(EtwEventListener)
+                    .GetField("dictionary", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                AppDomain.CurrentDomain.SetData("result", Tuple.Create(sender.Batches.SelectMany(b => b).ToArray(), starts.Count));
+            }, root);
+            var docs = result.Item1.Select(JObject.Parse).ToList();
+            // a start is kept only until its stop pairs with it
+            Assert.Equal(0, result.Item2);
 
             var activities = docs.Where(d => d["ActivityState"] != null).ToList();
             Assert.Equal(new[] { "ConnectorOpen Started s1", "ConnectorRead Started s2", "ConnectorRead Ended s2",

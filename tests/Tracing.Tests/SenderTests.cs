@@ -147,7 +147,7 @@ namespace Tracing.Tests
                 var sender = new TcpLogSender();
                 sender.SetEnabledCheck(() => true);
                 Assert.Equal(Status.Ok, await sender.SendBatch(new IJsonDoc[] { new SlowDoc(json), new SlowDoc(json) }));
-                Assert.True(tcp.Server.Poll(10000000, SelectMode.SelectRead));
+                Assert.True(SpinWait.SpinUntil(() => built == 1, 10000)); // connected and draining
                 var first = tcp.AcceptTcpClient();
                 first.Client.LingerState = new LingerOption(true, 0);
                 first.Close();
