@@ -171,8 +171,8 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
         {
             Log.Debug("ProcessChildFolders");
 
-            // Each subfolder is one provider; a failure in one folder is caught inside
-            // DoProcessFolder and does not stop the others.
+            // Each subfolder is one provider; a failure in one folder (a descriptor inside
+            // DoProcessFolder, its scan below) is logged and does not stop the others.
             var root = new DirectoryInfo(AbsolutePluginFolder);
 
             // Go through all the connectors folders
