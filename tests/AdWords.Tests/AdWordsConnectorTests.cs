@@ -14,7 +14,7 @@ namespace AdWords.Tests
     public class AdWordsServer : ServerProcess
     {
         public AdWordsServer() : base("Tcp", "Binary", "BinarySerialization=Protobuf", ("GoogleAdwords",
-            Folder("../005_FenbenoConnectorsGoogleAdWordsCo/bin/Debug/net48")), ("GoogleAdwords", Folder("AdWords.Tests/GoogleAdwords")))
+            Folder("../Fenbeno.Connectors.Google.AdWordsConnector/bin/Debug/net48")), ("GoogleAdwords", Folder("AdWords.Tests/GoogleAdwords")))
         {
         }
 
@@ -123,7 +123,7 @@ namespace AdWords.Tests
         {
             // The copies the connector reads, with a second entry (alt_id) for CampaignName and a table of both.
             var folder = Path.Combine(server.Root, "Resources/Google/Adwords/");
-            var shipped = AdWordsServer.Folder("../005_FenbenoConnectorsGoogleAdWordsCo/src/Resources/");
+            var shipped = AdWordsServer.Folder("../Fenbeno.Connectors.Google.AdWordsConnector/src/Resources/");
             Directory.CreateDirectory(folder);
             File.WriteAllText(folder + "Adwords.Fields.xml", File.ReadAllText(shipped + "Adwords.Fields.xml").Replace("</fields>",
                 "<field id=\"CampaignName\" alt_id=\"CampaignLabel\" name=\"Label\" type=\"System.String\" /></fields>"));

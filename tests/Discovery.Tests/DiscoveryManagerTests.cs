@@ -10,7 +10,7 @@ using ZooKeeperNet;
 
 namespace Discovery.Tests
 {
-    /// <summary>Against the ZooKeeper server on 127.0.0.1:2181 (Discovery/zookeeper.sh starts it).</summary>
+    /// <summary>Against the ZooKeeper server on 127.0.0.1:2181 (Prism.ETL.Discovery/zookeeper.sh starts it).</summary>
     public class DiscoveryManagerTests : IDisposable
     {
                 private readonly string root = "/discovery-tests/" + Guid.NewGuid().ToString("N");

@@ -55,7 +55,7 @@ namespace Management.Tests
 
         public Tool(string root, string pipeName, int port)
         {
-            var output = Path.Combine(Tests, "../008_FenbenoConnectorsContainerUpdate/bin/Debug/net48");
+            var output = Path.Combine(Tests, "../Fenbeno.Connectors.Container.UpdateConnectors/bin/Debug/net48");
             var folder = Directory.CreateDirectory(Path.Combine(root, "tool")).FullName;
             foreach (var file in Directory.GetFiles(output))
             {

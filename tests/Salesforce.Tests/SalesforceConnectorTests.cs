@@ -36,7 +36,7 @@ namespace Salesforce.Tests
         }
 
         public SalesforceServer() : base("Tcp", "Binary", "BinarySerialization=Protobuf",
-            ("Salesforce", Path.GetFullPath(Path.Combine(output, "../../../../../006_FenbenoConnectorsSalesforceConne/bin/Debug/net48"))))
+            ("Salesforce", Path.GetFullPath(Path.Combine(output, "../../../../../Fenbeno.Connectors.SalesforceConnector/bin/Debug/net48"))))
         {
         }
     }

@@ -31,7 +31,7 @@ namespace Server.Tests
             this.transport = transport;
             compact = protocol == "Compact";
             Root = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N"));
-            Copy(Path.Combine(tests, "../002_FenbenoConnectorsContainerServer/bin/Debug/net48"), Root);
+            Copy(Path.Combine(tests, "../Fenbeno.Connectors.Container.Server/bin/Debug/net48"), Root);
             Install("TestRows", "TestConnector");
             Install("OldRows", "TestConnector");
             File.WriteAllText(Path.Combine(Root, "Connectors/OldRows/ApiVersion.txt"), "9.0");

@@ -19,7 +19,7 @@ namespace Splunk.Tests
         static SplunkServer() => Environment.SetEnvironmentVariable("SPLUNK_STUB_DATA", tests + "/Splunk.Tests/data");
 
         public SplunkServer() : base("Tcp", "Binary", "BinarySerialization=Protobuf",
-            ("Splunk", tests + "/../007_FenbenoConnectorsSplunkConnector/bin/Debug/net48"))
+            ("Splunk", tests + "/../Fenbeno.Connectors.SplunkConnector/bin/Debug/net48"))
         {
         }
     }
