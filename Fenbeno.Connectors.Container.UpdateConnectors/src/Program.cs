@@ -17,11 +17,11 @@ namespace Fenbeno.Connectors.Container.UpdateConnectors
         /// <summary>
         /// Set by ReadConfigParameters before any call reaches ExecuteClient.
         /// </summary>
-        private static ServerTransport st;
+        private static ServerTransport serverTransport;
         private static int port;
         private static string pipe;
         private static string address;
-        private const string pipeName = "$!connectors!";
+        private const string defaultPipeName = "$!connectors!";
 
         static int Main(string[] args)
         {
@@ -100,11 +100,11 @@ namespace Fenbeno.Connectors.Container.UpdateConnectors
 
         private static int ExecuteClient(Action<ConnectorService.Client> command)
         {
-            var e = 0;
+            var exitCode = 0;
             TTransport transport;
             // Enum.TryParse also accepts numeric strings, so an undefined value can reach the
             // default branch and throw before the try block.
-            switch (st)
+            switch (serverTransport)
             {
                 case ServerTransport.Tcp:
                     transport = new TSocket(address, port);
@@ -131,27 +131,27 @@ namespace Fenbeno.Connectors.Container.UpdateConnectors
             }
             catch (AddConnectorException ex)
             {
-                e = 1;
+                exitCode = 1;
                 Console.WriteLine($"{ex.Why}");
             }
             catch (UpdateConnectorException ex)
             {
-                e = 1;
+                exitCode = 1;
                 Console.WriteLine($"{ex.Why}");
             }
             catch (RemoveConnectorException ex)
             {
-                e = 1;
+                exitCode = 1;
                 Console.WriteLine($"{ex.Why}");
             }
             catch (SyncException ex)
             {
-                e = 1;
+                exitCode = 1;
                 Console.WriteLine($"{ex.Why}");
             }
             catch (Exception ex)
             {
-                e = 1;
+                exitCode = 1;
                 Console.WriteLine($"{ex.Message}");
             }
             finally
@@ -159,23 +159,23 @@ namespace Fenbeno.Connectors.Container.UpdateConnectors
                 // Runs even when Open failed, so every path leaves the transport closed.
                 transport.Close();
             }
-            return e;
+            return exitCode;
         }
 
         private static void ReadConfigParameters(bool useJvm)
         {
             // Keys are prefixed per container, e.g. "Clr.Port" or "Jvm.Port".
             var entry = useJvm ? "Jvm." : "Clr.";
-            if (!Enum.TryParse(ConfigurationManager.AppSettings[entry + "Transport"], out st))
+            if (!Enum.TryParse(ConfigurationManager.AppSettings[entry + "Transport"], out serverTransport))
             {
-                st = ServerTransport.Tcp;
+                serverTransport = ServerTransport.Tcp;
             }
             if (!int.TryParse(ConfigurationManager.AppSettings[entry + "Port"], out port))
             {
                 // 0 is used when the port key is missing or not an integer.
                 port = 0;
             }
-            pipe = ConfigurationManager.AppSettings[entry + "PipeName"] ?? pipeName;
+            pipe = ConfigurationManager.AppSettings[entry + "PipeName"] ?? defaultPipeName;
             // For Http this value is passed to Uri, so it must be an absolute URI there.
             address = ConfigurationManager.AppSettings[entry + "Address"] ?? "localhost";
         }
