@@ -25,7 +25,7 @@ namespace Fenbeno.Connectors.Container.Tracing
         /// Start records keyed "sessionId_startEventId", each removed when its stop pairs with it; a
         /// later start with the same key overwrites an earlier one still unpaired.
         /// </summary>
-        private static readonly IDictionary<string, ActvityStartInfo> dictionary =
+        private static readonly IDictionary<string, ActvityStartInfo> startRecords =
             new ConcurrentDictionary<string, ActvityStartInfo>();
         
         /// <summary>
@@ -85,7 +85,7 @@ namespace Fenbeno.Connectors.Container.Tracing
             // with ids 6 to 15, offset 0 (id 6) is a start and offset 9 (id 15) is a stop.
             var maxEventIdPairs = (int) Tasks.DataConnectorWrapperStop - (int) Tasks.ConnectorOpenStart;
             //these are not boudnd by begin - end rule, the opertional response to these events should be different
-            var unknownEventId = (int) Tasks.EndOfWork;
+            var endOfWorkEventId = (int) Tasks.EndOfWork;
             // Any Tasks value inserted inside this range must keep the start-even, stop-odd
             // ordering.
             if ((offsetId >= 0 && offsetId <= maxEventIdPairs) && offsetId % 2 == 0)
@@ -96,7 +96,7 @@ namespace Fenbeno.Connectors.Container.Tracing
             {
                 HandleActivityStop(eventData);
             }
-            else if (eventData.EventId == unknownEventId)
+            else if (eventData.EventId == endOfWorkEventId)
             {
                 /*do nothing*/
             }
@@ -119,26 +119,26 @@ namespace Fenbeno.Connectors.Container.Tracing
 
         private static void HandleActivityStart(EventWrittenEventArgs eventData)
         {
-            var connectorOpen = ActvityStartInfo.FromEventData(eventData);
-            var key = $"{connectorOpen.ActivityId}_{eventData.EventId}" ;
+            var startInfo = ActvityStartInfo.FromEventData(eventData);
+            var key = $"{startInfo.ActivityId}_{eventData.EventId}" ;
             // Stored before enqueueing so a stop on another thread can find it once its own event
             // arrives.
-            dictionary[key] = connectorOpen;
+            startRecords[key] = startInfo;
             
-            EventSender.Enqueue(connectorOpen);
+            EventSender.Enqueue(startInfo);
         }
 
         private static void HandleActivityStop(EventWrittenEventArgs eventData)
         {
-            var value = eventData.EventId;
+            var stopEventId = eventData.EventId;
             EventSender.Enqueue(ActivityEndInfo.FromEventData(eventData, activityId =>
             {
                 ActvityStartInfo startTask;
                 // The start id is always the stop id minus one, e.g. stop 9 looks up key
                 // "sessionId_8".
-                var key = $"{activityId}_{value -1}" ;
-                dictionary.TryGetValue(key , out startTask);
-                dictionary.Remove(key);
+                var key = $"{activityId}_{stopEventId -1}" ;
+                startRecords.TryGetValue(key , out startTask);
+                startRecords.Remove(key);
                 return startTask;
             }));
         }

@@ -87,7 +87,7 @@ namespace Tracing.Tests
                     SpinWait.SpinUntil(() => sender.Batches.Count > 7, 5000);
                 }
                 var starts = (ICollection)typeof(EtwEventListener)
-                    .GetField("dictionary", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    .GetField("startRecords", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 AppDomain.CurrentDomain.SetData("result", Tuple.Create(sender.Batches.SelectMany(b => b).ToArray(), starts.Count));
             }, root);
             var docs = result.Item1.Select(JObject.Parse).ToList();
