@@ -63,9 +63,9 @@ namespace Fenbeno.Connectors.Container.Tracing
         
             // With no start found, Duration is zero and StartTime is tick zero in UTC. Example:
             // start at 1,000,000 ticks, stop at 3,500,000 gives 2,500,000 ticks, which is 250 ms.
-            var startEndTask = getPrev?.Invoke(key);
-            var duration = startEndTask!= null ? new TimeSpan(longTicks - startEndTask.Ticks) : TimeSpan.Zero;
-            var startTime = startEndTask != null ? new DateTime(startEndTask.Ticks, DateTimeKind.Utc) : new DateTime(0, DateTimeKind.Utc);
+            var startInfo = getPrev?.Invoke(key);
+            var duration = startInfo!= null ? new TimeSpan(longTicks - startInfo.Ticks) : TimeSpan.Zero;
+            var startTime = startInfo != null ? new DateTime(startInfo.Ticks, DateTimeKind.Utc) : new DateTime(0, DateTimeKind.Utc);
             result.StartTime = startTime;
             result.Timestamp = new DateTime(longTicks, DateTimeKind.Utc);
             result.Duration = duration.TotalMilliseconds;
