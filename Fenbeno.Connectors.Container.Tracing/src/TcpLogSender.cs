@@ -94,11 +94,11 @@ namespace Fenbeno.Connectors.Container.Tracing
 
             // Documents are written back to back with no separator, so the receiver has to split
             // the JSON stream itself.
-            var events = doc.ToJson().ToCharArray();
-            var buffer = encoding.GetBytes(events, 0, events.Length);
+            var jsonChars = doc.ToJson().ToCharArray();
+            var buffer = encoding.GetBytes(jsonChars, 0, jsonChars.Length);
 
-            var cClient = client;
-            if (cClient == null || !cClient.Connected)
+            var currentClient = client;
+            if (currentClient == null || !currentClient.Connected)
             {
                 Reconnect(doc, 2);
                 return;
@@ -106,7 +106,7 @@ namespace Fenbeno.Connectors.Container.Tracing
 
             try
             {
-                var networkStream = cClient.GetStream();
+                var networkStream = currentClient.GetStream();
                 // Only a write that faults or is cancelled triggers the continuation, which
                 // re-buffers the document and schedules a reconnect.
                 Task.Factory.FromAsync(
