@@ -54,8 +54,7 @@ namespace Fenbeno.Connectors.Container.Tracing
                 }
 
                 //get response
-                WebResponse response = await webRequest.GetResponseAsync();
-                webResponse = (HttpWebResponse)response;
+                webResponse = (HttpWebResponse)await webRequest.GetResponseAsync();
                 log.Debug("Getting response");
             }
             catch (WebException e)
@@ -65,8 +64,7 @@ namespace Fenbeno.Connectors.Container.Tracing
                 if (e.Status.Equals(WebExceptionStatus.ProtocolError))
                 {
                     log.Error("ProtocolError - bad json batch", e);
-                    var wResp = (HttpWebResponse)e.Response;
-                    HandleBadResponse(wResp, data.Length);
+                    HandleBadResponse((HttpWebResponse)e.Response, data.Length);
                 }
                 else
                 {
