@@ -83,16 +83,16 @@ namespace Fenbeno.Connectors.Container.Tracing
             var offsetId = eventData.EventId - (int) Tasks.ConnectorOpenStart;
             // Starts sit at even offsets from ConnectorOpenStart and stops at odd ones. Example:
             // with ids 6 to 15, offset 0 (id 6) is a start and offset 9 (id 15) is a stop.
-            var maxEventIdPairs = (int) Tasks.DataConnectorWrapperStop - (int) Tasks.ConnectorOpenStart;
+            var maxOffsetId = (int) Tasks.DataConnectorWrapperStop - (int) Tasks.ConnectorOpenStart;
             //these are not boudnd by begin - end rule, the opertional response to these events should be different
             var endOfWorkEventId = (int) Tasks.EndOfWork;
             // Any Tasks value inserted inside this range must keep the start-even, stop-odd
             // ordering.
-            if ((offsetId >= 0 && offsetId <= maxEventIdPairs) && offsetId % 2 == 0)
+            if ((offsetId >= 0 && offsetId <= maxOffsetId) && offsetId % 2 == 0)
             {
                 HandleActivityStart(eventData);
             }
-            else if((offsetId >= 0 && offsetId <= maxEventIdPairs) && offsetId % 2 == 1)
+            else if((offsetId >= 0 && offsetId <= maxOffsetId) && offsetId % 2 == 1)
             {
                 HandleActivityStop(eventData);
             }
