@@ -43,12 +43,12 @@ namespace Fenbeno.Connectors.Container.Tracing
             // throws.
             var longTicks = (long?) ticks ?? 0;
 
-            object treadId;
-            if (result.Payload.TryGetValue("threadId", out treadId))
+            object threadId;
+            if (result.Payload.TryGetValue("threadId", out threadId))
             {
                 result.Payload.Remove("threadId");
             }
-            result.ThreadId = (int?) treadId ?? 0;
+            result.ThreadId = (int?) threadId ?? 0;
             
             object  sessionId;
             if (result.Payload.TryGetValue("sessionId", out sessionId))

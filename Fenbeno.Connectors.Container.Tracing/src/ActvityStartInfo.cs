@@ -45,14 +45,14 @@ namespace Fenbeno.Connectors.Container.Tracing
             result.Timestamp = timestamp;
             result.Ticks = longTicks;
 
-            object treadId;
-            if (result.Payload.TryGetValue("threadId", out treadId))
+            object threadId;
+            if (result.Payload.TryGetValue("threadId", out threadId))
             {
                 result.Payload.Remove("threadId");
             }
 
             // A missing threadId gives zero.
-            result.ThreadId = (int?) treadId ?? 0;
+            result.ThreadId = (int?) threadId ?? 0;
 
             object sessionId;
             if (result.Payload.TryGetValue("sessionId", out sessionId))

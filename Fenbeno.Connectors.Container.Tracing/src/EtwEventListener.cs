@@ -103,7 +103,7 @@ namespace Fenbeno.Connectors.Container.Tracing
             else
             {
                 //events that are not bound by begin..end are pushed down into a different bucket.
-                HanldeUnknownEvents(eventData);
+                HandleUnknownEvents(eventData);
             }
         }
 
@@ -112,7 +112,7 @@ namespace Fenbeno.Connectors.Container.Tracing
             EventSender.Enqueue(MetricsCounter.FromEventData(eventData));
         }
 
-        private static void HanldeUnknownEvents(EventWrittenEventArgs eventData)
+        private static void HandleUnknownEvents(EventWrittenEventArgs eventData)
         {
             EventSender.Enqueue(UnknownActivity.FromEventData(eventData));
         }
