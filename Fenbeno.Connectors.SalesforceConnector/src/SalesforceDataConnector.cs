@@ -76,23 +76,23 @@ namespace Fenbeno.Connectors.SalesforceConnector
                     using (var reader = command.ExecuteReader())
                     {
                         var values = new object[reader.FieldCount];
-                        var tableName = reader.GetOrdinal(SalesforceSchemaColumn.TableName.ToUpperInvariant());
-                        var tableType = reader.GetOrdinal("TABLE_TYPE");
-                        var canQuery = reader.GetOrdinal("CAN_QUERY");
+                        var tableNameOrdinal = reader.GetOrdinal(SalesforceSchemaColumn.TableName.ToUpperInvariant());
+                        var tableTypeOrdinal = reader.GetOrdinal("TABLE_TYPE");
+                        var canQueryOrdinal = reader.GetOrdinal("CAN_QUERY");
 
                         var tables = new List<TableSchema>();
                         while (reader.Read())
                         {
                             reader.GetValues(values);
-                            var name = values[tableName] as string;
+                            var name = values[tableNameOrdinal] as string;
                             // The cast assumes CAN_QUERY is never DBNull; a null value would throw
                             // here and be rethrown as a plain Exception.
-                            if (name != null && (bool) values[canQuery])
+                            if (name != null && (bool) values[canQueryOrdinal])
                             {
                                 tables.Add(new TableSchema
                                 {
                                     TableName  = name,
-                                    TableType  = values[tableType] as string ?? SalesforceDataConnector.tableType
+                                    TableType  = values[tableTypeOrdinal] as string ?? SalesforceDataConnector.tableType
                                 });
                             }
                         }
@@ -361,13 +361,13 @@ namespace Fenbeno.Connectors.SalesforceConnector
 
                 // The security token comes in ParametersJson; without it, or with a blank one, no
                 // connection can be opened.
-                if (cp.Parameters.TryGetValue("ParametersJson", out var parsmJson))
+                if (cp.Parameters.TryGetValue("ParametersJson", out var parametersJson))
                 {
-                    if (string.IsNullOrWhiteSpace(parsmJson))
+                    if (string.IsNullOrWhiteSpace(parametersJson))
                     {
                         throw new Exception("Security token not provided.");
                     }
-                    var parameters = (IDictionary<string, object>) JsonParamsExtractor.Deserialize(parsmJson);
+                    var parameters = JsonParamsExtractor.Deserialize(parametersJson);
                     if (!parameters.TryGetValue("dToken", out var token))
                     {
                         throw new Exception("Security token not provided.");

@@ -109,9 +109,7 @@ namespace Fenbeno.Connectors.SalesforceConnector
             }
 
             string sql;
-            // DbType text must name an SqlDbType member, case-insensitive; an unknown name throws
-            // ArgumentException from Enum.Parse.
-            var dbType = (System.Data.SqlDbType) Enum.Parse(typeof(System.Data.SqlDbType), column.DbType.Normalize().ToString(), true);
+            var dbType = column.DbType.Normalize();
             switch (dbType)
             {
                 case System.Data.SqlDbType.BigInt:
