@@ -98,21 +98,21 @@ namespace Fenbeno.Connectors.SplunkConnector
                 SplunkDataConnectorLogger.Format("GetTableSchema",
                     String.Format("Retrieving samples for the table '{0}'.", tableName)));
             var samples = new Dictionary<string, List<string>>();
-            using (var sstr = new SplunkSearchStreamReaderProxy(job, samplingResultsCount))
+            using (var streamReader = new SplunkSearchStreamReaderProxy(job, samplingResultsCount))
             {
-                while (sstr.Read())
+                while (streamReader.Read())
                 {
                     if (samples.Count == 0)
                     {
-                        foreach (var column in sstr.Columns)
+                        foreach (var column in streamReader.Columns)
                             samples.Add(column, new List<string>());
                         SplunkDataConnectorLogger.log.Info(
                             SplunkDataConnectorLogger.Format("GetTableSchema", String.Format("Expected columns count: {0}.", samples.Count)));
                     }
 
-                    for (int i = 0; i < sstr.Columns.Count; i++)
+                    for (int i = 0; i < streamReader.Columns.Count; i++)
                     {
-                        samples[sstr.Columns[i]].Add(SplunkTypeTransformer.ToString(sstr.GetValue(i)));
+                        samples[streamReader.Columns[i]].Add(SplunkTypeTransformer.ToString(streamReader.GetValue(i)));
                     }
                 }
                 SplunkDataConnectorLogger.log.Info(
@@ -233,7 +233,7 @@ namespace Fenbeno.Connectors.SplunkConnector
                 });
             }
             SplunkDataConnectorLogger.log.Info(
-                SplunkDataConnectorLogger.Format("CreateColumnsFromSamples", String.Format($"Columns created (count: {columns.Count}).")));
+                SplunkDataConnectorLogger.Format("CreateColumnsFromSamples", $"Columns created (count: {columns.Count})."));
 
             return columns;
         }
