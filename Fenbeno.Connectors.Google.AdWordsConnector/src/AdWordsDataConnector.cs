@@ -416,7 +416,7 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
             var clientCustomerIds = accounts.Select(val => val.Split(':')[0]).ToList();
             foreach (var accountId in clientCustomerIds)
             {
-                reportServiceQueue.Enqueue(new AdWordsReportService(CreateUserInstance(accountId), reportName.ToString(), fieldList, dateRange));
+                reportServiceQueue.Enqueue(new AdWordsReportService(CreateUserInstance(accountId), reportName, fieldList, dateRange));
             }
 
             this.LogDebug(nameof(InitReportServiceQueue), $"Queue count: {reportServiceQueue.Count}");

@@ -29,7 +29,7 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
             Predicate = new Predicate()
             {
                 field = field,
-                values = values.ToArray(),
+                values = values,
                 @operator = GerPredicateOperator(@operator)
             };
         }

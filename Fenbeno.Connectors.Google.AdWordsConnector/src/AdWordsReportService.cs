@@ -55,7 +55,7 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
             #region Selected fields
 
             // our columns that were selected by user
-            var fields = from AdWordsField field in table.Fields
+            var fields = from field in table.Fields
                          select new
                          {
                              field,
