@@ -405,8 +405,8 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
             if (accounts.Length == 0) throw new ArgumentException("Account list is empty.", nameof(accounts)); 
             // Dates are yyyyMMdd strings; missing values widen the range to 20160301 through
             // 20291201.
-            var startDateText = connParams.TryGet<string>(AdWordsDataConnectorParams.StartDate) ?? "20160301";
-            var endDateText = connParams.TryGet<string>(AdWordsDataConnectorParams.EndDate) ?? "20291201";
+            var startDateText = connParams.TryGet<string>(AdWordsDataConnectorParams.StartDate) ?? AdWordsDataConnectorConstants.StartDateDefault;
+            var endDateText = connParams.TryGet<string>(AdWordsDataConnectorParams.EndDate) ?? AdWordsDataConnectorConstants.EndDateDefault;
 
             var dateRange = new DateRange { max = endDateText, min = startDateText };
 
