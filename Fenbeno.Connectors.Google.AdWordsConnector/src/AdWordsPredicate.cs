@@ -30,11 +30,11 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
             {
                 field = field,
                 values = values,
-                @operator = GerPredicateOperator(@operator)
+                @operator = GetPredicateOperator(@operator)
             };
         }
 
-        PredicateOperator GerPredicateOperator(string op)
+        PredicateOperator GetPredicateOperator(string op)
         {
             // The operator is matched ignoring case. An unrecognised name becomes UNKNOWN instead
             // of throwing.
