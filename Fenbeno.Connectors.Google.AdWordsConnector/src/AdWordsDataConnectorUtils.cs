@@ -52,12 +52,12 @@ namespace Fenbeno.Connectors.Google.AdWordsConnector
 
                 // The section is read-only at runtime; this private framework field is cleared by
                 // reflection to allow the add. Mono has no such field and leaves the section writable.
-                const string propertyName = "bReadOnly";
-                var isReadonlyProperty = typeof(ConfigurationElementCollection)
-                    .GetField(propertyName, BindingFlags.NonPublic | BindingFlags.Instance);
-                if (isReadonlyProperty == null && webServices.SoapExtensionTypes.IsReadOnly())
+                const string fieldName = "bReadOnly";
+                var readOnlyField = typeof(ConfigurationElementCollection)
+                    .GetField(fieldName, BindingFlags.NonPublic | BindingFlags.Instance);
+                if (readOnlyField == null && webServices.SoapExtensionTypes.IsReadOnly())
                     throw new Exception($"Could not register Soap extension of type {type}");
-                isReadonlyProperty?.SetValue(webServices.SoapExtensionTypes, false);
+                readOnlyField?.SetValue(webServices.SoapExtensionTypes, false);
                 webServices.SoapExtensionTypes.Add(new SoapExtensionTypeElement(type, priority, group));
                 // Clears the modified flag and locks the collection again so it looks unchanged
                 // after the add.
