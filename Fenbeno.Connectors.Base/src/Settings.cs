@@ -539,7 +539,7 @@ namespace Fenbeno.Connectors.Base
                 {
                     uri = "http://localhost:7077";
                 }
-                return new Uri((string)uri);
+                return new Uri(uri);
             }
         }
 
@@ -554,7 +554,7 @@ namespace Fenbeno.Connectors.Base
                 {
                     uri = "http://localhost:7077";
                 }
-                return new Uri((string)uri);
+                return new Uri(uri);
             }
         }
 
