@@ -332,7 +332,7 @@ namespace Fenbeno.Connectors.Base.Logging
 			var loggingMessage = loggingEvent.MessageObject?.ToString() ?? string.Empty;
 			// Messages ending in this whitespace marker are passed through unchanged as pre-built
 			// JSON.
-			if (loggingMessage.EndsWith(" \t\t  "))
+			if (loggingMessage.EndsWith(LoggerExtensionMethods.StructuredLogSuffix))
 			{
 				return loggingMessage; // the message is already a json
 			}
@@ -353,9 +353,7 @@ namespace Fenbeno.Connectors.Base.Logging
 			}
 
 			// Default serialization has no indentation, so each event goes out as a single line.
-			loggingMessage = JsonConvert.SerializeObject(jsonEvent); // remove any new lines inside the message
-
-			return loggingMessage;
+			return JsonConvert.SerializeObject(jsonEvent); // remove any new lines inside the message
 		}
 	}
 }
