@@ -85,9 +85,9 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             // caller sees the failure instead of a half-registered connector.
             if (descriptor == null)
             {
-                string text5 = $"Could not find connector {connectorFileName} for provider {providerType}";
-                Log.Warn(text5);
-                throw new Exception(text5);
+                string message = $"Could not find connector {connectorFileName} for provider {providerType}";
+                Log.Warn(message);
+                throw new Exception(message);
             }
 
             var connectorDescriptor = descriptor.ConnectorDescriptor;
@@ -95,9 +95,9 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 
             if (!ApiVersionManager.IsSupported(connectorDescriptor))
             {
-                var text = $"Version mismatch. Connector api version [{ApiVersionManager.ConnectorApiVersion(connectorDescriptor)}] is different from supported : [{ApiVersionManager.ContainerApiVersion}]";
-                Log.Warn(text);
-                throw new Exception(text);
+                var message = $"Version mismatch. Connector api version [{ApiVersionManager.ConnectorApiVersion(connectorDescriptor)}] is different from supported : [{ApiVersionManager.ContainerApiVersion}]";
+                Log.Warn(message);
+                throw new Exception(message);
             }
 
             bool registered = false;
@@ -106,12 +106,12 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
                 // check if provider name matches connector re switch the case
                 if (!string.Equals(provider, providerType, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    string text5 = $"Wrong provider type found in connector {connectorFileName}. for provider " +
+                    string message = $"Wrong provider type found in connector {connectorFileName}. for provider " +
                                    Environment.NewLine +
                                    $"Expected {providerType} but found {provider}";
 
-                    Log.Warn(text5);
-                    throw new Exception(text5);
+                    Log.Warn(message);
+                    throw new Exception(message);
                 }
 
                 // Lower-cased to match the other lookups; "RestX" and "restx" count as the same
@@ -122,10 +122,10 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
                 // The wrapper is built lazily, so the connector assembly loads only when the first
                 // instance is requested.
                 Func<DataConnectorWrapper> wrapperFunctor = () => new DataConnectorWrapper(connectorDescriptor, AppPath, descriptor.AssemblyName, setupFolder);
-                var tuple = new ConnectorEntry(new ConnectorAssemblyInfo { Provider = provider, Version = descriptor.ConnectorDescriptor.Version, AssemblyName = descriptor.AssemblyName, AssemblyFileName = descriptor.AssemblyPath, Folder = providerType }, wrapperFunctor);
+                var entry = new ConnectorEntry(new ConnectorAssemblyInfo { Provider = provider, Version = descriptor.ConnectorDescriptor.Version, AssemblyName = descriptor.AssemblyName, AssemblyFileName = descriptor.AssemblyPath, Folder = providerType }, wrapperFunctor);
                 // TryAdd fails for a provider already present, and that case throws rather than
                 // replacing the existing entry.
-                if (GeneratorFuncDictionary.TryAdd(dictKey, tuple))
+                if (GeneratorFuncDictionary.TryAdd(dictKey, entry))
                 {
                     registered = true;
                     // when adding generator for new connector, write a new token to ZK
@@ -141,9 +141,9 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
                 }
                 else
                 {
-                    string text2 = $"ProcessNewConnector - connector for {providerType} already present in the registry";
-                    Log.Warn(text2);
-                    throw new Exception(text2);
+                    string message = $"ProcessNewConnector - connector for {providerType} already present in the registry";
+                    Log.Warn(message);
+                    throw new Exception(message);
                 }
             }
             catch (Exception ex)
@@ -221,30 +221,30 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
                 {
                     if (!ApiVersionManager.IsSupported(connectorDescriptor))
                     {
-                        var text = $"Version mismatch. Connector api version [{ApiVersionManager.ConnectorApiVersion(connectorDescriptor)}] is different from supported : [{ApiVersionManager.ContainerApiVersion}]";
-                        Log.Warn(text);
-                        throw new Exception(text);
+                        var message = $"Version mismatch. Connector api version [{ApiVersionManager.ConnectorApiVersion(connectorDescriptor)}] is different from supported : [{ApiVersionManager.ContainerApiVersion}]";
+                        Log.Warn(message);
+                        throw new Exception(message);
                     }
 
-                    ConnectorEntry foundTuple;
+                    ConnectorEntry foundEntry;
                     // The same provider found in a different folder is a conflict. A null folder
                     // compares equal only to another null folder.
-                    if (GeneratorFuncDictionary.TryGetValue(dictKey, out foundTuple))
+                    if (GeneratorFuncDictionary.TryGetValue(dictKey, out foundEntry))
                     {
-                        if (!string.Equals(folder, foundTuple.ConnectorAssemblyInfo.Folder, StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(folder, foundEntry.ConnectorAssemblyInfo.Folder, StringComparison.OrdinalIgnoreCase))
                         {
                             //NOTE: if provider is found in one of the folders, but not this one. then we have a conflict
                             //and we would like this descriptor to throw exception        
-                            var text = $"Connector [{provider}] already registered in {foundTuple.ConnectorAssemblyInfo.Folder} directory";
-                            Log.Warn(text);
-                            throw new Exception(text);
+                            var message = $"Connector [{provider}] already registered in {foundEntry.ConnectorAssemblyInfo.Folder} directory";
+                            Log.Warn(message);
+                            throw new Exception(message);
                         }
                     }
 
                     Func<DataConnectorWrapper> wrapperFunctor = () => new DataConnectorWrapper(connectorDescriptor, AppPath, descriptor.AssemblyName,
                         setupDirectory);
 
-                    var newTuple = new ConnectorEntry(new ConnectorAssemblyInfo
+                    var newEntry = new ConnectorEntry(new ConnectorAssemblyInfo
                     {
                         Provider = provider,
                         Version = descriptor.ConnectorDescriptor.Version,
@@ -258,12 +258,12 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
                     bool fileNameChanged = false;
 
                     //@note provider is suppossed to be unique in plugins folder. we just update this connector if we encounter another instance of it scanning another sub folder
-                    GeneratorFuncDictionary.AddOrUpdate(dictKey, newTuple, (key, oldTuple) =>
+                    GeneratorFuncDictionary.AddOrUpdate(dictKey, newEntry, (key, oldEntry) =>
                     {
                         wasAdded = false;
-                        versionChanged = oldTuple.ConnectorAssemblyInfo.Version != newTuple.ConnectorAssemblyInfo.Version;
+                        versionChanged = oldEntry.ConnectorAssemblyInfo.Version != newEntry.ConnectorAssemblyInfo.Version;
                         fileNameChanged =
-                            !oldTuple.ConnectorAssemblyInfo.AssemblyFileName.Equals(newTuple.ConnectorAssemblyInfo.AssemblyFileName,
+                            !oldEntry.ConnectorAssemblyInfo.AssemblyFileName.Equals(newEntry.ConnectorAssemblyInfo.AssemblyFileName,
                                 StringComparison.InvariantCultureIgnoreCase);
 
                         // Unmanaged DLLs are unregistered on every update and registered again
@@ -272,7 +272,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 
                         // Example: version 1.2 becoming 1.3 at the same path replaces the entry;
                         // the same version at the same path keeps the old one.
-                        return versionChanged || fileNameChanged ? newTuple : oldTuple;
+                        return versionChanged || fileNameChanged ? newEntry : oldEntry;
                     });
 
                     registered = true;
@@ -391,22 +391,22 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             Type type = typeof(FolderScan);
             try
             {
-                var obj = (FolderScan)domain.CreateInstanceFromAndUnwrap(type.Assembly.Location, type.FullName);
+                var scanner = (FolderScan)domain.CreateInstanceFromAndUnwrap(type.Assembly.Location, type.FullName);
 
                 IList<Descriptor> descriptors;
                 // A web-API declaration takes precedence; when one is found, the assembly scan and
                 // the unmanaged DLL scan are skipped.
-                var descriptor = obj.ScanFolderForRest(folder); // scan for connector in rest declaration form
+                var descriptor = scanner.ScanFolderForRest(folder); // scan for connector in rest declaration form
                 if (descriptor != null)
                 {
                     descriptors = new List<Descriptor> { descriptor };
                 }
                 else
                 {
-                    descriptors = obj.ScanFolder(folder, SearchOption);
+                    descriptors = scanner.ScanFolder(folder, SearchOption);
                     if (descriptors != null && descriptors.Count > 0)
                     {
-                        var dllList = obj.ScanFolderForUnmanagedDlls(folder);
+                        var dllList = scanner.ScanFolderForUnmanagedDlls(folder);
                         if (dllList != null && dllList.Count > 0)
                         {
                             foreach (var desc in descriptors)
@@ -419,7 +419,7 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
                     }
                 }
 
-                LogErrors(obj.Errors);
+                LogErrors(scanner.Errors);
 
                 return descriptors;
             }
@@ -466,21 +466,21 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             Type type = typeof(FolderScan);
             try
             {
-                var obj = (FolderScan)domain.CreateInstanceFromAndUnwrap(type.Assembly.Location, type.FullName);
+                var scanner = (FolderScan)domain.CreateInstanceFromAndUnwrap(type.Assembly.Location, type.FullName);
 
                 // Same precedence as GetDescriptors: a web-API declaration in the folder wins over
                 // the named file.
-                Descriptor descriptor = obj.ScanFolderForRest(folder); // scan for connector in rest declaration form
+                Descriptor descriptor = scanner.ScanFolderForRest(folder); // scan for connector in rest declaration form
                 if (descriptor == null)
                 {
-                    descriptor = obj.ScanFile(file);
+                    descriptor = scanner.ScanFile(file);
                     if (descriptor != null)
                     {
-                        descriptor.UnmanagedDllList = obj.ScanFolderForUnmanagedDlls(folder);
+                        descriptor.UnmanagedDllList = scanner.ScanFolderForUnmanagedDlls(folder);
                     }
                 }
 
-                LogErrors(obj.Errors);
+                LogErrors(scanner.Errors);
 
                 return descriptor;
             }
