@@ -109,7 +109,7 @@ namespace Fenbeno.Connectors.Container.Server
             {
                 var key = provider.ToLowerInvariant();
                 ConnectorEntry f;
-                return this.GeneratorFuncDictionary.TryRemove(key.ToLowerInvariant(), out f);
+                return this.GeneratorFuncDictionary.TryRemove(key, out f);
             }
         }
 
@@ -123,12 +123,12 @@ namespace Fenbeno.Connectors.Container.Server
                 // Extra inner exceptions are unwrapped down to the innermost one. Callers then get
                 // the real cause in InvalidRequestException.Why, not a reflection or AppDomain
                 // wrapper message.
-                if (this.GeneratorFuncDictionary.TryGetValue(providerLower.ToLowerInvariant(),
-                    out ConnectorEntry helper))
+                if (this.GeneratorFuncDictionary.TryGetValue(providerLower,
+                    out ConnectorEntry entry))
                 {
                     try
                     {
-                        return helper.ConnectorGenerator.Invoke();
+                        return entry.ConnectorGenerator.Invoke();
                     }
                     catch (Exception ex)
                     {
@@ -158,11 +158,11 @@ namespace Fenbeno.Connectors.Container.Server
 
             lock (syncRoot)
             {
-                if (this.GeneratorFuncDictionary.TryGetValue(providerLower, out ConnectorEntry helper))
+                if (this.GeneratorFuncDictionary.TryGetValue(providerLower, out ConnectorEntry entry))
                 {
                     try
                     {
-                        return helper.ConnectorGenerator.Invoke();
+                        return entry.ConnectorGenerator.Invoke();
                     }
                     catch (Exception ex)
                     {
@@ -192,9 +192,9 @@ namespace Fenbeno.Connectors.Container.Server
 
             lock (syncRoot)
             {
-                if (GeneratorFuncDictionary.TryGetValue(providerLower, out ConnectorEntry helper))
+                if (GeneratorFuncDictionary.TryGetValue(providerLower, out ConnectorEntry entry))
                 {
-                    return helper;
+                    return entry;
                 }
             }
             Log.Warn($"Connector of type {provider} is not supported");
@@ -469,8 +469,7 @@ namespace Fenbeno.Connectors.Container.Server
                     return RemoveConnector(connectorEntry.ConnectorAssemblyInfo.Provider);
                 }
                 
-                var logMessage = $"There is no register connector in the {folder}";
-                Log.Debug(logMessage);
+                Log.Debug($"There is no register connector in the {folder}");
                 return false;
             }
         }
@@ -535,9 +534,7 @@ namespace Fenbeno.Connectors.Container.Server
                 var res = Remove(provider);
 
                 // With no discovery manager (testing), discovery removal counts as successful.
-                var connectorRemovedFromManager = res && (discoveryManager?.RemoveServiceInstance(provider) ?? true);
-
-                res = connectorRemovedFromManager;
+                res = res && (discoveryManager?.RemoveServiceInstance(provider) ?? true);
 
                 // Runs even when the removals above failed, so native registrations never outlive
                 // the attempt.
