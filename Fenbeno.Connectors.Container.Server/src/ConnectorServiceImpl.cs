@@ -214,8 +214,7 @@ namespace Fenbeno.Connectors.Container.Server
                     // Any other configured transport value stops server creation.
                     throw new NotSupportedException("Protocol http is not supported.");
             }
-            var server = new TThreadPoolServer(processor,serverTransport, new TFramedTransport.Factory(), new TBinaryProtocol.Factory());
-            return server;
+            return new TThreadPoolServer(processor,serverTransport, new TFramedTransport.Factory(), new TBinaryProtocol.Factory());
         }
 
         /// <summary>

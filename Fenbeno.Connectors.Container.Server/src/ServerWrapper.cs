@@ -38,8 +38,8 @@ namespace Fenbeno.Connectors.Container.Server
 
 		private ServerWrapper(bool forTesting)
 		{
-			var functionProviderSearchPath = Path.Combine(ServerContext.Current.RootFolder, Settings.ConnectorsFolder);
-			log.Debug($"ServerWrapper constructor , connector folder = {functionProviderSearchPath}");
+			var connectorsFolder = Path.Combine(ServerContext.Current.RootFolder, Settings.ConnectorsFolder);
+			log.Debug($"ServerWrapper constructor , connector folder = {connectorsFolder}");
 			Tracing.EtwSettings.AppRoot = ServerContext.Current.RootFolder;
 
 			etwListener = new Tracing.EtwEventListener();
@@ -70,16 +70,15 @@ namespace Fenbeno.Connectors.Container.Server
 				{
 					try
 					{
-						string conString = $"Starting Http server on {Settings.ServerUri}{(Settings.HttpsEnabled ? $" ; {Settings.ServerHttpsUri.AbsoluteUri}" : string.Empty)}";
+						string message = $"Starting Http server on {Settings.ServerUri}{(Settings.HttpsEnabled ? $" ; {Settings.ServerHttpsUri.AbsoluteUri}" : string.Empty)}";
 
-						Console.WriteLine(conString);
-						log.Debug(conString);
+						Console.WriteLine(message);
+						log.Debug(message);
 						host.Start();
 					}
 					catch (Exception ex)
 					{
-						var msg = ex.Message;
-						Console.WriteLine($"Https server failed : {msg}");
+						Console.WriteLine($"Https server failed : {ex.Message}");
 						log.Warn(ex);
 					}
 				});

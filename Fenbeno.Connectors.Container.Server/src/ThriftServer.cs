@@ -67,8 +67,8 @@ namespace Fenbeno.Connectors.Container.Server
             log.Info($"Getting mainfest for {service}");
             try
             {
-                var fact = factory.CreateConnector(service);
-                var res = fact.GetManifest();
+                var connector = factory.CreateConnector(service);
+                var res = connector.GetManifest();
                 log.Info($"Got manifest for {service}");
                 return res;
             }
@@ -416,8 +416,7 @@ namespace Fenbeno.Connectors.Container.Server
                     var dataReaderContext = (DataReaderContext)args.CacheItem.Value;
                     LogContextUtil.SetSucceded();
                 
-                    var logMessage = $"ThriftServer - session= {args.CacheItem.Key} ended, provider= {dataReaderContext.Provider}";
-                    log.InfoFormat(logMessage);
+                    log.InfoFormat($"ThriftServer - session= {args.CacheItem.Key} ended, provider= {dataReaderContext.Provider}");
 
                     EtwTracer.Log.ConnectorOpenStop(args.CacheItem.Key, dataReaderContext.Provider, dataReaderContext.Table);
                     if (!dataReaderContext.IsCompleted && !cts.IsCancellationRequested)
