@@ -28,7 +28,7 @@ namespace Fenbeno.Connectors.Container.Server
         private readonly ILog log = LogManager.GetLogger(typeof(DataReader).FullName);
 
         private readonly DataConnectorWrapper connector;
-        private readonly string sqlProvider;
+        private readonly string provider;
         private readonly BufferQueue queue;
         private readonly Action<Exception> handleException;
         private readonly string tableName;
@@ -42,7 +42,7 @@ namespace Fenbeno.Connectors.Container.Server
 
         public DataReader(DataReaderContext ctx,
                           DataConnectorFactoryBase factory,
-                          string sqlKind,
+                          string provider,
                           ConnectionParameters parameters,
                           EtlQuery query,
                           Action<Exception> handleAction,
@@ -53,7 +53,7 @@ namespace Fenbeno.Connectors.Container.Server
 
             queue = ctx.BufferQueue;
             sessionId = ctx.SessionId;
-            sqlProvider = sqlKind;
+            this.provider = provider;
             tableName = query.Table;
             cancelToken = token;
             // The context's dictionary is frozen again into a LanguageExt.Map for the reading thread.
@@ -75,7 +75,7 @@ namespace Fenbeno.Connectors.Container.Server
 
             try
             {
-                connector = factory.CreateConnector(sqlKind);
+                connector = factory.CreateConnector(provider);
 
                 connector.OpenQuery(parameters.ToBase(), query.ToBase());
             }
@@ -107,9 +107,9 @@ namespace Fenbeno.Connectors.Container.Server
 
             LogContextUtil.SetInProcess();
 
-            var msg = $"DataReader {sqlProvider} - Start reading data from table {tableName}";
+            var msg = $"DataReader {provider} - Start reading data from table {tableName}";
             this.log.Info(msg);
-            EtwTracer.Log.DataReaderStart(sessionId, sqlProvider, tableName);
+            EtwTracer.Log.DataReaderStart(sessionId, provider, tableName);
 
             ReadDataResult result = null;
 
@@ -122,7 +122,7 @@ namespace Fenbeno.Connectors.Container.Server
                 {
                     if (cancelToken.IsCancellationRequested)
                     {
-                        msg = $"DataReader {sqlProvider} - data read from table {tableName} cancelled.";
+                        msg = $"DataReader {provider} - data read from table {tableName} cancelled.";
                         this.log.Info(msg);
                         cancelToken.ThrowIfCancellationRequested();
                     }
@@ -144,7 +144,7 @@ namespace Fenbeno.Connectors.Container.Server
                             ["rowSize"] = result.Stats.RowSize
                         };
 
-                        msg = $"DataReader {sqlProvider}, table {tableName}: " +
+                        msg = $"DataReader {provider}, table {tableName}: " +
                               $"rows= {result.Stats.RowsInBuffer}, totalRows= {result.Stats.TotalRows}, rowsize = {result.Stats.RowSize}.";
 
                         log.Info(msg,logContext);
@@ -157,15 +157,15 @@ namespace Fenbeno.Connectors.Container.Server
                 queue.CompleteAdding();
                 LogContextUtil.SetSucceded();
 
-                var logContext0 = new Dictionary<string, object>
+                var summaryContext = new Dictionary<string, object>
                 {
                     ["totalRows"] = result.Stats.TotalRows,
                     ["rowSize"] = result.Stats.RowSize
                 };
 
-                msg = $"DataReader {sqlProvider} - All data read from table {tableName}";
-                log.Info(msg, logContext0);
-                EtwTracer.Log.DataReaderStop(sessionId, sqlProvider, tableName, msg);
+                msg = $"DataReader {provider} - All data read from table {tableName}";
+                log.Info(msg, summaryContext);
+                EtwTracer.Log.DataReaderStop(sessionId, provider, tableName, msg);
             }
             catch (InvalidOperationException ex)
             {
@@ -175,7 +175,7 @@ namespace Fenbeno.Connectors.Container.Server
                 // handler.
                 if (!cancelToken.IsCancellationRequested)
                 {
-                    EtwTracer.Log.DataReaderStop(sessionId, sqlProvider, tableName, $"DataReader {sqlProvider}, table {tableName} read error : {ex.Message}");
+                    EtwTracer.Log.DataReaderStop(sessionId, provider, tableName, $"DataReader {provider}, table {tableName} read error : {ex.Message}");
                     log.Warn(ex.StackTrace);
                 }
 
@@ -184,7 +184,7 @@ namespace Fenbeno.Connectors.Container.Server
             catch(Exception ex)
             {
                 LogContextUtil.SetFailed();
-                EtwTracer.Log.DataReaderStop(sessionId, sqlProvider, tableName, $"DataReader {sqlProvider}, table {tableName} read error : {ex.Message}");
+                EtwTracer.Log.DataReaderStop(sessionId, provider, tableName, $"DataReader {provider}, table {tableName} read error : {ex.Message}");
                 log.Warn(ex.StackTrace);
                 this.handleException.Invoke(ex);
             }
