@@ -38,7 +38,7 @@ namespace Fenbeno.Connectors.Container.Server
         private readonly FileSystemEventHandler handler;
         private readonly RenamedEventHandler fsRenamedFilesHandler;
         private readonly System.Timers.Timer timer;
-        private readonly string containersPath;
+        private readonly string connectorsPath;
         private readonly DataConnectorFactoryBase factory;
         private bool blockEvents;
         private readonly object syncRoot = new object();
@@ -51,20 +51,20 @@ namespace Fenbeno.Connectors.Container.Server
         private readonly List<FsEventInfo> eventList = new List<FsEventInfo>();
         internal FsWatcher(DataConnectorFactoryBase factory)
         {
-            this.containersPath = Path.Combine(ServerContext.Current.RootFolder, Settings.ConnectorsFolder);
-            log.Debug($"FsWatcher constructor , connector folder = {containersPath}");
+            this.connectorsPath = Path.Combine(ServerContext.Current.RootFolder, Settings.ConnectorsFolder);
+            log.Debug($"FsWatcher constructor , connector folder = {connectorsPath}");
             this.factory = factory;
-            this.fsWatcher = new FileSystemWatcher(containersPath, "*.dll")
+            this.fsWatcher = new FileSystemWatcher(connectorsPath, "*.dll")
             {
                 IncludeSubdirectories = true
             };
-            this.tagWatcher = new FileSystemWatcher(containersPath, "*.tag")
+            this.tagWatcher = new FileSystemWatcher(connectorsPath, "*.tag")
             {
                 IncludeSubdirectories = true
             };
             // Watches only directory names, so that a removed connector folder unloads its
             // connector.
-            this.dirWatcher = new FileSystemWatcher(containersPath){
+            this.dirWatcher = new FileSystemWatcher(connectorsPath){
                 IncludeSubdirectories = Settings.ScanSubFolders,
                 NotifyFilter = NotifyFilters.DirectoryName
             };
@@ -93,13 +93,13 @@ namespace Fenbeno.Connectors.Container.Server
                     {
                         this.timer.Enabled = true;
                     }
-                    var oldDir = Path.GetDirectoryName(args.OldFullPath) ?? this.containersPath;
-                    var leftEventArgs = new FileSystemEventArgs(WatcherChangeTypes.Deleted, oldDir, Path.GetFileName(args.OldName));
-                    this.eventList.Add(new FsEventInfo(leftEventArgs));
-                    var newDir = Path.GetDirectoryName(args.FullPath) ?? this.containersPath;
-                    var rightEventArgs = new FileSystemEventArgs(WatcherChangeTypes.Created,
+                    var oldDir = Path.GetDirectoryName(args.OldFullPath) ?? this.connectorsPath;
+                    var deletedEventArgs = new FileSystemEventArgs(WatcherChangeTypes.Deleted, oldDir, Path.GetFileName(args.OldName));
+                    this.eventList.Add(new FsEventInfo(deletedEventArgs));
+                    var newDir = Path.GetDirectoryName(args.FullPath) ?? this.connectorsPath;
+                    var createdEventArgs = new FileSystemEventArgs(WatcherChangeTypes.Created,
                         newDir, Path.GetFileName(args.Name));
-                    this.eventList.Add(new FsEventInfo(rightEventArgs));
+                    this.eventList.Add(new FsEventInfo(createdEventArgs));
                 }
             };
             this.timer = new System.Timers.Timer
@@ -413,18 +413,18 @@ namespace Fenbeno.Connectors.Container.Server
         /// </summary>
         private string GetConnectorFolder(string filename)
         {
-            var containerFolder = new DirectoryInfo(containersPath);
+            var rootFolder = new DirectoryInfo(connectorsPath);
             var file = new FileInfo(filename);
             var subFolder = file.Directory;
 
-            if (!IsInside(subFolder, containerFolder))
+            if (!IsInside(subFolder, rootFolder))
             {
                 // Stops processing of a file outside the watched root instead of acting on it.
                 throw new Exception($"FsWatcher: File {filename} is outside of Connectors folder.");
             }
 
             DirectoryInfo connectorFolder = null;
-            while (!containerFolder.FullName.Equals(subFolder?.FullName, StringComparison.InvariantCultureIgnoreCase))
+            while (!rootFolder.FullName.Equals(subFolder?.FullName, StringComparison.InvariantCultureIgnoreCase))
             {
                 connectorFolder = subFolder;
                 subFolder = connectorFolder?.Parent;
@@ -472,21 +472,21 @@ namespace Fenbeno.Connectors.Container.Server
                 }
             }
 
-            var containerFolder = new DirectoryInfo(containersPath);
+            var rootFolder = new DirectoryInfo(connectorsPath);
             var path = new DirectoryInfo(e.FullPath);
 
 
-            if (!IsInside(path, containerFolder))
+            if (!IsInside(path, rootFolder))
             {
                 throw new Exception($"Folder {path} is outside of Connectors folder.");
             }
 
             // The connectors folder itself is ignored, as it has no connector name.
-            if (containerFolder.FullName.Equals(path.FullName, StringComparison.InvariantCultureIgnoreCase)){
+            if (rootFolder.FullName.Equals(path.FullName, StringComparison.InvariantCultureIgnoreCase)){
                 return;
             }
             var parent = path.Parent;
-            while (!containerFolder.FullName.Equals(parent?.FullName, StringComparison.InvariantCultureIgnoreCase))
+            while (!rootFolder.FullName.Equals(parent?.FullName, StringComparison.InvariantCultureIgnoreCase))
             {
                 path = parent;
                 parent = path?.Parent;
