@@ -141,8 +141,7 @@ namespace Fenbeno.Connectors.Container.Server
 					System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5));
 				}
 
-				bool isP2Exit = p.HasExited;
-				log.Debug($"Waited for {i * 5} sec.  Stopped = {isP2Exit}");
+				log.Debug($"Waited for {i * 5} sec.  Stopped = {p.HasExited}");
 				p.Dispose();
 			}
 

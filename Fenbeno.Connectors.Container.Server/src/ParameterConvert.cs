@@ -43,7 +43,7 @@ namespace Fenbeno.Connectors.Container.Server
                 WhereColumn = where == null ? null : new WhereColumn
                 {
                     ColumnName = where.ColumnName,
-                    Operator = (ComparisonOperator) (int) where.Operator,
+                    Operator = (ComparisonOperator) where.Operator,
                     ExpectedValueLong = where.ExpectedValueLong,
                     ExpectedValueDecimal = where.ExpectedValueDecimal == null ? (decimal?) null : decimal.Parse(where.ExpectedValueDecimal, CultureInfo.InvariantCulture),
                     ExpectedValueString = where.ExpectedValueString,

@@ -8,9 +8,9 @@ namespace Fenbeno.Connectors.Container.Server
 		public float TotalSizeMb { get; set; }
 		public int ChunkNumber { get; set; }
 
-		public Statistics(float totalNumber, int chunkNumber)
+		public Statistics(float totalSizeMb, int chunkNumber)
 		{
-			this.TotalSizeMb = totalNumber;
+			this.TotalSizeMb = totalSizeMb;
 			this.ChunkNumber = chunkNumber;
 		}
 	}

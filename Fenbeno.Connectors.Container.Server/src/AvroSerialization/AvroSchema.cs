@@ -12,7 +12,7 @@ namespace Fenbeno.Connectors.Container.Server.AvroSerialization
     public class AvroSchema
     {
         [ JsonProperty( "type" ) ]
-        public string Type { get; set; } = "Record".ToLower();
+        public string Type { get; set; } = "record";
 
         [ JsonProperty( "namespace" ) ]
         [ DefaultValue( "com.fenbeno.avro" ) ]

@@ -34,14 +34,14 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector.Exceptions
             InnerException = null;
             // Walks the inner chain step by step, so a chain of three exceptions becomes three
             // nested copies.
-            var exCopy = this; ; // current copy
+            var exCopy = this; // current copy
             while (ex.InnerException != null)
             {
 
                 exCopy.InnerException = new RegistryException(ex.InnerException);
 
 
-                exCopy = exCopy.InnerException; ;
+                exCopy = exCopy.InnerException;
                 ex = ex.InnerException;
             }
         }
