@@ -130,9 +130,9 @@ namespace Fenbeno.Connectors.Container.Server
                 return;
             }
 
-            string _provider = provider.ToLowerInvariant();
+            string key = provider.ToLowerInvariant();
 
-            unmanagedDllDict.TryAdd( _provider, dllList.Select( m => new UnmanagedDllEntry( m.ToLowerInvariant() ) ).ToList() );
+            unmanagedDllDict.TryAdd( key, dllList.Select( m => new UnmanagedDllEntry( m.ToLowerInvariant() ) ).ToList() );
 
             log.Debug( String.Format( "Registered unmanaged dlls for {0} provider", provider ) );
         }
@@ -140,16 +140,16 @@ namespace Fenbeno.Connectors.Container.Server
 
         public void Unregister( string provider )
         {
-            string _provider = provider.ToLowerInvariant();
+            string key = provider.ToLowerInvariant();
 
-            if( !unmanagedDllDict.ContainsKey( _provider ) )
+            if( !unmanagedDllDict.ContainsKey( key ) )
             {
                 return;
             }
 
-            UnloadImportedDll( _provider );
+            UnloadImportedDll( key );
 
-            unmanagedDllDict.TryRemove( _provider, out List<UnmanagedDllEntry> dummy );
+            unmanagedDllDict.TryRemove( key, out List<UnmanagedDllEntry> dummy );
 
             log.Debug( String.Format( "Unregistered unmanaged dlls for {0} provider", provider ) );
         }

@@ -58,9 +58,9 @@ namespace Fenbeno.Connectors.Container.Server.HttpServer
         {
             ValidationUtils.ArgumentNotNullOrEmptyOrWhitespace( service, "service" );
 
-            string _service = service.ToLowerInvariant();
+            string key = service.ToLowerInvariant();
 
-            if( oauth2Map.TryGetValue( _service, out OAuth2Client client ) )
+            if( oauth2Map.TryGetValue( key, out OAuth2Client client ) )
             {
                 return client;
             }
@@ -70,16 +70,16 @@ namespace Fenbeno.Connectors.Container.Server.HttpServer
                 return null;
             }
 
-            if( !oauth2InitMap.TryGetValue( _service, out Func<string, string, OAuth2Client> func ) )
+            if( !oauth2InitMap.TryGetValue( key, out Func<string, string, OAuth2Client> func ) )
             {
                 return null;
             }
 
             client = func( clientId, clientSecret );
 
-            oauth2Map[ _service ] = client;
+            oauth2Map[ key ] = client;
 
-            oauth2InitMap.TryRemove( _service, out Func<string, string, OAuth2Client> f );
+            oauth2InitMap.TryRemove( key, out Func<string, string, OAuth2Client> f );
 
             return client;
         }
@@ -89,12 +89,12 @@ namespace Fenbeno.Connectors.Container.Server.HttpServer
         {
             ValidationUtils.ArgumentNotNullOrEmptyOrWhitespace( service, "service" );
 
-            string _service = service.ToLowerInvariant();
+            string key = service.ToLowerInvariant();
 
-            bool res1 = oauth2Map.TryRemove( _service, out OAuth2Client dummy );
-            bool res2 = oauth2InitMap.TryRemove( _service, out Func<string, string, OAuth2Client> dummy2 );
+            bool removedClient = oauth2Map.TryRemove( key, out OAuth2Client dummy );
+            bool removedBuilder = oauth2InitMap.TryRemove( key, out Func<string, string, OAuth2Client> dummy2 );
 
-            return res1 || res2;
+            return removedClient || removedBuilder;
         }
     }
 }

@@ -19,8 +19,6 @@ namespace Fenbeno.Connectors.Container.Server.HttpServer
 
         public Oauth2Module(IOAuth2ConnectorManager connectorManager )
         {
-            IOAuth2ConnectorManager connManager = connectorManager;
-
             // login and redirect
             Get["/login/{service}"] = parameters =>
                 {
@@ -36,7 +34,7 @@ namespace Fenbeno.Connectors.Container.Server.HttpServer
                     string clientId = Request.Query[ "clientId" ];
                     string clientSecret = Request.Query[ "clientSecret" ];
 
-                    OAuth2Client client = connManager.GetOAuth2Client( service, clientId, clientSecret );
+                    OAuth2Client client = connectorManager.GetOAuth2Client( service, clientId, clientSecret );
 
                     if( client == null )
                     {
@@ -66,7 +64,7 @@ namespace Fenbeno.Connectors.Container.Server.HttpServer
                         return HttpStatusCode.NotFound;
                     }
 
-                    OAuth2Client client = connManager.GetOAuth2Client( service );
+                    OAuth2Client client = connectorManager.GetOAuth2Client( service );
 
                     if( client == null )
                     {
