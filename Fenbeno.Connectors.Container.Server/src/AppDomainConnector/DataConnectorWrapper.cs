@@ -151,22 +151,22 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
 			}
 			// The first call builds the enumerator lazily, so the chunked or continuous choice is
 			// made once per wrapper and kept for every later buffer.
-			var ret = enumerator.MoveNext();
+			var hasBuffer = enumerator.MoveNext();
 			// Keeps the last non-null statistics, so a null item or the end of data still reports
 			// the row size and total rows seen so far.
 			lastStatistics = enumerator.Current?.Stats ?? lastStatistics;
 			// Statistics handed back with an empty buffer always carry zero as their second value,
 			// while row size and total rows are kept.
 			var lastStats = new BufferStatistics(lastStatistics.RowSize, 0, lastStatistics.TotalRows);
-			result = ret
+			result = hasBuffer
 				? (enumerator.Current ?? new ReadDataResult(new byte[0], lastStats))
 				: new ReadDataResult(new byte[0], lastStats);
 
 			// The stop event is traced only once the enumerator is exhausted, not on every buffer.
-			if (!ret)
+			if (!hasBuffer)
 			    EtwTracer.Log.DataConnectorWrapperStop(sessionId, provider, table);
 
-			return ret;
+			return hasBuffer;
 		}
 
 		private bool IsChunked()

@@ -37,12 +37,12 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
         public Wrapper(TInterface instance)
         {
             IsDisposed = false;
-            var obj = instance as MarshalByRefObject;
+            var remoteObject = instance as MarshalByRefObject;
             // Only an instance with a remoting lease is kept; any other instance is never stored,
             // and Instance stays null.
-            if (obj != null)
+            if (remoteObject != null)
             {
-                var lease = RemotingServices.GetLifetimeService(obj) as ILease;
+                var lease = RemotingServices.GetLifetimeService(remoteObject) as ILease;
                 if (lease != null)
                 {
                     Instance = instance;
@@ -93,10 +93,10 @@ namespace Fenbeno.Connectors.Container.Server.AppDomainConnector
             // finalizer must not reach other managed objects.
             if (disposing)
             {
-                var obj = Instance as MarshalByRefObject;
-                if (obj != null)
+                var remoteObject = Instance as MarshalByRefObject;
+                if (remoteObject != null)
                 {
-                    var lease = RemotingServices.GetLifetimeService(obj) as ILease;
+                    var lease = RemotingServices.GetLifetimeService(remoteObject) as ILease;
                     lease?.Unregister(this);
                 }
 
